@@ -1,0 +1,91 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+using AIDesktopTools.DataItems;
+using AIDesktopTools.Utils;
+using Newtonsoft.Json.Linq;
+
+namespace AIDesktopTools.Server
+{
+    /// <summary>
+    /// Client for the screen render backend; same submit, poll and download flow as the collage
+    /// client.
+    /// </summary>
+    public class ReplitscreenrenderAPI : APIBase
+    {
+        HttpUtils httpUtils;
+        const string API_BASE =  "https://aiservice.example/api/replitscreenrender";
+        public ReplitscreenrenderAPI() { 
+            this.httpUtils = new HttpUtils(API_BASE);
+        }
+
+        public void predictions(Dictionary<string, object> formData, HttpUtils.ResponseEvent responseEvent)
+        {
+            this.httpUtils.PostForm("/predictions", formData, (responseData) =>
+            {
+                Trace.WriteLine(responseData.RawData);
+                if (responseEvent != null)
+                    responseEvent(responseData);
+            }, null);
+        }
+
+        public void query(Dictionary<string, string> param, HttpUtils.ResponseEvent responseEvent = null)
+        {
+            this.httpUtils.Post("/query", param, (responseData) =>
+            {
+                // Success is code == 1; on failure the error text from msg is still passed to the
+                // callback.
+                if (!responseData.IsError((resp2) => resp2.GetInt("code") != 1))
+                {
+                    responseEvent(responseData);
+                }
+                else {
+                    responseData.isError = true;
+                    responseData.ErrorInfo = responseData.GetString("msg");
+                    responseEvent(responseData);
+                }
+            });
+        }
+
+        public void downloadImg(string url, string save_path, HttpUtils.ResponseEvent responseEvent = null)
+        {
+            this.httpUtils.DownloadFile(url, save_path, responseEvent);
+        }
+
+        /// <summary>
+        /// Extra_data entries are sent as extra form fields; a key "id" overrides the task id.
+        /// </summary>
+        public void query(TaskQueueData taskQueueData, HttpUtils.ResponseEvent responseEvent = null)
+        {
+            Dictionary<string, string> pars = new Dictionary<string, string>() { 
+                {"id", taskQueueData.task_id}
+            };
+            foreach (var category in taskQueueData.extra_data)
+            {
+                pars[category.Key] = category.Value.ToString();
+            }
+
+            this.httpUtils.Post("/query", pars, (responseData) =>
+            {
+                if (!responseData.IsError((resp2) => resp2.GetInt("code") != 1))
+                {
+                    responseEvent(responseData);
+                }
+                else
+                {
+                    // Turns a failed poll into a non-error response with status "failed", code 0
+                    // and an error text, falling back to a generic message when that text is
+                    // empty.
+                    JObject failed = new JObject();
+                    failed["status"] = "failed";
+                    failed["code"] = 0;
+                    failed["error"] = responseData.GetString("data.error");
+                    failed["error"] = failed["error"] != null && failed["error"].ToString().Length == 0 ? "服务异常,请稍后重试" : failed["error"];
+                    responseData.isError = false;
+                    responseData.RawData = failed.ToString();
+                    responseData.ParseJSON(failed.ToString());
+                    responseEvent(responseData);
+                }
+            });
+        }
+    }
+}
