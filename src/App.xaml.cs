@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Threading;
 using System.Windows.Media;
 using System.Windows.Interop;
-using AIDesktopTools.AI;
 using WindowsRuntimeHelpers;
 
 using AIDesktopTools.Windows;

@@ -2289,6 +2289,7 @@ namespace AIDesktopTools
         #region "Top Canvas Mode"
         private void Btn_CanvasMode_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            OpenCanvasWindow();
         }
 
         /// <summary>

@@ -931,7 +931,7 @@ namespace AIDesktopTools.Agent
                             if (!string.IsNullOrEmpty(authToken)) pollForm["token"] = authToken;
                             new HttpUtils("https://imaging-service.example/api/editfunctions")
                                 .Post("/query", pollForm, cb, null);
-                        }, intervalMs: 3000, maxCount: 60); // 每 3s 轮询一次，最多 60 次
+                        }, intervalMs: 3000, maxAttempts: 60); // 每 3s 轮询一次，最多 60 次
 
                         if (r.isError)
                         {

@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using AIDesktopTools.Agent.Utils;
 
 namespace AIDesktopTools.Agent
 {

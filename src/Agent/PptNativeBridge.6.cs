@@ -32,7 +32,7 @@ namespace AIDesktopTools.Agent
             {
                 return await sta.RunAsync(() =>
                 {
-                    var app = TryGetActiveObject(type);
+                    dynamic app = TryGetActiveObject(type);
                     if (app == null) return false;
                     try
                     {

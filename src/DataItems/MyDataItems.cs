@@ -6,7 +6,6 @@ using AIDesktopTools.APIScoreParser;
 using AIDesktopTools.Utils;
 using AIDesktopTools.DataItems;
 using CefSharp;
-using CefSharp.DevTools.Network;
 
 namespace AIDesktopTools.DataItems
 {

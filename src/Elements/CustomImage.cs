@@ -1,5 +1,4 @@
 using AIDesktopTools.Extends;
-using AIDesktopTools.hotkeyV2;
 using AIDesktopTools.Server;
 using AIDesktopTools.Utils;
 using System;

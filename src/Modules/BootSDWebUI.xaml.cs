@@ -59,6 +59,12 @@ namespace AIDesktopTools.Modules
         }
         private void Btn_Connect_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            if (isConnecting || !tryParseSDWebUIAddr()) return;
+            isConnecting = true;
+            Btn_Connect.Content = LanguageManager.GetString("Conn_Connecting");
+            if (mainWindow.sdWebUIServer == null) mainWindow.sdWebUIServer = new SDWebUIServer(mainWindow);
+            Task.Run(() => SDWebUIConntFinished());
+            mainWindow.sdWebUIServer.tryConnect(UpdateSDConntStatus);
         }
         /// <summary>
         /// Runs on every keystroke, so a cleared box raises the error message at once; the return

@@ -15,7 +15,7 @@ using AIDesktopTools.Interfaces;
 using AIDesktopTools.Server;
 using AIDesktopTools.Utils;
 using AIDesktopTools.Elements;
-using AIDesktopTools.Utils.HttpUtils;
+using static AIDesktopTools.Utils.HttpUtils;
 
 namespace AIDesktopTools.Modules
 {

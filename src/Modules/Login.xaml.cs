@@ -178,7 +178,7 @@ namespace AIDesktopTools.Modules
         }
         private void chkLastLogin()
         {
-            Config config = Config.get();
+            DataItems.ConfigData config = Config.get();
             String lastLogin = config.LastLogin;
             // A missing last-login value, "account" or "wechat" all open the account panel. Any
             // value other than "account_com" also leaves curComponent unchanged.
@@ -253,8 +253,8 @@ namespace AIDesktopTools.Modules
             MessageBoxUtils.Success("联系邮箱已复制剪贴板");
             SysUtils.OpenEmailClient(mail, "AI桌面工具箱问题反馈");    
         }
-        private void TBL_Agreement_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) { }
+        private void TBL_Agreement_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) { SysUtils.OpenBrowserWindow("/agree.html",450,800); }
 
-        private void TBL_PrivatePolicy_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) { }
+        private void TBL_PrivatePolicy_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) { SysUtils.OpenBrowserWindow("/policy.html",450,800); }
     }
 }

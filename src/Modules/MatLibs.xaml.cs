@@ -159,7 +159,7 @@ namespace AIDesktopTools.Modules
 
 
             // 添加标签过滤
-            List<string> tags = MatLibTags.getTags();
+            string[] tags = MatLibTags.getTags();
             foreach (string tag in tags)
             {
                 MatLibTagItem mlt = new MatLibTagItem(tag);

@@ -232,7 +232,7 @@ namespace AIDesktopTools.Modules
                 ? SI_HistorySidebar.HistoryFilter.Video
                 : key == "i2p"
                     ? SI_HistorySidebar.HistoryFilter.ImageToPrompt
-                    : SI_HistorySidebar.HistoryFilter.Image;
+                    : SI_HistorySidebar.HistoryFilter.Images;
             historySidebar.SetFilter(filter);
             historyLeftHost.Content = historySidebar;
         }

@@ -1,4 +1,3 @@
-using AIDesktopTools.Controls;
 using AIDesktopTools.DataItems;
 using AIDesktopTools.Utils;
 using CefSharp;
@@ -748,6 +747,27 @@ namespace AIDesktopTools.Server
             httpUtils.Post("/exehandler/sign_score", null, responseEvent);
         }
 
+        /// <summary>
+        /// 创建充值订单，返回支付二维码链接 code_url 和订单号 order_no
+        /// </summary>
+        public void payqrcode(int score, string payType, HttpUtils.ResponseEvent responseEvent)
+        {
+            Dictionary<string, string> param = new Dictionary<string, string>();
+            param["score"] = score.ToString();
+            param["pay_type"] = payType;
+            httpUtils.Post("/exehandler/payqrcode", param, responseEvent);
+        }
+
+        /// <summary>
+        /// 查询订单支付结果
+        /// </summary>
+        public void query_pay_result(string orderNo, HttpUtils.ResponseEvent responseEvent)
+        {
+            Dictionary<string, string> param = new Dictionary<string, string>();
+            param["order_no"] = orderNo;
+            httpUtils.Post("/exehandler/query_pay_result", param, responseEvent);
+        }
+
         public void get_matlibs(Dictionary<string, string> param, HttpUtils.ResponseEvent responseEvent)
         {
             httpUtils.Post("/exehandler/get_matlibs", param, responseEvent);
@@ -779,7 +799,7 @@ namespace AIDesktopTools.Server
         {
             httpUtils.Post("/exehandler/save_webai", param, (resp) =>
             {
-                responseEvent(resp);
+                responseEvent?.Invoke(resp);
             });
         }
     }

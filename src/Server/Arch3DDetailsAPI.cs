@@ -1,3 +1,4 @@
+using AIDesktopTools.DataItems;
 using AIDesktopTools.Utils;
 using System;
 using System.Collections.Generic;

@@ -6,7 +6,6 @@ using System.Threading;
 using AIDesktopTools.DataItems;
 using AIDesktopTools.Extends;
 using AIDesktopTools.Utils;
-using AIDesktopTools.Utils.Ext;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -4,7 +4,6 @@ namespace AIDesktopTools.Server
     using AIDesktopTools.Extends;
     using AIDesktopTools.Utils;
     using HandyControl.Controls;
-    using MimeTypes;
     using Newtonsoft.Json.Linq;
     using System;
     using System.Collections.Generic;

@@ -5,6 +5,7 @@ using System.IO;
 using System.Threading;
 using System.Windows;
 using AIDesktopTools.DataItems;
+using AIDesktopTools.Extends;
 using AIDesktopTools.Utils;
 using Newtonsoft.Json.Linq;
 

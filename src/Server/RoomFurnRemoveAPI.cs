@@ -1,4 +1,3 @@
-using AIDesktopTools.Services;
 using AIDesktopTools.Utils;
 using System.Collections.Generic;
 

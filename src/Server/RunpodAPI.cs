@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using AIDesktopTools.DataItems;
 using AIDesktopTools.Extends;
-using AIDesktopTools.PageModels;
-using AIDesktopTools.Services;
 using AIDesktopTools.Utils;
 using Newtonsoft.Json.Linq;
 
@@ -219,6 +217,31 @@ namespace AIDesktopTools.Server
 
         public void comfy(Dictionary<string, object> form_data, HttpUtils.ResponseEvent responseEvent = null) {
             this.httpUtils.PostForm("/comfy", form_data, responseEvent, null);
+        }
+
+        public void softdesign(Dictionary<string, object> form_data, HttpUtils.ResponseEvent responseEvent = null) {
+            this.httpUtils.PostForm("/softdesign", form_data, responseEvent, null);
+        }
+
+        public void softdesign_query(string task_id, string cloud_service_type, HttpUtils.ResponseEvent responseEvent = null)
+        {
+            Dictionary<string, string> pars = new Dictionary<string, string>() {
+                {"id", task_id},
+                {"cloud_service_type", cloud_service_type}
+            };
+            this.httpUtils.Post("/softdesign_query", pars, (responseData) => {
+                if (!responseData.IsError((resp2) => resp2.GetInt("code") != 1)){
+                    responseEvent(this.GetMsgData(responseData));
+                } else {
+                    responseData.isError = true;
+                    responseData.ErrorInfo = responseData.GetString("msg");
+                    responseEvent(this.GetMsgData(responseData));
+                }
+            });
+        }
+
+        public void room_multi_angle_gen(Dictionary<string, object> form_data, HttpUtils.ResponseEvent responseEvent = null) {
+            this.httpUtils.PostForm("/room_multi_angle_gen", form_data, responseEvent, null);
         }
 
         public void downloadImg(string url, string save_path, HttpUtils.ResponseEvent responseEvent = null)

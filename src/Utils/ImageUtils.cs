@@ -289,6 +289,22 @@ namespace AIDesktopTools.Utils
             }
             return bitmapSource;
         }
+
+        /// <summary>
+        /// 把文本（如支付链接）生成二维码图片
+        /// </summary>
+        public static ImageSource genQrCode(string content)
+        {
+            var writer = new ZXing.BarcodeWriter
+            {
+                Format = ZXing.BarcodeFormat.QR_CODE,
+                Options = new ZXing.QrCode.QrCodeEncodingOptions { Width = 300, Height = 300, Margin = 1, CharacterSet = "UTF-8" }
+            };
+            using (Bitmap bitmap = writer.Write(content))
+            {
+                return Bitmap2BitmapSource(bitmap);
+            }
+        }
         
         public static string  Image2Base64(string imageFile)
         {

@@ -1,6 +1,5 @@
 using netDxf;
 using netDxf.Entities;
-using netDxf.Tables;
 using OpenCvSharp;
 using System;
 using System.Collections.Generic;

@@ -94,7 +94,7 @@ namespace AIDesktopTools.Windows
                         // so it must already be valid JSON.
                         FullBrowser.ExecuteScriptAsync($"load_multi_objects({multiObjectsJson},{fallbackArg})");
                     }
-                    else if (!ThreeJsHelper.TryLoadModel(FullBrowser, localFile, remoteUrl, treatRelativeAsFileName: true))
+                    else if (!ThreeJsHelper.TryLoadModel(FullBrowser, localFile, remoteUrl, includeExportArgument: true))
                     {
                         MessageBoxUtils.Error("当前没有可预览的模型");
                     }

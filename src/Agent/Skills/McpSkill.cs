@@ -145,8 +145,8 @@ namespace AIDesktopTools.Agent.Skills
             // The add-on compatibility check runs before any tool probe, so a version mismatch is
             // reported even if the tool would answer.
             var compat = BlenderAddonInstaller.CheckAddonServerCompatibility(2000);
-            if (!compat.Compatible)
-                return "Blender MCP 插件版本不匹配：" + compat.Detail + GetStartHint(_config.Id);
+            if (!compat.success)
+                return "Blender MCP 插件版本不匹配：" + compat.message + GetStartHint(_config.Id);
             var tool = _client.Tools?.FirstOrDefault(t =>
                 string.Equals(t.Name, "get_scene_info", StringComparison.OrdinalIgnoreCase));
             // Without get_scene_info the Blender server is accepted unverified, unlike SketchUp

@@ -193,11 +193,11 @@ namespace AIDesktopTools.Modules.Components {
                         return await OpenCvCenterlineUtils.ConvertToDxfCenterline(
                             selected_upfile,
                             outputDxf,
-                            previewWidth: 1204,
-                            tolerance: simplifyTolerance,
+                            maxImageSize: 1204,
+                            simplifyTolerance: simplifyTolerance,
                             blockSize: blockSize,
                             dilateIterations: dilateIterations,
-                            onStatus: (msg) => {
+                            onProgress: (msg) => {
                                 SysUtils.RunOnMain(() => {
                                     TBL_Status.Text = msg;
                                 });
@@ -207,12 +207,12 @@ namespace AIDesktopTools.Modules.Components {
                             selected_upfile,
                             outputDxf,
                             turdsize: turdsize,
-                            alphaMax: 1.0,
-                            optTolerance: 0.2,
+                            alphamax: 1.0,
+                            opttolerance: 0.2,
                             unit: unit,
                             simplifyTolerance: simplifyTolerance,
-                            previewWidth: 1204,
-                            onStatus: (msg) => {
+                            maxImageSize: 1204,
+                            onProgress: (msg) => {
                                 SysUtils.RunOnMain(() => {
                                     TBL_Status.Text = msg;
                                 });

@@ -14,7 +14,7 @@ using AIDesktopTools.Interfaces;
 using AIDesktopTools.Server;
 using AIDesktopTools.Extends;
 using AIDesktopTools.Utils;
-using AIDesktopTools.Utils.HttpUtils;
+using static AIDesktopTools.Utils.HttpUtils;
 using static AIDesktopTools.Extends.MsgBroadcaster;
 using static AIDesktopTools.Utils.ImageUtils;
 using static AIDesktopTools.Utils.SysUtils;

@@ -15,7 +15,6 @@ using AIDesktopTools.DataItems;
 using AIDesktopTools.Elements;
 using AIDesktopTools.Extends;
 using AIDesktopTools.Interfaces;
-using AIDesktopTools.Properties;
 using AIDesktopTools.Server;
 using AIDesktopTools.Utils;
 

@@ -304,11 +304,11 @@ namespace AIDesktopTools.Modules.Components
 
                             // 保存文件关联记录
                             EditHistoryStore.AddHistory(
-                              originalImgPath: selected_upfile,
-                              genResultPath: file_path,
-                              genImg2: "",
-                              tplJsonFile: "RemoveWatermarkAPI",
-                              genTypeDesc: "图片去水印"
+                              inputPath: selected_upfile,
+                              outputPath: file_path,
+                              prompt: "",
+                              toolApiName: "RemoveWatermarkAPI",
+                              toolTitle: "图片去水印"
                             );
                         }
                         catch (Exception ex)

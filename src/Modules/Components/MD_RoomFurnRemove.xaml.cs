@@ -11,7 +11,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Input;
 using AIDesktopTools.Server;
 using AIDesktopTools.Utils;
-using AIDesktopTools.Utils.HttpUtils;
+using static AIDesktopTools.Utils.HttpUtils;
 
 namespace AIDesktopTools.Modules.Components
 {

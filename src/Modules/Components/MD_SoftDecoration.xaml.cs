@@ -1,7 +1,7 @@
 using Newtonsoft.Json.Linq;
 using AIDesktopTools.Utils;
 using AIDesktopTools.DataItems;
-using AIDesktopTools.Utils.HttpUtils;
+using static AIDesktopTools.Utils.HttpUtils;
 using AIDesktopTools.Server;
 using System;
 using System.Collections.Generic;

@@ -53,7 +53,7 @@ namespace AIDesktopTools.Modules.Components
 
         public void resetCompareImage()
         {
-            moreDetail?.C_MD_MoreDetail?.updateCompareImage(new string[] { "ai_multi_angle_gen_before", "ai_multi_angle_gen_after" });
+            moreDetail?.C_MD_MoreDetail?.updateCompareImage("ai_multi_angle_gen_before", "ai_multi_angle_gen_after");
         }
 
         #region 预设角度
@@ -256,7 +256,7 @@ namespace AIDesktopTools.Modules.Components
                             // Cloud history is saved with the remote image URL, not the local
                             // file; a throw here is only traced, so the local result and history
                             // already added stay in place.
-                            serverAPI?.save_webai(histParams);
+                            serverAPI?.save_webai(histParams, null);
                         }
                         catch (Exception ex)
                         {

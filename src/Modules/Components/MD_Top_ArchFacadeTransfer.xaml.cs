@@ -1,7 +1,7 @@
 using AIDesktopTools.DataItems;
 using AIDesktopTools.Server;
 using AIDesktopTools.Utils;
-using AIDesktopTools.Utils.HttpUtils;
+using static AIDesktopTools.Utils.HttpUtils;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

@@ -212,7 +212,7 @@ namespace AIDesktopTools.Modules.Components
                                 ["gen_type"] = "LayoutGenerationAPI",
                                 ["prompt"] = prompt
                             };
-                            serverAPI!.save_webai(syncParam);
+                            serverAPI!.save_webai(syncParam, null);
                         }
                         catch (System.Exception syncEx)
                         {

@@ -13,7 +13,7 @@ using AIDesktopTools.Extends;
 using AIDesktopTools.Server;
 using AIDesktopTools.DataItems;
 using AIDesktopTools.Utils;
-using AIDesktopTools.Utils.HttpUtils;
+using static AIDesktopTools.Utils.HttpUtils;
 
 namespace AIDesktopTools.Modules.Components
 {
@@ -307,7 +307,7 @@ namespace AIDesktopTools.Modules.Components
                                     // the current task id. A failure here is only traced, so
                                     // results already shown stay on screen.
                                     Dictionary<string, string> paramData = new Dictionary<string, string>() { { "img_url", urls[0] }, { "task_id", currentTaskId }, { "gen_type", "LayoutRenderAPI" }, { "prompt", promptText } };
-                                    serverAPI.save_webai(paramData);
+                                    serverAPI.save_webai(paramData, null);
                                 }
                                 catch (Exception ex)
                                 {

@@ -4,7 +4,7 @@ using AIDesktopTools.Extends;
 using AIDesktopTools.Interfaces;
 using AIDesktopTools.Server;
 using AIDesktopTools.Utils;
-using AIDesktopTools.Utils.HttpUtils;
+using static AIDesktopTools.Utils.HttpUtils;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

@@ -14,8 +14,7 @@ using AIDesktopTools.DataItems;
 using AIDesktopTools.Extends;
 using AIDesktopTools.Server;
 using AIDesktopTools.Utils;
-using AIDesktopTools.Utils.HttpUtils;
-using AIDesktopTools.Views.Windows;
+using static AIDesktopTools.Utils.HttpUtils;
 using Newtonsoft.Json.Linq;
 using Image = System.Windows.Controls.Image;
 using InfoElement = HandyControl.Controls.InfoElement;
@@ -761,7 +760,7 @@ namespace AIDesktopTools.Modules.Components
                 GeningStatusData genStatus = (GeningStatusData)e.Data.ObjectData;
                 if (genStatus.api_name.Equals("RemoveBgAPI"))
                 {
-                    bool isGening = genStatus.status;
+                    bool isGening = !string.IsNullOrEmpty(genStatus.status);
                     SysUtils.RunOnMain(() =>
                     {
 

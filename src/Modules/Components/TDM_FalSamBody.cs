@@ -1018,7 +1018,7 @@ namespace AIDesktopTools.Modules.Components
         {
             Application.Current.Dispatcher.Invoke(() =>
             {
-                threeDModel.updateBtn_GenModel();
+                threeDModel.updateBtn_GenModel(true);
             });
         }
 
@@ -1195,7 +1195,7 @@ namespace AIDesktopTools.Modules.Components
                     progress = 0;
                     PB_Status.Progress = 0;
                     G_Processing.Visibility = Visibility.Hidden;
-                    threeDModel?.updateBtn_GenModel();
+                    threeDModel?.updateBtn_GenModel(true);
 
                     if (!string.IsNullOrEmpty(message))
                     {

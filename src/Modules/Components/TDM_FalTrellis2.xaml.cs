@@ -18,7 +18,6 @@ using AIDesktopTools.Utils;
 using AIDesktopTools.Elements;
 using AIDesktopTools.Windows;
 using AIDesktopTools.Server;
-using AIDesktopTools.Modules.Windows;
 using AIDesktopTools.DataItems;
 using AIDesktopTools.Extends;
 using Newtonsoft.Json.Linq;
@@ -954,11 +953,11 @@ namespace AIDesktopTools.Modules.Components
 
                 // 优先尝试将纹理以 data URI 嵌入 HTML 来避免 file:/// 跨域拉取被拒
                 string? texDataUri = MakeTextureDataUriForCurrentModel();
-                AIDesktopTools.Utils.ThreeJsHelper.LoadObjMtlModel(browser, objUrl, mtlUrl, isExport: true, fallbackModelUrl: objFallback, fallbackMtlUrl: mtlFallback, textureDataUri: texDataUri);
+                AIDesktopTools.Utils.ThreeJsHelper.LoadObjMtlModel(browser, objUrl, mtlUrl, exportArgument: true, objFallbackUrl: objFallback, mtlFallbackUrl: mtlFallback, texDataUri: texDataUri);
                 return;
             }
 
-            if (!AIDesktopTools.Utils.ThreeJsHelper.TryLoadModel(browser, cur_model_file, cur_model_url, isExport: true))
+            if (!AIDesktopTools.Utils.ThreeJsHelper.TryLoadModel(browser, cur_model_file, cur_model_url, includeExportArgument: true))
             {
                 Trace.WriteLine("没有可加载的 hunyuan-3d/GLB 模型");
             }
@@ -1162,7 +1161,7 @@ namespace AIDesktopTools.Modules.Components
         {
             Application.Current.Dispatcher.Invoke(() =>
             {
-                threeDModel!.updateBtn_GenModel();
+                threeDModel!.updateBtn_GenModel(true);
             });
         }
 
@@ -1338,7 +1337,7 @@ namespace AIDesktopTools.Modules.Components
                     G_Processing.Visibility = Visibility.Collapsed;
 
                     // 恢复 UI 状态
-                    threeDModel?.updateBtn_GenModel();
+                    threeDModel?.updateBtn_GenModel(true);
 
                     // 显示错误提示
                     if (!string.IsNullOrEmpty(message))

@@ -3,7 +3,6 @@ using AIDesktopTools.Elements;
 using AIDesktopTools.Extends;
 using AIDesktopTools.Server;
 using AIDesktopTools.Utils;
-using AIDesktopTools.Utils.models;
 using AIDesktopTools.Windows;
 using CefSharp;
 using CefSharp.Wpf;

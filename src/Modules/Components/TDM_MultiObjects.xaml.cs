@@ -21,6 +21,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Image = System.Windows.Controls.Image;
+using BoundingBoxData = AIDesktopTools.Elements.LayoutRenderBoxData;
 
 namespace AIDesktopTools.Modules.Components
 {

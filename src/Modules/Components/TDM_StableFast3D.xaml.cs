@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Controls;
 using AIDesktopTools.Utils;
 using AIDesktopTools.DataItems;
-using AIDesktopTools.DataItems.Data;
 using AIDesktopTools.Server;
 using Imaging = System.Windows.Media.Imaging;
 using CefSharp;
@@ -334,7 +333,7 @@ namespace AIDesktopTools.Modules.Components
             if (ThreeJsHelper.TryGetLocalModelUrl(pure_path, out string modelFileName, out string folderPath))
             {
                 bool shouldLoadThumb = string.Equals(loadThumb, "true", StringComparison.OrdinalIgnoreCase);
-                ThreeJsHelper.LoadModel(browser, modelFileName, isNeedLoadScreenshot: true, isLoadThumb: shouldLoadThumb, modelFolderPath: folderPath);
+                ThreeJsHelper.LoadModel(browser, modelFileName, includeExportArgument: true, exportArgument: shouldLoadThumb, fallbackUrl: folderPath);
             }
             else
             {

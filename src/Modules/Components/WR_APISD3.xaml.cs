@@ -9,12 +9,10 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using Newtonsoft.Json.Linq;
-using AIDesktopTools.Modules.ModuleControl;
 using AIDesktopTools.Server;
 using AIDesktopTools.Utils;
 using Image = System.Windows.Controls.Image;
 using UserControl = System.Windows.Controls.UserControl;
-using AIDesktopTools.Modules.ToolsModuleControl;
 
 namespace AIDesktopTools.Modules.Components
 {

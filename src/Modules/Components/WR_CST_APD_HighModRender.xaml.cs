@@ -1,6 +1,4 @@
-using AIDesktopTools.Core;
 using AIDesktopTools.DataItems;
-using AIDesktopTools.Modules.Submits;
 using AIDesktopTools.Server;
 using AIDesktopTools.Utils;
 using Newtonsoft.Json;

@@ -1,7 +1,4 @@
-using AIDesktopTools.Commands;
-using AIDesktopTools.Events;
 using AIDesktopTools.Utils;
-using AIDesktopTools.Modules.Components.ModuleEditor;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;

@@ -14,7 +14,6 @@ using AIDesktopTools.DataItems;
 using AIDesktopTools.Interfaces;
 using AIDesktopTools.Server;
 using AIDesktopTools.Utils;
-using AIDesktopTools.Utils.ApiKeyManager;
 using Newtonsoft.Json.Linq;
 using static AIDesktopTools.Utils.HttpUtils;
 

@@ -3,7 +3,6 @@ using HandyControl.Controls;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SharpGL;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Windows;
