@@ -25,12 +25,12 @@ namespace AIDesktopTools.Agent
         }
 
         /// <summary>
-        /// 找到可用的 Python：指定路径 → 随包 runtime\python → 已装好的私有运行时 → PATH 上的 python →
+        /// 找到可用的 Python 并记住它：指定路径 → 随包 runtime\python → 已装好的私有运行时 → PATH 上的 python →
         /// 按 tools\python_runtime.config.json 下载私有运行时。都不可用时抛 PythonUnavailableException。
         /// </summary>
         public static async Task<string> EnsurePythonAsync(string preferredPython, CancellationToken ct)
         {
-            if (!string.IsNullOrWhiteSpace(preferredPython) && File.Exists(preferredPython)) return preferredPython;
+            if (!string.IsNullOrWhiteSpace(preferredPython) && File.Exists(preferredPython)) return _pythonPath = preferredPython;
             var found = FindPython();
             if (found != null) return found;
 

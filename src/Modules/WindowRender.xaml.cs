@@ -2,7 +2,6 @@ using AIDesktopTools.DataItems;
 using AIDesktopTools.Elements;
 using AIDesktopTools.Server;
 using AIDesktopTools.Utils;
-using HandyControl.Data;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

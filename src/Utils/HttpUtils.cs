@@ -318,7 +318,8 @@ namespace AIDesktopTools.Utils
                 {
                     var content = new StreamContent(File.OpenRead(part.Value));
                     content.Headers.ContentType = new MediaTypeHeaderValue(System.Web.MimeMapping.GetMimeMapping(part.Value));
-                    form.Add(content, quote(part.Key), quote(Path.GetFileName(part.Value)));
+                    content.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data") { Name = quote(part.Key), FileName = quote(asciiName(part.Value)) };
+                    form.Add(content);
                 }
             }
             catch
@@ -327,6 +328,12 @@ namespace AIDesktopTools.Utils
                 throw;
             }
             return new HttpRequestMessage(HttpMethod.Post, fullUrl(path)) { Content = form };
+        }
+
+        // 文件名里的非 ASCII 字符换成 _（保留扩展名），避免服务端收到 MIME 编码的文件名
+        private static string asciiName(string file)
+        {
+            return new string(Path.GetFileName(file).Select(c => c < 128 && c != '"' ? c : '_').ToArray());
         }
 
         private static string quote(string s)

@@ -9,6 +9,8 @@ using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Xunit;
 
+#pragma warning disable xUnit2029 // Assert.Empty(…Where) lists every missing item
+
 namespace AIDesktopTools.Tests
 {
     /// <summary>The strings, theme keys, images and files that src/ names exist in both languages/themes and in the build output.</summary>

@@ -4,7 +4,6 @@ using AIDesktopTools.Interfaces;
 using AIDesktopTools.Server;
 using AIDesktopTools.Utils;
 using HandyControl.Controls;
-using HandyControl.Tools;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Text;

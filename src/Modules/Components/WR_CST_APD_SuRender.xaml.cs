@@ -3,8 +3,6 @@ using AIDesktopTools.Interfaces;
 using AIDesktopTools.Server;
 using AIDesktopTools.Utils;
 using HandyControl.Controls;
-using HandyControl.Data;
-using HandyControl.Properties.Langs;
 using Newtonsoft.Json.Linq;
 using Ookii.Dialogs.Wpf;
 using System;
@@ -22,7 +20,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
-using Button = HandyControl.Controls.Button;
 using TextBox = System.Windows.Controls.TextBox;
 
 namespace AIDesktopTools.Modules.Components
