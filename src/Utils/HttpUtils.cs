@@ -21,7 +21,7 @@ namespace AIDesktopTools.Utils
     /// 云端接口的 HTTP 客户端。path 拼在 apiBase 之后，完整的 http(s) 地址原样使用。
     /// 每个请求在工作线程执行，结果以 ResponseData 回调（RawData 为响应文本并按 JSON 解析），失败时 isError=true、ErrorInfo 为原因；
     /// 回调在工作线程上，需要时由调用方切回 UI 线程。
-    /// 已登录时请求头带 token。设置环境变量 AIDT_SERVICE_BASE（如 http://127.0.0.1:5055）时，所有请求改发到该地址，路径和参数不变。
+    /// 已登录时发往本接口主机的请求头带 token。设置环境变量 AIDT_SERVICE_BASE（如 http://127.0.0.1:5055）时，所有请求改发到该地址，路径和参数不变。
     /// 表单约定：Post 为 urlencoded；PostForm 为 multipart，其中 "_FILE_" 项是 字段名→本地文件路径（或路径数组）的表，按文件上传。
     /// </summary>
     public class HttpUtils
@@ -71,22 +71,22 @@ namespace AIDesktopTools.Utils
                 string url = fullUrl(path);
                 if (query.Length > 0) url += (url.Contains("?") ? "&" : "?") + query;
                 return new HttpRequestMessage(HttpMethod.Get, url);
-            }, responseEvent, null);
+            }, responseEvent, null, ownToken(path));
         }
 
         public void Post(string path, object data, ResponseEvent responseEvent, Dictionary<string, string> header = null)
         {
-            run(() => new HttpRequestMessage(HttpMethod.Post, fullUrl(path)) { Content = new FormUrlEncodedContent(fields(toJObject(data))) }, responseEvent, header);
+            run(() => new HttpRequestMessage(HttpMethod.Post, fullUrl(path)) { Content = new FormUrlEncodedContent(fields(toJObject(data))) }, responseEvent, header, ownToken(path));
         }
 
         public void PostForm(string path, object data, ResponseEvent responseEvent, Dictionary<string, string> header = null)
         {
-            run(() => formRequest(path, data, null, null), responseEvent, header);
+            run(() => formRequest(path, data, null, null), responseEvent, header, ownToken(path));
         }
 
         public Task<ResponseData> PostJSON(string path, string json)
         {
-            return exec(() => jsonRequest(path, json), null, null);
+            return exec(() => jsonRequest(path, json), null, ownToken(path));
         }
 
         /// <summary>
@@ -96,9 +96,10 @@ namespace AIDesktopTools.Utils
         public void PostJSONChatStream(string path, string json, AIAssitAPI.ChatCancelEventHandler cancelEvent)
         {
             CancellationToken ct = cts.Token;
+            string token = ownToken(path);
             Task.Run(async () =>
             {
-                ResponseData resp = await exec(() => jsonRequest(path, json), null, null, (res, token) => readLines(res, token, line =>
+                ResponseData resp = await exec(() => jsonRequest(path, json), null, token, (res, rct) => readLines(res, rct, line =>
                 {
                     if (cancelEvent != null && cancelEvent(this)) return false;
                     MsgBroadcaster.UpdateChatStream(line);
@@ -115,7 +116,8 @@ namespace AIDesktopTools.Utils
         // 下载到 savePath（自动建目录），成功时 RawData 为 savePath；失败时删除不完整的文件
         public void DownloadFile(string url, string savePath, ResponseEvent responseEvent)
         {
-            Task.Run(async () => answer(responseEvent, await download(url, savePath, null)));
+            string token = ownToken(url);
+            Task.Run(async () => answer(responseEvent, await download(url, savePath, token, null)));
         }
 
         /// <summary>
@@ -124,9 +126,10 @@ namespace AIDesktopTools.Utils
         /// </summary>
         public void DownloadFileProgress(string url, string savePath, string fromTag)
         {
+            string token = ownToken(url);
             Task.Run(async () =>
             {
-                ResponseData resp = await download(url, savePath, fromTag ?? "");
+                ResponseData resp = await download(url, savePath, token, fromTag ?? "");
                 if (resp.isError)
                     MsgBroadcaster.UpdateDownloadProgressEvent(-1, 0, fromTag ?? "");
             });
@@ -138,12 +141,14 @@ namespace AIDesktopTools.Utils
         /// </summary>
         public void GetStream(string url, HttpStreamTagData tag, ResponseEvent responseEvent)
         {
-            Task.Run(async () => answer(responseEvent, await stream(() => new HttpRequestMessage(HttpMethod.Get, fullUrl(url)), tag, null, null)));
+            string token = ownToken(url);
+            Task.Run(async () => answer(responseEvent, await stream(() => new HttpRequestMessage(HttpMethod.Get, fullUrl(url)), tag, null, token)));
         }
 
         // 上传文件（multipart，字段名 field），响应按 GetStream 的方式逐行发出
         public void UploadFileStream(string path, string field, string file, HttpStreamTagData tag, ResponseEvent responseEvent, string token, Dictionary<string, string> header)
         {
+            token = token ?? ownToken(path);
             Task.Run(async () => answer(responseEvent, await stream(() => formRequest(path, null, field, new[] { file }), tag, header, token)));
         }
 
@@ -152,16 +157,16 @@ namespace AIDesktopTools.Utils
         /// </summary>
         public void UploadFile(string path, string field, string file, ResponseEvent responseEvent, string token = null)
         {
-            run(() => formRequest(path, null, field, new[] { file }), responseEvent, null, token);
+            run(() => formRequest(path, null, field, new[] { file }), responseEvent, null, token ?? ownToken(path));
         }
 
         // 多个文件用同一字段名上传
         public void UploadFiles(string path, string field, List<string> files, ResponseEvent responseEvent)
         {
-            run(() => formRequest(path, null, field, files), responseEvent, null);
+            run(() => formRequest(path, null, field, files), responseEvent, null, ownToken(path));
         }
 
-        private void run(Func<HttpRequestMessage> build, ResponseEvent responseEvent, Dictionary<string, string> header, string token = null)
+        private void run(Func<HttpRequestMessage> build, ResponseEvent responseEvent, Dictionary<string, string> header, string token)
         {
             Task.Run(async () => answer(responseEvent, await exec(build, header, token)));
         }
@@ -225,9 +230,9 @@ namespace AIDesktopTools.Utils
             return resp;
         }
 
-        private Task<ResponseData> download(string url, string savePath, string progressTag)
+        private Task<ResponseData> download(string url, string savePath, string token, string progressTag)
         {
-            return exec(() => new HttpRequestMessage(HttpMethod.Get, fullUrl(url)), null, null, async (res, ct) =>
+            return exec(() => new HttpRequestMessage(HttpMethod.Get, fullUrl(url)), null, token, async (res, ct) =>
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(savePath)));
                 long total = res.Content.Headers.ContentLength ?? -1, done = 0, lastReport = 0;
@@ -356,15 +361,24 @@ namespace AIDesktopTools.Utils
 
         private static void addHeaders(HttpRequestMessage req, Dictionary<string, string> header, string token)
         {
-            string tok = token ?? Config.get()?.UserBaseInfo?.Token;
-            if (!string.IsNullOrEmpty(tok))
-                req.Headers.TryAddWithoutValidation("token", tok);
+            if (!string.IsNullOrEmpty(token))
+                req.Headers.TryAddWithoutValidation("token", token);
             if (header == null) return;
             foreach (var kv in header)
             {
                 if (!req.Headers.TryAddWithoutValidation(kv.Key, kv.Value))
                     req.Content?.Headers.TryAddWithoutValidation(kv.Key, kv.Value);
             }
+        }
+
+        /// <summary>
+        /// 登录 token 只发给本接口的主机（相对路径，或与 apiBase 同主机的完整地址），不发给 CDN、第三方等其他地址。
+        /// </summary>
+        private string ownToken(string path)
+        {
+            bool own = !isHttpUrl(path) || (Uri.TryCreate(path, UriKind.Absolute, out Uri url) && Uri.TryCreate(apiBase, UriKind.Absolute, out Uri api)
+                && string.Equals(url.Host, api.Host, StringComparison.OrdinalIgnoreCase));
+            return own ? Config.get()?.UserBaseInfo?.Token : null;
         }
 
         private string fullUrl(string path)
