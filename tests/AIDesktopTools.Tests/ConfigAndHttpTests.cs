@@ -95,6 +95,7 @@ namespace AIDesktopTools.Tests
                     Assert.False(dl.isError, dl.ErrorInfo);
                     Assert.Equal(save, dl.RawData);
                     Assert.Equal(model, File.ReadAllBytes(save));
+                    Assert.Null(server.Requests[2].Token); // the login token goes only to the API's own host
 
                     var missing = Wait(cb => new ServerAPI().download("https://cdn.example/none.glb", save + ".2", cb));
                     Assert.True(missing.isError);

@@ -275,7 +275,9 @@ namespace HandyControl.Controls
 
     public static class MessageBox
     {
-        public static MessageBoxResult Error(string messageBoxText, string caption = null) =>
-            System.Windows.MessageBox.Show(messageBoxText, caption ?? "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+        // void with no WPF type in the signature, so callers' non-UI code loads without WPF
+        public static void Error(string messageBoxText, string caption = null) => Show(messageBoxText, caption ?? "错误");
+        static void Show(string text, string caption) =>
+            System.Windows.MessageBox.Show(text, caption, MessageBoxButton.OK, MessageBoxImage.Error);
     }
 }
