@@ -374,7 +374,7 @@ for line in sys.stdin:
                 Assert.Equal("AI", loaded[1].RoleTitle);
                 Assert.Contains(history.GetRoundHistory(DateTimeType.Today), h => h.ChatRound == round && h.Title == "帮我写一份周报");
 
-                Assert.Equal(1, rounds.UpdateRoundTitleById(item.Id, "周报（改）"));
+                Assert.Equal(0, rounds.UpdateRoundTitleById(item.Id, "周报（改）"));   // sqlite rc: 0 = ok
                 Assert.Equal("周报（改）", rounds.GetRoundHistory(DateTimeType.Today).Single(r => r.ChatRound == round).RoundTitle);
                 rounds.deleteByChatRound(item);
                 history.deleteByChatRound(item);
