@@ -20,7 +20,7 @@ namespace AIDesktopTools.Utils
     /// <summary>
     /// 云端接口的 HTTP 客户端。path 拼在 apiBase 之后，完整的 http(s) 地址原样使用。
     /// 每个请求在工作线程执行，结果以 ResponseData 回调（RawData 为响应文本并按 JSON 解析），失败时 isError=true、ErrorInfo 为原因；
-    /// 回调在工作线程上，需要时由调用方切回 UI 线程。
+    /// 回调在发起请求时的同步上下文上执行（界面线程发起的在界面线程），没有上下文时在工作线程上。
     /// 已登录时发往本接口主机的请求头带 token。设置环境变量 AIDT_SERVICE_BASE（如 http://127.0.0.1:5055）时，所有请求改发到该地址，路径和参数不变。
     /// 表单约定：Post 为 urlencoded；PostForm 为 multipart，其中 "_FILE_" 项是 字段名→本地文件路径（或路径数组）的表，按文件上传。
     /// </summary>
@@ -29,6 +29,7 @@ namespace AIDesktopTools.Utils
         public delegate void ResponseEvent(ResponseData resp);
 
         private const string FileKey = "_FILE_";
+        private const string TimeoutKey = "_TIMEOUT_";  // 表单里的本次请求超时（毫秒）
         private static readonly HttpClient client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
 
         private readonly string apiBase;
@@ -117,6 +118,7 @@ namespace AIDesktopTools.Utils
         public void DownloadFile(string url, string savePath, ResponseEvent responseEvent)
         {
             string token = ownToken(url);
+            responseEvent = onCaller(responseEvent);
             Task.Run(async () => answer(responseEvent, await download(url, savePath, token, null)));
         }
 
@@ -142,6 +144,7 @@ namespace AIDesktopTools.Utils
         public void GetStream(string url, HttpStreamTagData tag, ResponseEvent responseEvent)
         {
             string token = ownToken(url);
+            responseEvent = onCaller(responseEvent);
             Task.Run(async () => answer(responseEvent, await stream(() => new HttpRequestMessage(HttpMethod.Get, fullUrl(url)), tag, null, token)));
         }
 
@@ -149,6 +152,7 @@ namespace AIDesktopTools.Utils
         public void UploadFileStream(string path, string field, string file, HttpStreamTagData tag, ResponseEvent responseEvent, string token, Dictionary<string, string> header)
         {
             token = token ?? ownToken(path);
+            responseEvent = onCaller(responseEvent);
             Task.Run(async () => answer(responseEvent, await stream(() => formRequest(path, null, field, new[] { file }), tag, header, token)));
         }
 
@@ -168,7 +172,16 @@ namespace AIDesktopTools.Utils
 
         private void run(Func<HttpRequestMessage> build, ResponseEvent responseEvent, Dictionary<string, string> header, string token)
         {
+            responseEvent = onCaller(responseEvent);
             Task.Run(async () => answer(responseEvent, await exec(build, header, token)));
+        }
+
+        // 回调回到发起请求的线程上下文（界面线程发起的请求在界面线程回调）；没有上下文时在工作线程回调
+        private static ResponseEvent onCaller(ResponseEvent responseEvent)
+        {
+            SynchronizationContext ctx = SynchronizationContext.Current;
+            if (responseEvent == null || ctx == null) return responseEvent;
+            return resp => ctx.Post(_ => answer(responseEvent, resp), null);
         }
 
         private static void answer(ResponseEvent responseEvent, ResponseData resp)
@@ -199,6 +212,7 @@ namespace AIDesktopTools.Utils
                     using (HttpRequestMessage req = build())
                     {
                         addHeaders(req, header, token);
+                        if (req.Properties.TryGetValue(TimeoutKey, out object ms)) timeout.CancelAfter((int)ms);
                         var option = read == null ? HttpCompletionOption.ResponseContentRead : HttpCompletionOption.ResponseHeadersRead;
                         using (HttpResponseMessage res = await client.SendAsync(req, option, timeout.Token).ConfigureAwait(false))
                         {
@@ -332,7 +346,9 @@ namespace AIDesktopTools.Utils
                 form.Dispose();
                 throw;
             }
-            return new HttpRequestMessage(HttpMethod.Post, fullUrl(path)) { Content = form };
+            var formReq = new HttpRequestMessage(HttpMethod.Post, fullUrl(path)) { Content = form };
+            if (obj[TimeoutKey] != null) formReq.Properties[TimeoutKey] = obj.Value<int>(TimeoutKey);
+            return formReq;
         }
 
         // 文件名里的非 ASCII 字符换成 _（保留扩展名），避免服务端收到 MIME 编码的文件名
@@ -355,7 +371,7 @@ namespace AIDesktopTools.Utils
         // 普通字段（不含 _FILE_）：嵌套对象/数组转为 JSON 文本，null 为空串
         private static IEnumerable<KeyValuePair<string, string>> fields(JObject obj)
         {
-            return obj.Properties().Where(p => p.Name != FileKey).Select(p => new KeyValuePair<string, string>(p.Name,
+            return obj.Properties().Where(p => p.Name != FileKey && p.Name != TimeoutKey).Select(p => new KeyValuePair<string, string>(p.Name,
                 p.Value is JValue v ? Convert.ToString(v.Value, CultureInfo.InvariantCulture) ?? "" : p.Value.ToString(Formatting.None))).ToList();
         }
 

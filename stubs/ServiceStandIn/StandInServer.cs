@@ -287,7 +287,7 @@ namespace ServiceStandIn
                     }
                 case "get_score": return Ok(J("score", me.Score));
                 case "get_base_info":
-                    return Ok(J("recharge_option", new JArray(), "aichat_models", new JArray(ollamaModels.Select(m => J("name", m, "title", m, "is_show", "1"))), "update_info", "", "contact_email", "", "api_cost", new JObject()));
+                    return Ok(J("recharge_option", new JArray(), "aichat_models", new JArray(ollamaModels.Select(m => J("name", m, "title", m, "is_show", "1"))), "update_info", "", "contact_email", "", "api_cost", ApiCost()));
                 case "sign_score":
                     {
                         if (me.LastSign == today) return Err("今日已签到");
@@ -339,6 +339,20 @@ namespace ServiceStandIn
                     }
             }
             return Err("INVALID_ACTION");
+        }
+
+        // Price table in the shape APICost.parseAPICost reads: {"n": {"pc": service, "value": price}}; the video rows
+        // (resolution x duration) give the image-to-video panel its choices, the two render ones a price per render type.
+        static JObject ApiCost()
+        {
+            var o = new JObject();
+            void Add(string pc, JToken v) => o[(o.Count + 1).ToString()] = J("pc", pc, "value", v);
+            foreach (var s in new[] { "RemoveBgAPI", "ReplicateAPI", "ReplicateLlava13BAPI", "ReplicateMeshAPI", "StableFast3DAPI", "Tripo3dAPI", "RunpodComfyAPI", "ReplaceBgAPI", "RoomFurnRemoveAPI", "RemoveWatermarkAPI", "AIMultiAngleGenAPI", "ReplicateAIRedrawAPI", "NanoBananaV1API", "RunpodComfyArchAPI_FormRefine", "RunpodComfyArchAPI_MatRefine", "RunpodarchAPI", "RunpodAPI_Run", "RunpodComfyAPI_Comfy", "RunpodComfyAPI_PartMaskMod", "RunpodComfyAPI_MaoPiAutoRender", "RunpodComfyAPI_EmptyRoomNSoftDesign", "HouseRenewAPI", "NanoBananaProAPI" })
+                Add(s, (2 + s.Length % 9).ToString());
+            Add("Replicate_Img2VideoAPI", new JArray(new[] { 480, 720, 1080 }.SelectMany(r => new[] { 5, 10 }.Select(d => J("resolution", r.ToString(), "duration", d.ToString(), "value", (r / 240 * d).ToString())))));
+            Add("RunpodComfyAPI_SuRender", J("StructFirst", "6", "EffectFirst", "8"));
+            Add("RunpodComfyArchAPI_HighModRender", J("StructFirst", "12", "EffectFirst", "16"));
+            return o;
         }
 
         readonly Dictionary<string, string> navThumbs = new Dictionary<string, string>();

@@ -25,6 +25,7 @@ namespace AIDesktopTools.Tests
     /// the 智能体 tab (AIAgentAssist) wires them; McpClient/McpSkill against an MCP server process; SketchUpBridgeClient
     /// against its TCP protocol; the shipped skill scripts through ScriptExecutor; the chat round through the DBTables.
     /// </summary>
+    [Collection("Config and AIDT_SERVICE_BASE")]
     public class AgentTests
     {
         static string TempDir()
@@ -346,8 +347,18 @@ for line in sys.stdin:
         [Fact]
         public void ChatRoundIsSavedAndLoadedBackThroughTheDbTables()
         {
+            if (Type.GetType("Mono.Runtime") == null) { SaveAndLoadRound(); return; }
+            // its own AppDomain, so the WPF stand-ins below are seen by no other test
+            var domain = AppDomain.CreateDomain("chat-db", null, AppDomain.CurrentDomain.SetupInformation);
+            try { domain.DoCallBack(InStandInDomain); }
+            finally { AppDomain.Unload(domain); }
+        }
+
+        static void InStandInDomain()
+        {
             MonoWpfTypes.Install();
-            SaveAndLoadRound();
+            try { SaveAndLoadRound(); }
+            catch (Exception e) { throw new Exception(e.ToString()); }   // crosses the domain boundary
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -390,9 +401,8 @@ for line in sys.stdin:
 
         /// <summary>
         /// Mono has no WPF. The chat data items hold four WPF types (Visibility, BitmapImage, FrameworkElement,
-        /// HorizontalAlignment) and AIAChatRole builds its avatars from pack: URIs; under Mono these get empty
-        /// stand-ins from an in-memory assembly and the pack scheme is registered as WPF registers it. On Windows the
-        /// real assemblies load and nothing here runs.
+        /// HorizontalAlignment) and AIAChatRole builds its avatars from pack: URIs; in the test's own AppDomain these
+        /// get empty stand-ins from an in-memory assembly and the pack scheme is registered as WPF registers it.
         /// </summary>
         static class MonoWpfTypes
         {
@@ -400,7 +410,6 @@ for line in sys.stdin:
 
             public static void Install()
             {
-                if (Type.GetType("Mono.Runtime") == null) return;
                 lock (Made)
                 {
                     if (Made.Count > 0) return;
