@@ -2208,6 +2208,7 @@ namespace AIDesktopTools
 
         private void Btn_UserCenter_MouseEnter(object sender, MouseEventArgs e)
         {
+            showUserProfileCard(true);
         }
 
         private void TBL_Upgrade_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)

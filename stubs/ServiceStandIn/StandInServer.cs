@@ -219,6 +219,8 @@ namespace ServiceStandIn
             string[] seg = p.Split('/');
             if (p.StartsWith("/files/")) { (byte[] Data, string Type) f; bool ok; lock (gate) ok = files.TryGetValue(seg.Last(), out f); if (ok) Send(r, 200, f.Data, f.Type); else Reply(r, Err("NOT_FOUND"), 404); return; }
             if (p.StartsWith("/pay/")) { lock (gate) { orders.TryGetValue(seg.Last(), out var o); Reply(r, o == null ? Err("NOT_FOUND") : Ok(J("order_no", o.No, "score", o.Score, "status", o.Paid ? "paid" : "unpaid"))); } return; }
+            // the user agreement and privacy pages that UserCenter and Login open on the back end's host
+            if (p == "/agree.html" || p == "/policy.html") { Send(r, 200, Encoding.UTF8.GetBytes("<html><body><h1>" + (p == "/agree.html" ? "用户协议" : "隐私政策") + "</h1></body></html>"), "text/html; charset=utf-8"); return; }
             if (seg.Length >= 4 && seg[1] == "api" && seg[2] == "exehandler") { Backend(r, seg[3]); return; }
             if (CloudRoute(r, seg)) return;
             Reply(r, Err("stand-in: no such path " + p), 404);
