@@ -19,8 +19,9 @@ namespace ServiceStandIn
         {
             public string Id, Svc, Op, Prompt, InputName, Url, BoxesJson;
             public char Fam;
-            public bool Fail;
+            public bool Fail, Canceled;
             public int Queries;
+            public JArray Outs;
             public byte[] Input;
             public JObject Multi;
         }
@@ -67,6 +68,10 @@ namespace ServiceStandIn
                     Reply(r, op == "get_tools" ? J("code", 1, "status", 1, "msg", J("tools", new JArray())) : J("code", 0, "status", 0, "msg", op == "get_prompt" ? "NO_PROMPT" : "NO_SUCH_TOOL"));
                     return true;
                 case "apptools": ImageUpload(r, seg); return true;
+                case "tripo3dapi":
+                case "replicatemesh":
+                    if (r.Token != "" && Me(r) == null) Reply(r, Err("INVALID_TOKEN")); else if (svc == "tripo3dapi") Tripo(r, op); else Mesh(r, op);
+                    return true;
             }
             if (!Families.TryGetValue(svc, out char fam)) return false;
             if (r.Token != "" && Me(r) == null) { Reply(r, Err("INVALID_TOKEN")); return true; }
@@ -168,6 +173,50 @@ namespace ServiceStandIn
                 else t.Url = PutFile(t.Input, Media.ImageExt(t.Input) ?? ".bin");
                 return t.Url;
             }
+        }
+
+        // ---- Tripo3D (upload → image_token, create_task, query_task; inner code 0 as Tripo's) and Replicate mesh
+        // (predictions → query: starting, then [thumb, mp4, obj, mtl]; cancel_task with urls.cancel) ----
+        void Tripo(Req r, string op)
+        {
+            CloudTask t; lock (gate) tasks.TryGetValue(op == "create_task" ? r["file_token"] : r["task_id"], out t);
+            if (op == "upload") Reply(r, r.Files.Count == 0 || AsksFail(r.Files[0].Name) ? Err(r.Files.Count == 0 ? "NO_FILE" : FailText) : Ok(J("code", 0, "data", J("image_token", NewTask(r, 'F', op).Id))));
+            else if (op == "create_task") Reply(r, t == null ? Err("TOKEN_NOT_FOUND") : Ok(J("code", 0, "data", J("task_id", t.Id))));
+            else if (t == null) Reply(r, J("code", 0, "status", 0, "msg", "TASK_NOT_FOUND"));
+            else Reply(r, J("code", 1, "status", 1, "msg", J("code", 0, "data", Polled(t) == 1 ? J("status", "queued", "progress", 0) : J("status", "success", "progress", 100, "output", J("model", Result(t))))));
+        }
+
+        void Mesh(Req r, string op)
+        {
+            CloudTask t; lock (gate) tasks.TryGetValue(op == "cancel_task" ? r["url"].Split('/').Last() : r["id"], out t);
+            if (op == "predictions") { t = r.Files.Count == 0 ? null : NewTask(r, 'M', op); Reply(r, t == null ? Err("NO_FILE") : Ok(J("id", t.Id, "status", "starting"))); }
+            else if (op == "cancel_task") { if (t != null) t.Canceled = true; Reply(r, t == null ? Err("TASK_NOT_FOUND") : Ok("canceled")); }
+            else if (t == null) Reply(r, J("code", 1, "status", 1, "msg", J("status", "404", "defail", "TASK_NOT_FOUND")));
+            else
+            {
+                int n = Polled(t);
+                var m = J("id", t.Id, "status", t.Canceled ? "canceled" : n == 1 ? "starting" : t.Fail ? "failed" : "succeeded", "urls", J("cancel", BaseUrl + "/api/replicatemesh/cancel/" + t.Id));
+                if (t.Canceled || t.Fail && n > 1) m["error"] = t.Canceled ? "canceled" : FailText;
+                else if (n > 1) lock (t) m["output"] = t.Outs = t.Outs ?? MeshFiles(t);
+                Reply(r, J("code", 1, "status", 1, "msg", m));
+            }
+        }
+
+        CloudTask NewTask(Req r, char fam, string op)
+        {
+            var f = r.Files[0];
+            var t = new CloudTask { Id = Guid.NewGuid().ToString("N"), Svc = r.Path, Op = op, Fam = fam, Input = f.Data, InputName = f.Name, Fail = AsksFail(f.Name) };
+            lock (gate) tasks[t.Id] = t;
+            return t;
+        }
+
+        int Polled(CloudTask t) { lock (gate) return ++t.Queries; }
+
+        JArray MeshFiles(CloudTask t)
+        {
+            string stem = "standin_" + t.Id.Substring(0, 8);
+            var (obj, mtl) = Media.Obj(t.Input, stem);
+            return new JArray(Result(t), PutFile(Media.Mp4(t.Input), ".mp4"), PutFile(obj, ".obj", stem), PutFile(mtl, ".mtl", stem));
         }
 
         JObject MultiObjects(CloudTask t)

@@ -1,6 +1,6 @@
 // Stand-in for the back end and cloud services of AIDesktopTools: the files its answers are made of, built
 // from the input each time — PNG images (from text), a GLB model (a box textured with the input image), an
-// MP4-boxed copy of the input, and a description text read from an image's header.
+// MP4-boxed copy of the input, an OBJ/MTL box, and a description text read from an image's header.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -106,6 +106,17 @@ namespace ServiceStandIn
             s.Write(BE(28), 0, 4); s.Write(Encoding.ASCII.GetBytes("ftypisom"), 0, 8); s.Write(BE(0x200), 0, 4); s.Write(Encoding.ASCII.GetBytes("isomiso2mp41"), 0, 12);
             s.Write(BE((uint)(payload.Length + 8)), 0, 4); s.Write(Encoding.ASCII.GetBytes("mdat"), 0, 4); s.Write(payload, 0, payload.Length);
             return s.ToArray();
+        }
+
+        /// <summary>A Wavefront OBJ box shaped after the image's aspect, and &lt;stem&gt;.mtl coloured from the image's hash.</summary>
+        public static (byte[] Obj, byte[] Mtl) Obj(byte[] image, string stem)
+        {
+            var (w, h) = Size(image);
+            double a = w > 0 && h > 0 ? (double)w / h : 1;
+            string v = string.Concat(Enumerable.Range(0, 8).Select(i => FormattableString.Invariant($"v {((i & 1) * 2 - 1) * Math.Min(1, a):0.###} {((i & 2) - 1) * Math.Min(1, 1 / a):0.###} {((i & 4) / 2 - 1) / 4.0}\n")));
+            byte[] k = SHA1.Create().ComputeHash(image ?? new byte[0]);
+            return (Encoding.UTF8.GetBytes($"mtllib {stem}.mtl\n{v}usemtl m\nf 1 3 4 2\nf 5 6 8 7\nf 1 2 6 5\nf 3 7 8 4\nf 1 5 7 3\nf 2 4 8 6\n"),
+                Encoding.UTF8.GetBytes(FormattableString.Invariant($"newmtl m\nKd {k[0] / 255f:0.00} {k[1] / 255f:0.00} {k[2] / 255f:0.00}\n")));
         }
 
         /// <summary>A binary glTF 2.0 box shaped after the image's aspect, the image (PNG/JPEG) as its texture.</summary>

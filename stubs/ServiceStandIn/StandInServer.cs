@@ -77,7 +77,7 @@ namespace ServiceStandIn
             });
         }
 
-        public void Stop() { var l = listener; listener = null; try { l?.Stop(); l?.Close(); } catch { } }
+        public void Stop() { var l = listener; listener = null; try { l?.Stop(); l?.Close(); } catch { } sdUi?.Stop(); sdApi?.Stop(); }
 
         // ---- test-only calls ----
         /// <summary>The last verification code handed out for the account, as the SMS/mail would show it.</summary>
@@ -127,10 +127,10 @@ namespace ServiceStandIn
             finally { try { resp.Close(); } catch { } }
         }
 
-        string PutFile(byte[] data, string ext)
+        string PutFile(byte[] data, string ext, string stem = null)
         {
             ext = string.IsNullOrEmpty(ext) ? ".bin" : ext.ToLowerInvariant();
-            string name = Guid.NewGuid().ToString("N") + ext;
+            string name = (stem ?? Guid.NewGuid().ToString("N")) + ext;
             string type = ext == ".png" ? "image/png" : ext == ".jpg" || ext == ".jpeg" ? "image/jpeg" : ext == ".glb" ? "model/gltf-binary" : ext == ".mp4" ? "video/mp4" : ext == ".txt" ? "text/plain; charset=utf-8" : "application/octet-stream";
             lock (gate) files[name] = (data, type);
             return BaseUrl + "/files/" + name;
