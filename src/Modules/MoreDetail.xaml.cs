@@ -465,8 +465,8 @@ namespace AIDesktopTools.Modules
             CB_MoreDetailServer.SelectedIndex = 8;
             ThemeUtils.getBitmapImage("boot_bg2");
             // The counters go up only after the default selection above. So the doInit calls for
-            // the first panels happen through the explicit OnComponentChanged call below. The top
-            // panel gets no doInit on this path.
+            // the first panels happen through the explicit OnComponentChanged and
+            // OnComponentTopChanged calls below.
             component_init_idx++;
             component_top_init_idx++;
             // MD_MoreDetail is usually already cached and current from the switch above. If so,
@@ -474,6 +474,7 @@ namespace AIDesktopTools.Modules
             // called directly next.
             loadComponent(typeof(MD_MoreDetail).Name);
             OnComponentChanged();
+            OnComponentTopChanged();
         }
 
         private void OnLanguageChanged()

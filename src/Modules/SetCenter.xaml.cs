@@ -347,10 +347,12 @@ namespace AIDesktopTools.Modules
 
         private void Run_ShowUserAgreement_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            SysUtils.OpenBrowserWindow("/agree.html", 450, 800);
         }
 
         private void Run_ShowPriAgreement_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            SysUtils.OpenBrowserWindow("/policy.html", 450, 800);
         }
 
         private void RB_MatLibLayout_Checked(object sender, RoutedEventArgs e)

@@ -82,6 +82,7 @@ namespace AIDesktopTools.Modules.Components
         {
             if (string.IsNullOrEmpty(selected_upfile) || !File.Exists(selected_upfile))
             {
+                moreDetail.Update_Btn_Run_Status(false);
                 MessageBoxUtils.Error(LanguageManager.GetString("Cloud_SelectConstraintImage"));
                 return;
             }

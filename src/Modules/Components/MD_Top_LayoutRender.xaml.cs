@@ -114,12 +114,14 @@ namespace AIDesktopTools.Modules.Components
         {
             if (string.IsNullOrEmpty(selected_upfile) || !File.Exists(selected_upfile))
             {
+                moreDetail.Update_Btn_Run_Status(false);
                 MessageBoxUtils.Error(LanguageManager.GetString("Cloud_SelectConstraintImage"));
                 return;
             }
 
             if (RenderCanvas.GetBoxCount() == 0)
             {
+                moreDetail.Update_Btn_Run_Status(false);
                 MessageBoxUtils.Error(LanguageManager.GetString("Edit_LayoutRender_NeedRoom"));
                 return;
             }

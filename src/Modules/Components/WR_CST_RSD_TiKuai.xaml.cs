@@ -368,7 +368,7 @@ namespace AIDesktopTools.Modules.Components
                 curGenNums = genNums;
                 //生成的图片置空
                 wr_CloudService.windowRender.CloudGenImages.Clear();
-                wr_CloudService.windowRender.switchImgPreviewLayout("cloud"); //显示拖动的截图切换列表
+                wr_CloudService.windowRender.switchImgPreviewLayout("default");
             }
 
             // These are set before the input checks, so an early return still leaves isGening
