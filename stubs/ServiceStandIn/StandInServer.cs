@@ -249,6 +249,7 @@ namespace ServiceStandIn
                         if (ev == "toolbox_register" && exists) return Err("账号已注册");
                         if (ev != "toolbox_register" && !exists) return Err("账号不存在");
                         codes[account] = (rnd.Next(100000, 1000000).ToString(), ev);
+                        Console.WriteLine($"验证码 {codes[account].Code} -> {account} ({ev})");
                         return Ok(J("account", account, "event", ev));
                     }
                 case "register":
