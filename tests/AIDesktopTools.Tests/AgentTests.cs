@@ -209,6 +209,15 @@ for line in sys.stdin:
                 var echoDef = router.GetToolDefinitions().Cast<JObject>().Single(d => (string)d["function"]["name"] == "echo");
                 Assert.Null(echoDef["function"]["parameters"]["additionalProperties"]);
                 Assert.Equal("echo: yo skill", await Within(router.InvokeAsync("echo", "{\"text\":\"yo\"}")));
+                // the credit check as AIAgentAssist sets it: no score (0) refuses a paid tool, enough pays its cost
+                AgentContext.Reset();
+                AgentContext.ToolCosts["echo"] = 5;
+                AgentContext.UserScore = 0;
+                Assert.Contains("积分不足", await Within(router.InvokeAsync("echo", "{\"text\":\"yo\"}")));
+                AgentContext.UserScore = 7;
+                Assert.Equal("echo: yo skill", await Within(router.InvokeAsync("echo", "{\"text\":\"yo\"}")));
+                Assert.Equal(2, AgentContext.UserScore);
+                AgentContext.Reset();
                 Assert.Equal("boom", await Within(router.InvokeAsync("fail", "{}")));
                 skill.Shutdown();
                 Assert.False(skill.IsReady);
@@ -320,6 +329,19 @@ for line in sys.stdin:
                 Assert.Equal(2, tplTexts.Count);
                 Assert.Contains("新提案", tplTexts[0]);
                 Assert.Contains("总结", tplTexts[1]);
+
+                // the shipped built-in templates, through the skill's create_pptx: the deck keeps the template's theme
+                string Theme(string p) { using (var z = ZipFile.OpenRead(p)) using (var r = new StreamReader(z.GetEntry("ppt/theme/theme1.xml").Open())) return r.ReadToEnd(); }
+                var router = new ToolRouter();
+                new PptxSkill().RegisterTools(router);
+                foreach (var name in new[] { "beige_interior", "cream_minimal" })
+                {
+                    string deck = Path.Combine(dir, name + ".pptx");
+                    Assert.Contains("使用模板: " + name, await Within(router.InvokeAsync("create_pptx", new JObject { ["template"] = name, ["title"] = "新提案", ["slides"] = slides, ["output_path"] = deck }.ToString())));
+                    Assert.Equal(Theme(Path.Combine(ScriptExecutor.GetSkillsDir(), "pptx", "templates", name + ".pptx")), Theme(deck));
+                    Assert.Equal(3, SlideTexts(deck).Count);
+                    Assert.Contains("客厅采光不足", SlideTexts(deck)[1]);
+                }
 
                 // failures come back as {"error": ...}
                 Assert.Contains("文件不存在", (string)JObject.Parse(await Run("docx/read_docx.py", new JObject { ["file_path"] = Path.Combine(dir, "none.docx") }))["error"]);
