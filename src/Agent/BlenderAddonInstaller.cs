@@ -393,7 +393,7 @@ namespace AIDesktopTools.Agent
             {
                 // Exceptions become (false, message) so the caller can fall through to uvx instead
                 // of aborting.
-                python = await ScriptExecutor.EnsurePythonAsync(null, ct).ConfigureAwait(false);
+                python = await ScriptExecutor.EnsurePythonAsync(ct).ConfigureAwait(false);
             }
             catch (PythonUnavailableException ex)
             {
@@ -495,7 +495,7 @@ namespace AIDesktopTools.Agent
                 string python;
                 try
                 {
-                    python = await ScriptExecutor.EnsurePythonAsync(null, ct).ConfigureAwait(false);
+                    python = await ScriptExecutor.EnsurePythonAsync(ct).ConfigureAwait(false);
                 }
                 catch (PythonUnavailableException ex)
                 {

@@ -367,7 +367,7 @@ namespace AIDesktopTools.Agent
 
             // Python is resolved first because the legacy install runs the Python package install
             // with it.
-            var pythonExe = await ScriptExecutor.EnsurePythonAsync(null, cancellationToken).ConfigureAwait(false);
+            var pythonExe = await ScriptExecutor.EnsurePythonAsync(cancellationToken).ConfigureAwait(false);
             var result = await RhinoMcpInstaller.InstallAllAsync(rhino, pythonExe).ConfigureAwait(false);
             return new RhinoBackendInstallResult
             {

@@ -25,12 +25,11 @@ namespace AIDesktopTools.Agent
         }
 
         /// <summary>
-        /// 找到可用的 Python 并记住它：指定路径 → 随包 runtime\python → 已装好的私有运行时 → PATH 上的 python →
+        /// 找到可用的 Python 并记住它：随包 runtime\python → 已装好的私有运行时 → PATH 上的 python →
         /// 按 tools\python_runtime.config.json 下载私有运行时。都不可用时抛 PythonUnavailableException。
         /// </summary>
-        public static async Task<string> EnsurePythonAsync(string preferredPython, CancellationToken ct)
+        public static async Task<string> EnsurePythonAsync(CancellationToken ct)
         {
-            if (!string.IsNullOrWhiteSpace(preferredPython) && File.Exists(preferredPython)) return _pythonPath = preferredPython;
             var found = FindPython();
             if (found != null) return found;
 
@@ -89,7 +88,7 @@ namespace AIDesktopTools.Agent
             if (!File.Exists(script)) return ErrorJson("脚本不存在: " + script);
 
             string python;
-            try { python = await EnsurePythonAsync(null, CancellationToken.None).ConfigureAwait(false); }
+            try { python = await EnsurePythonAsync(CancellationToken.None).ConfigureAwait(false); }
             catch (PythonUnavailableException ex) { return ErrorJson(LanguageManager.GetString(ex.MessageKey)); }
 
             var argsFile = Path.Combine(Path.GetTempPath(), "dt_skill_" + Guid.NewGuid().ToString("N") + ".json");

@@ -98,7 +98,7 @@ namespace AIDesktopTools.Modules
             C_AgentSidebar.doInit(this);
         }
 
-        // ───────── 供侧栏调用 ─────────
+        #region 供侧栏调用
 
         public AgentConfig GetAgentConfig()
         {
@@ -184,7 +184,9 @@ namespace AIDesktopTools.Modules
                 updateChatScrollViewer();
         }
 
-        // ───────── 技能 ─────────
+        #endregion
+
+        #region 技能
 
         private SkillManager EnsureSkillManager()
         {
@@ -273,7 +275,9 @@ namespace AIDesktopTools.Modules
             };
         }
 
-        // ───────── 对话 ─────────
+        #endregion
+
+        #region 对话
 
         private async void SendMsg()
         {
@@ -358,7 +362,7 @@ namespace AIDesktopTools.Modules
             AgentContext.Reset();
             AgentContext.CancellationToken = ct;
             AgentContext.ToolCosts = ParseToolCosts(AgentPromptProvider.GetToolCosts());
-            AgentContext.UserScore = Config.get().UserBaseInfo?.LevelScore ?? -1;
+            AgentContext.UserScore = Config.get().UserBaseInfo?.LevelScore ?? 0;
 
             List<string> imageUrls = null;
             if (provider.ProviderId == "cloud" && paths.Count > 0)
@@ -467,7 +471,9 @@ namespace AIDesktopTools.Modules
             }));
         }
 
-        // ───────── 界面 ─────────
+        #endregion
+
+        #region 界面
 
         private void updateSendStatus(bool running)
         {
@@ -578,5 +584,7 @@ namespace AIDesktopTools.Modules
                 isTypingAutoScroll = false;
             }
         }
+
+        #endregion
     }
 }

@@ -9,10 +9,7 @@ namespace AIDesktopTools.Server
     /// </summary>
     public class ServerBase
     {
-        protected Process serverProcess;
-
-        /// <summary>要启动的服务脚本，默认是 SDWebUI 的 API 服务 python\SDWebUIAPI\main.py。</summary>
-        protected virtual string BootFile => SDWebUIServer.boot_file_api;
+        private Process serverProcess;
 
         /// <summary>
         /// 启动服务脚本；已在运行则不重复启动。isHideWindow 为 true 时不显示控制台窗口。
@@ -22,7 +19,8 @@ namespace AIDesktopTools.Server
             try
             {
                 if (serverProcess != null && !serverProcess.HasExited) return;
-                string bootFile = BootFile;
+                // SDWebUI 的 API 服务 python\SDWebUIAPI\main.py
+                string bootFile = SDWebUIServer.boot_file_api;
                 if (!File.Exists(bootFile))
                 {
                     Trace.WriteLine("服务脚本不存在: " + bootFile);

@@ -68,7 +68,12 @@ namespace AIDesktopTools.Utils
         {
             run(() =>
             {
-                string query = string.Join("&", fields(toJObject(data)).Select(kv => Uri.EscapeDataString(kv.Key) + "=" + Uri.EscapeDataString(kv.Value)));
+                var pairs = new List<string>();
+                foreach (var kv in fields(toJObject(data)))
+                {
+                    pairs.Add(Uri.EscapeDataString(kv.Key) + "=" + Uri.EscapeDataString(kv.Value));
+                }
+                string query = string.Join("&", pairs);
                 string url = fullUrl(path);
                 if (query.Length > 0) url += (url.Contains("?") ? "&" : "?") + query;
                 return new HttpRequestMessage(HttpMethod.Get, url);
@@ -235,9 +240,18 @@ namespace AIDesktopTools.Utils
                 catch (Exception ex)
                 {
                     resp.isError = true;
-                    resp.ErrorInfo = ct.IsCancellationRequested ? "请求已取消"
-                        : ex is OperationCanceledException ? "请求超时，请检查网络后重试"
-                        : "网络请求失败：" + ex.GetBaseException().Message;
+                    if (ct.IsCancellationRequested)
+                    {
+                        resp.ErrorInfo = "请求已取消";
+                    }
+                    else if (ex is OperationCanceledException)
+                    {
+                        resp.ErrorInfo = "请求超时，请检查网络后重试";
+                    }
+                    else
+                    {
+                        resp.ErrorInfo = "网络请求失败：" + ex.GetBaseException().Message;
+                    }
                     Trace.WriteLine("[HttpUtils] " + resp.ErrorInfo);
                 }
             }
@@ -324,12 +338,30 @@ namespace AIDesktopTools.Utils
             var form = new MultipartFormDataContent();
             foreach (var kv in fields(obj))
                 form.Add(new StringContent(kv.Value), quote(kv.Key));
-            var fileParts = (files ?? new string[0]).Select(f => new KeyValuePair<string, string>(field, f)).ToList();
+            var fileParts = new List<KeyValuePair<string, string>>();
+            if (files != null)
+            {
+                foreach (var f in files)
+                {
+                    fileParts.Add(new KeyValuePair<string, string>(field, f));
+                }
+            }
             if (obj[FileKey] is JObject fileMap)
             {
                 foreach (var p in fileMap.Properties())
-                    fileParts.AddRange((p.Value is JArray arr ? arr.Select(t => t.ToString()) : new[] { p.Value.ToString() })
-                        .Select(f => new KeyValuePair<string, string>(p.Name, f)));
+                {
+                    if (p.Value is JArray arr)
+                    {
+                        foreach (var t in arr)
+                        {
+                            fileParts.Add(new KeyValuePair<string, string>(p.Name, t.ToString()));
+                        }
+                    }
+                    else
+                    {
+                        fileParts.Add(new KeyValuePair<string, string>(p.Name, p.Value.ToString()));
+                    }
+                }
             }
             try
             {
@@ -371,8 +403,25 @@ namespace AIDesktopTools.Utils
         // 普通字段（不含 _FILE_）：嵌套对象/数组转为 JSON 文本，null 为空串
         private static IEnumerable<KeyValuePair<string, string>> fields(JObject obj)
         {
-            return obj.Properties().Where(p => p.Name != FileKey && p.Name != TimeoutKey).Select(p => new KeyValuePair<string, string>(p.Name,
-                p.Value is JValue v ? Convert.ToString(v.Value, CultureInfo.InvariantCulture) ?? "" : p.Value.ToString(Formatting.None))).ToList();
+            var list = new List<KeyValuePair<string, string>>();
+            foreach (var p in obj.Properties())
+            {
+                if (p.Name == FileKey || p.Name == TimeoutKey)
+                {
+                    continue;
+                }
+                string value;
+                if (p.Value is JValue v)
+                {
+                    value = Convert.ToString(v.Value, CultureInfo.InvariantCulture) ?? "";
+                }
+                else
+                {
+                    value = p.Value.ToString(Formatting.None);
+                }
+                list.Add(new KeyValuePair<string, string>(p.Name, value));
+            }
+            return list;
         }
 
         private static void addHeaders(HttpRequestMessage req, Dictionary<string, string> header, string token)

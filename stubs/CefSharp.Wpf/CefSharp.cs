@@ -10,14 +10,13 @@ namespace CefSharp
 {
     public class ResourceHandler : IResourceHandler
     {
-        public const string DefaultMimeType = "text/html";
         public string MimeType { get; set; }
         public Stream Stream { get; set; }
         public int StatusCode { get; set; } = 200;
         public long? ResponseLength { get; set; }
         public NameValueCollection Headers { get; } = new NameValueCollection();
 
-        public ResourceHandler(string mimeType = DefaultMimeType, Stream stream = null)
+        public ResourceHandler(string mimeType = "text/html", Stream stream = null)
         {
             MimeType = mimeType;
             Stream = stream;
@@ -45,7 +44,7 @@ namespace CefSharp
     {
         public string CachePath { get; set; }
         public string Locale { get; set; }
-        public List<CefCustomScheme> CefCustomSchemes { get; } = new List<CefCustomScheme>();
+        internal List<CefCustomScheme> CefCustomSchemes { get; } = new List<CefCustomScheme>();
         public void RegisterScheme(CefCustomScheme scheme) => CefCustomSchemes.Add(scheme);
     }
 
@@ -79,7 +78,7 @@ namespace CefSharp
 
         public static void Reload(this IWebBrowser browser)
         {
-            if (browser is Wpf.ChromiumWebBrowser b) b.Navigate(b.Address, b.Html); else browser.Load(browser.Address);
+            if (browser is Wpf.ChromiumWebBrowser b) b.Navigate(b.Address, b.Html);
         }
     }
 }

@@ -13,9 +13,7 @@ namespace CefSharp.Wpf
         public static readonly DependencyProperty TitleProperty = DependencyProperty.Register(
             nameof(Title), typeof(string), typeof(ChromiumWebBrowser), new PropertyMetadata(null));
         public string Title { get => (string)GetValue(TitleProperty); set => SetValue(TitleProperty, value); }
-        public string Address { get; private set; }
-        /// <summary>Right-click menu handler; this stand-in shows no page, so no menu.</summary>
-        public IContextMenuHandler MenuHandler { get; set; }
+        internal string Address { get; private set; }
         bool disposed;
         internal string Html { get; private set; }
         readonly TextBlock info = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(8),
@@ -72,7 +70,6 @@ namespace CefSharp
 {
     public interface IWebBrowser : IDisposable
     {
-        string Address { get; }
         void Load(string url);
     }
     public interface IBrowser { }

@@ -22,7 +22,7 @@ namespace Nodify
             nameof(IsSelected), typeof(bool), typeof(ItemContainer), new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
         public Point Location { get => (Point)GetValue(LocationProperty); set => SetValue(LocationProperty, value); }
         public bool IsSelected { get => (bool)GetValue(IsSelectedProperty); set => SetValue(IsSelectedProperty, value); }
-        public NodifyEditor Editor => ItemsControl.ItemsControlFromItemContainer(this) as NodifyEditor;
+        NodifyEditor Editor => ItemsControl.ItemsControlFromItemContainer(this) as NodifyEditor;
         Point dragStart, startLocation;
 
         protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
@@ -47,7 +47,7 @@ namespace Nodify
     }
 
     /// <summary>Items panel: arranges each ItemContainer at its Location; the editor's viewport transform maps it to the screen.</summary>
-    public class NodifyCanvas : Panel
+    class NodifyCanvas : Panel
     {
         public NodifyCanvas() => Loaded += (s, e) => RenderTransform = (ItemsControl.GetItemsOwner(this) as NodifyEditor)?.ViewportTransform ?? Transform.Identity;
 
@@ -75,7 +75,7 @@ namespace Nodify
         public IList SelectedItems { get => (IList)GetValue(SelectedItemsProperty); set => SetValue(SelectedItemsProperty, value); }
         public double ViewportZoom { get => (double)GetValue(ViewportZoomProperty); set => SetValue(ViewportZoomProperty, value); }
         public Point ViewportLocation { get => (Point)GetValue(ViewportLocationProperty); set => SetValue(ViewportLocationProperty, value); }
-        public Transform ViewportTransform { get; }
+        internal Transform ViewportTransform { get; }
         readonly TranslateTransform translate = new TranslateTransform();
         readonly ScaleTransform scale = new ScaleTransform();
         Point panStart, panLocation;

@@ -8,13 +8,6 @@ using netDxf.Entities;
 
 namespace netDxf
 {
-    public struct Vector2
-    {
-        public Vector2(double x, double y) { X = x; Y = y; }
-        public double X { get; set; }
-        public double Y { get; set; }
-    }
-
     public class DxfDocument
     {
         readonly List<EntityObject> entities = new List<EntityObject>();
@@ -52,8 +45,9 @@ namespace netDxf.Entities
 
     public class LwPolylineVertex
     {
-        public LwPolylineVertex(double x, double y) { Position = new Vector2(x, y); }
-        public Vector2 Position { get; set; }
+        public LwPolylineVertex(double x, double y) { X = x; Y = y; }
+        internal double X { get; }
+        internal double Y { get; }
     }
 
     public class LwPolyline : EntityObject
@@ -63,14 +57,14 @@ namespace netDxf.Entities
             Vertexes = new List<LwPolylineVertex>(vertexes);
             IsClosed = isClosed;
         }
-        public List<LwPolylineVertex> Vertexes { get; }
-        public bool IsClosed { get; set; }
+        internal List<LwPolylineVertex> Vertexes { get; }
+        internal bool IsClosed { get; }
 
         internal override void Write(DxfWriter w)
         {
             w.Pair(0, "POLYLINE").Pair(8, Layer).Pair(66, "1").Pair(10, 0d).Pair(20, 0d).Pair(30, 0d).Pair(70, IsClosed ? "1" : "0");
             foreach (var v in Vertexes)
-                w.Pair(0, "VERTEX").Pair(8, Layer).Pair(10, v.Position.X).Pair(20, v.Position.Y).Pair(30, 0d);
+                w.Pair(0, "VERTEX").Pair(8, Layer).Pair(10, v.X).Pair(20, v.Y).Pair(30, 0d);
             w.Pair(0, "SEQEND").Pair(8, Layer);
         }
     }

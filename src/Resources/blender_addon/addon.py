@@ -2,7 +2,7 @@
 BlenderAddonInstaller copies this file into Blender's addons folder as blender_mcp/__init__.py. It serves the
 add-on's JSON protocol ({"type", "params"} -> {"status": "success", "result"} or {"status": "error", "message"})
 on 127.0.0.1:17654 with the commands the installer's check and the blender-mcp server ask for."""
-import contextlib, io, json, socket
+import json, socket
 import bpy
 
 bl_info = {"name": "Blender MCP (stand-in)", "version": (0, 2, 0), "blender": (3, 0, 0), "category": "Interface"}
@@ -16,18 +16,10 @@ def _scene_info(p):
             "objects": [{"name": o.name, "type": o.type, "location": list(o.location)} for o in list(s.objects)[:20]]}
 
 
-def _execute_code(p):
-    out = io.StringIO()
-    with contextlib.redirect_stdout(out):
-        exec(p.get("code", ""), {"bpy": bpy})
-    return {"executed": True, "result": out.getvalue()}
-
-
 COMMANDS = {
     "get_capabilities": lambda p: {"protocol_version": 2, "addon_version": "0.2.0-stand-in", "commands": sorted(COMMANDS)},
     "get_scene_info": _scene_info,
     "get_sketchfab_status": lambda p: {"enabled": False, "message": "Sketchfab is not available in this stand-in"},
-    "execute_code": _execute_code,
 }
 
 

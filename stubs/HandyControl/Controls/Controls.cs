@@ -8,7 +8,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
-using System.Windows.Threading;
 using WC = System.Windows.Controls;
 
 [assembly: XmlnsDefinition("https://handyorg.github.io/handycontrol", "HandyControl.Controls")]
@@ -91,7 +90,7 @@ namespace HandyControl.Controls
                 if (!(bool)e.NewValue) p.eye.IsChecked = false;
             }));
         public bool ShowEyeButton { get => (bool)GetValue(ShowEyeButtonProperty); set => SetValue(ShowEyeButtonProperty, value); }
-        public WC.PasswordBox ActualPasswordBox { get; } = new WC.PasswordBox();
+        internal WC.PasswordBox ActualPasswordBox { get; } = new WC.PasswordBox();
         internal WC.TextBox PlainTextBox { get; } = new WC.TextBox { Visibility = Visibility.Collapsed };
         readonly ToggleButton eye = new ToggleButton { Content = "👁", Width = 28, Focusable = false, Visibility = Visibility.Collapsed };
         readonly WC.Grid root = new WC.Grid();
@@ -186,14 +185,12 @@ namespace HandyControl.Controls
         protected override Size ArrangeOverride(Size size) { root.Arrange(new Rect(size)); UpdateSplit(); return size; }
     }
 
-    /// <summary>Shows one item at a time; AutoRun moves to the next item every 2 s; a click on the left/right half goes back/forward.</summary>
+    /// <summary>Shows the first item; AutoRun is kept for XAML (no timer, no paging).</summary>
     public class Carousel : WC.ItemsControl
     {
         public static readonly DependencyProperty AutoRunProperty = DependencyProperty.Register(
-            nameof(AutoRun), typeof(bool), typeof(Carousel), new PropertyMetadata(false, (d, e) => ((Carousel)d).UpdateTimer()));
+            nameof(AutoRun), typeof(bool), typeof(Carousel), new PropertyMetadata(false));
         public bool AutoRun { get => (bool)GetValue(AutoRunProperty); set => SetValue(AutoRunProperty, value); }
-        readonly DispatcherTimer timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
-        int index;
 
         static Carousel()
         {
@@ -204,40 +201,20 @@ namespace HandyControl.Controls
 
         public Carousel()
         {
-            timer.Tick += (s, e) => Move(1);
             ItemContainerGenerator.StatusChanged += (s, e) => ShowCurrent();
-            Loaded += (s, e) => UpdateTimer();
-            Unloaded += (s, e) => timer.Stop();
-        }
-
-        void UpdateTimer() { if (AutoRun && IsLoaded && Items.Count > 1) timer.Start(); else timer.Stop(); }
-
-        void Move(int step)
-        {
-            if (Items.Count == 0) return;
-            index = ((index + step) % Items.Count + Items.Count) % Items.Count;
-            ShowCurrent();
         }
 
         void ShowCurrent()
         {
             for (int i = 0; i < Items.Count; i++)
                 if (ItemContainerGenerator.ContainerFromIndex(i) is UIElement c)
-                    c.Visibility = i == index ? Visibility.Visible : Visibility.Collapsed;
+                    c.Visibility = i == 0 ? Visibility.Visible : Visibility.Collapsed;
         }
 
         protected override void OnItemsChanged(System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
             base.OnItemsChanged(e);
-            if (index >= Items.Count) index = 0;
             ShowCurrent();
-            UpdateTimer();
-        }
-
-        protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
-        {
-            base.OnMouseLeftButtonUp(e);
-            Move(e.GetPosition(this).X < ActualWidth / 2 ? -1 : 1);
         }
     }
 
