@@ -108,5 +108,30 @@ namespace AIDesktopTools.Tests
             Assert.Empty(beside.Distinct().Where(p => !File.Exists(Path.Combine(Out, p))));
             Assert.NotEmpty(Directory.GetFiles(Out, "*-Mode.xshd"));
         }
+
+        [Fact]
+        public void EveryClickableElementDrawsSomething()
+        {
+            // An Image with no Source, a Run with no Text, or a childless Border with no background (or no size in a
+            // StackPanel) draws nothing and takes no clicks. Screens that nothing creates are left as they are.
+            var unreached = new Regex(@"[\\/](AIAssist|WR_SDWebUI_\w*|TDM_Tripo3D|TDM_Runpod|TDM_StableFast3D|TDM_ReplicateMesh|TDM_FalTrellis2|MD_Top_PartMaskMod|MD_RoomMultiAngleGen|WR_CST_SoftDesign|WR_CST_APD_SuRender)\.xaml$");
+            var bare = new List<string>();
+            foreach (var (f, s) in Files(".xaml").Where(x => !unreached.IsMatch(x.Path)))
+            {
+                var code = string.Concat(new[] { f + ".cs", Path.ChangeExtension(f, ".cs") }.Where(File.Exists).Select(File.ReadAllText));
+                foreach (var e in XDocument.Parse(s, LoadOptions.SetLineInfo).Descendants()
+                    .Where(e => e.Attributes().Any(a => Regex.IsMatch(a.Name.LocalName, @"^(Preview)?Mouse(Left)?(Button)?(Down|Up)$"))))
+                {
+                    var name = (string)e.Attribute(X + "Name");
+                    bool draws = e.Name.LocalName == "Image" ? e.Attribute("Source") != null || e.Element(e.Name.Namespace + "Image.Source") != null
+                            || name != null && Regex.IsMatch(code, @"\b" + name + @"\.Source\s*=")
+                        : e.Name.LocalName == "Run" ? ((string)e.Attribute("Text") ?? e.Value).Length > 0
+                        : e.Name.LocalName != "Border" || e.HasElements
+                            || e.Attribute("Background") != null && (e.Attribute("Width") != null || e.Parent.Name.LocalName != "StackPanel");
+                    if (!draws) bare.Add(f.Substring(Src.Length + 1) + ":" + ((System.Xml.IXmlLineInfo)e).LineNumber);
+                }
+            }
+            Assert.Empty(bare);
+        }
     }
 }
