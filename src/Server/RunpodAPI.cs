@@ -36,7 +36,11 @@ namespace AIDesktopTools.Server
         }
 
         public void query(Dictionary<string, string> param, HttpUtils.ResponseEvent responseEvent = null) {
-            this.httpUtils.Post("/query", param, (responseData) => {
+            postQuery("/query", param, responseEvent);
+        }
+
+        private void postQuery(string path, Dictionary<string, string> param, HttpUtils.ResponseEvent responseEvent) {
+            this.httpUtils.Post(path, param, (responseData) => {
                 if (!responseData.IsError((resp2) => resp2.GetInt("code") != 1)){
                     // Both branches pass the response through GetMsgData, so the callback receives
                     // the same shape on success and failure.
@@ -229,15 +233,7 @@ namespace AIDesktopTools.Server
                 {"id", task_id},
                 {"cloud_service_type", cloud_service_type}
             };
-            this.httpUtils.Post("/softdesign_query", pars, (responseData) => {
-                if (!responseData.IsError((resp2) => resp2.GetInt("code") != 1)){
-                    responseEvent(this.GetMsgData(responseData));
-                } else {
-                    responseData.isError = true;
-                    responseData.ErrorInfo = responseData.GetString("msg");
-                    responseEvent(this.GetMsgData(responseData));
-                }
-            });
+            postQuery("/softdesign_query", pars, responseEvent);
         }
 
         public void room_multi_angle_gen(Dictionary<string, object> form_data, HttpUtils.ResponseEvent responseEvent = null) {

@@ -35,15 +35,6 @@ namespace AIDesktopTools.Tests
             return d;
         }
 
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         static async Task<T> Within<T>(Task<T> task, int seconds = 120)
         {
             Assert.True(await Task.WhenAny(task, Task.Delay(seconds * 1000)) == task, "timed out");
@@ -62,7 +53,7 @@ namespace AIDesktopTools.Tests
             var args = new JObject { ["title"] = "周报", ["content"] = "第一段\n- 要点一", ["output_path"] = docx }.ToString(Newtonsoft.Json.Formatting.None);
             var requests = new List<JObject>();
             var auth = new List<string>();
-            int port = FreePort();
+            int port = ConfigAndHttpTests.FreePort();
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();

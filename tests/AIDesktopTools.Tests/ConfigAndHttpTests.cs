@@ -129,7 +129,7 @@ namespace AIDesktopTools.Tests
             return tcs.Task.Result;
         }
 
-        static int FreePort()
+        internal static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
