@@ -59,8 +59,6 @@ namespace AIDesktopTools.Server
         {
             if (Config.get().UserBaseInfo != null && !string.IsNullOrEmpty(Config.get().UserBaseInfo.Token))
                 form_data["token"] = Config.get().UserBaseInfo.Token;
-            // 清晰度参数
-            form_data["resolution"] = "1K";
 
             httpUtils.PostForm("/text2image", form_data, (ResponseData resp) =>
             {

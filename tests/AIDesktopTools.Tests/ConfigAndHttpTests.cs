@@ -14,7 +14,7 @@ namespace AIDesktopTools.Tests
 {
     /// <summary>
     /// Settings persistence through Config, and HttpUtils' request, upload, download and error paths through the
-    /// first-commit callers (ServerAPI, StableFast3DAPI) against a server on 127.0.0.1 reached via AIDT_SERVICE_BASE.
+    /// first-commit callers (ServerAPI, StableFast3DAPI, NanoBananaText2ImageAPI) against a server on 127.0.0.1 reached via AIDT_SERVICE_BASE.
     /// Config and the environment variable are process-wide, so these tests share one collection.
     /// </summary>
     [Collection("Config and AIDT_SERVICE_BASE")]
@@ -107,6 +107,20 @@ namespace AIDesktopTools.Tests
                     Config.get().UserBaseInfo.Token = "";
                     Directory.Delete(dir, true);
                 }
+            }
+        }
+
+        [Fact]
+        public void TextToImageSendsTheResolutionPickedOnScreen()
+        {
+            using (var server = new TinyServer(path => (200, "{\"code\":1,\"msg\":{\"id\":\"t1\"}}")))
+            using (new ServiceBase(server.Base))
+            {
+                // the form as MD_Top_Text2Image.doGen builds it, with 4K picked
+                var form = new Dictionary<string, object> { { "prompt", "客厅" }, { "resolution", "4K" }, { "aspect_ratio", "1:1" }, { "num_images", 1 } };
+                var resp = Wait(cb => new NanoBananaText2ImageAPI().text2image(form, cb));
+                Assert.False(resp.isError, resp.ErrorInfo);
+                Assert.Matches("name=\"?resolution\"?\\s+4K\\r\\n", server.Requests[0].Body);
             }
         }
 
