@@ -77,7 +77,8 @@ namespace AIDesktopTools.Agent
                 process.BeginErrorReadLine();
                 // The prompt goes through standard input rather than the argument line, so its
                 // length and characters never meet cmd.exe parsing.
-                await process.StandardInput.WriteAsync(prompt ?? string.Empty);
+                var promptBytes = new UTF8Encoding(false).GetBytes(prompt ?? string.Empty);
+                await process.StandardInput.BaseStream.WriteAsync(promptBytes, 0, promptBytes.Length);
                 // Closing input marks the end of the prompt. Without it, --print would wait for
                 // more input and never exit.
                 process.StandardInput.Close();
@@ -153,6 +154,23 @@ namespace AIDesktopTools.Agent
             {
                 if (process != null && !process.HasExited)
                 {
+                    // cmd.exe starts the tool as a child, so the whole tree is ended first.
+                    try
+                    {
+                        using (var killer = Process.Start(new ProcessStartInfo
+                        {
+                            FileName = "taskkill",
+                            Arguments = "/T /F /PID " + process.Id,
+                            UseShellExecute = false,
+                            CreateNoWindow = true
+                        }))
+                        {
+                            killer?.WaitForExit();
+                        }
+                    }
+                    catch
+                    {
+                    }
                     process.Kill();
                 }
             }
