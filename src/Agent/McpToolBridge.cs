@@ -34,13 +34,14 @@ namespace AIDesktopTools.Agent
         {
             if (config == null || !config.Enabled || string.IsNullOrWhiteSpace(config.Command)) return;
             // A null Id is checked as the empty string, while below it is recorded under the
-            // server name, so a config without an Id is not deduplicated by this check.
+            // server name, so a config without an Id is checked again by name once connected.
             if (connectedServerIds.Contains(config.Id ?? "")) return; // 已连接
 
             var client = new McpClient();
             try
             {
                 await client.ConnectAsync(config.Command, config.Args, config.Env, cancellationToken);
+                if (config.Id == null && connectedServerIds.Contains(client.ServerName)) { client.Dispose(); return; } // 已连接
                 clients.Add(client);
                 connectedServerIds.Add(config.Id ?? client.ServerName);
                 System.Diagnostics.Trace.WriteLine($"[McpToolBridge] Connected '{client.ServerName}', {client.Tools.Count} tools");
