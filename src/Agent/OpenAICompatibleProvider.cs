@@ -444,10 +444,11 @@ namespace AIDesktopTools.Agent
                     }
 
                     using (var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
+                    using (cancellationToken.Register(() => stream.Dispose()))
                     using (var reader = new StreamReader(stream, Encoding.UTF8))
                     {
                         string line;
-                        while ((line = await reader.ReadLineAsync().ConfigureAwait(false)) != null)
+                        while ((line = await ReadLineOrCancelAsync(reader, cancellationToken).ConfigureAwait(false)) != null)
                         {
                             cancellationToken.ThrowIfCancellationRequested();
 
@@ -614,6 +615,18 @@ namespace AIDesktopTools.Agent
             }
 
             return result;
+        }
+
+        internal static async Task<string> ReadLineOrCancelAsync(StreamReader reader, CancellationToken cancellationToken)
+        {
+            try
+            {
+                return await reader.ReadLineAsync().ConfigureAwait(false);
+            }
+            catch (Exception) when (cancellationToken.IsCancellationRequested)
+            {
+                throw new OperationCanceledException(cancellationToken);
+            }
         }
 
         private static string ParseApiError(string body, System.Net.HttpStatusCode statusCode)

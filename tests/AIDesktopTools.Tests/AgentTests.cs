@@ -141,6 +141,41 @@ namespace AIDesktopTools.Tests
             }
         }
 
+        [Fact]
+        public async Task CancellingEndsARunWhoseServerStopsSendingMidStream()
+        {
+            int port = ConfigAndHttpTests.FreePort();
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            var serve = Task.Run(async () =>
+            {
+                var ctx = await listener.GetContextAsync();
+                ctx.Response.ContentType = "text/event-stream";
+                ctx.Response.SendChunked = true;
+                var bytes = Encoding.UTF8.GetBytes("data: " + Delta(new JObject { ["content"] = "正在" }).ToString(Newtonsoft.Json.Formatting.None) + "\n\n");
+                ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                ctx.Response.OutputStream.Flush();
+            });
+            try
+            {
+                var router = new ToolRouter();
+                var provider = new AgentProviderConfig { ProviderId = "openai", BaseUrl = "http://127.0.0.1:" + port, ApiKey = "sk-test", Model = "test-model" };
+                var runner = new AgentRunner(ProviderFactory.Create(provider, router), router).WithModel(provider.Model);
+                var cts = new CancellationTokenSource();
+                // The server keeps the connection open and says nothing more after the first chunk; the user then cancels.
+                runner.OnTextChunk = c => cts.CancelAfter(300);
+
+                var result = await Within(runner.RunAsync("你好", cts.Token), 15);
+
+                Assert.Equal("cancelled", result.StopReason);
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
+
         const string McpServerPy = @"import json, os, sys
 ready = False
 def send(i, **kw):
