@@ -30,6 +30,7 @@ namespace AIDesktopTools.Agent
                             outputPath = Path.Combine(tempDir, $"slide_{slideIndex}.png");
                         }
 
+                        outputPath = Path.GetFullPath(outputPath);
                         slide.Export(outputPath, "PNG", 1920, 1080);
 
                         return new JObject {
