@@ -86,6 +86,7 @@ namespace AIDesktopTools.Agent
                         // error.
                         dynamic pptSlide = pres.Slides[slideIndex];
 
+                        dynamic oldShape = null;
                         // 记录旧 shape 的位置大小（如果有同名）
                         if (!string.IsNullOrEmpty(shapeName))
                         {
@@ -107,10 +108,9 @@ namespace AIDesktopTools.Agent
                                         width = (float)s.Width;
                                         height = (float)s.Height;
                                     }
-                                    // The old shape is deleted before the new picture is added, so
-                                    // if AddPicture throws, the slide is left without either
-                                    // image.
-                                    s.Delete();
+                                    // The old shape is deleted only after the new picture is added,
+                                    // so if AddPicture throws, the old image stays on the slide.
+                                    oldShape = s;
                                     break;
                                 }
                             }
@@ -124,6 +124,8 @@ namespace AIDesktopTools.Agent
                             Path.GetFullPath(imagePath), 0, -1, left, top,
                             width > 0 ? width : -1, height > 0 ? height : -1
                         );
+                        if (oldShape != null)
+                            oldShape.Delete();
 
                         var resultObj = new JObject
                         {
