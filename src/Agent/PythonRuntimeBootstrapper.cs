@@ -109,13 +109,13 @@ namespace AIDesktopTools.Agent
             Directory.CreateDirectory(Path.Combine(_root, ".cache"));
 
             // 跨进程互斥：两个并发启动不能同时改同一个运行时目录
-            using (var mutex = new Mutex(false, MutexName))
+            using (var mutex = new Semaphore(1, 1, MutexName))
             {
                 bool held = false;
                 try
                 {
-                    // Waits up to 10 minutes for another process's install; an abandoned mutex is
-                    // still owned by this thread, so work carries on.
+                    // Waits up to 10 minutes for another process's install; the semaphore has no
+                    // owning thread, so it may be released after awaits resume elsewhere.
                     try { held = mutex.WaitOne(TimeSpan.FromMinutes(10)); }
                     catch (AbandonedMutexException) { held = true; }
 
@@ -239,8 +239,8 @@ namespace AIDesktopTools.Agent
                 }
                 finally
                 {
-                    // Released only if acquired, because releasing an unowned mutex throws.
-                    if (held) mutex.ReleaseMutex();
+                    // Released only if acquired, because releasing beyond the maximum count throws.
+                    if (held) mutex.Release();
                 }
             }
         }
