@@ -164,10 +164,9 @@ namespace AIDesktopTools.Agent
                                 result.ErrorInfo = status == "failed" ? "任务失败" : "任务已取消";
                             return result;
                         }
-                        // A null or empty reply skips this delay, so such tries are used up back
-                        // to back.
-                        await Task.Delay(intervalMs);
                     }
+                    // A null or empty reply also waits before the next try.
+                    await Task.Delay(intervalMs);
                 }
             }
             return new ResponseData { isError = true, ErrorInfo = "轮询超时" };
@@ -194,9 +193,10 @@ namespace AIDesktopTools.Agent
                     tcs.TrySetResult(null);
                 }
             });
-            // On timeout this returns the timeout error text rather than null, so callers can't
-            // tell failure by null alone.
-            return await AwaitWithTimeout(tcs.Task, TOOL_TIMEOUT_MS);
+            // On timeout this returns null, like any other failure.
+            if (await Task.WhenAny(tcs.Task, Task.Delay(TOOL_TIMEOUT_MS)) == tcs.Task)
+                return await tcs.Task;
+            return null;
         }
     }
 }
