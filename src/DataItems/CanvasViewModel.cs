@@ -432,9 +432,15 @@ namespace AIDesktopTools.DataItems
                 pixelData = flippedData;
             }
 
-            // 32-bit data is read as Bgra32, so the fourth byte of each pixel is used as alpha.
+            // 32-bit data is read as Bgra32, so the fourth byte of each pixel is used as alpha,
+            // unless that byte is zero in every pixel, in which case it is read as Bgr32.
+            bool alphaAllZero = biBitCount == 32;
+            for (int i = 3; alphaAllZero && i < pixelData.Length; i += 4)
+            {
+                if (pixelData[i] != 0) alphaAllZero = false;
+            }
             System.Windows.Media.PixelFormat format = biBitCount == 32 
-                ? System.Windows.Media.PixelFormats.Bgra32 
+                ? (alphaAllZero ? System.Windows.Media.PixelFormats.Bgr32 : System.Windows.Media.PixelFormats.Bgra32) 
                 : System.Windows.Media.PixelFormats.Bgr24;
 
             return System.Windows.Media.Imaging.BitmapSource.Create(
