@@ -425,11 +425,12 @@ namespace AIDesktopTools.Elements
             if (source == null) return;
 
             SysUtils.getDefaultDPI();
-            // Canvas pixels are mapped to image pixels by the ratio of bitmap pixels to canvas
-            // size. This is correct only while the image fills the canvas without letterbox
-            // margins.
-            double scaleX = source.PixelWidth / this.ActualWidth;
-            double scaleY = source.PixelHeight / this.ActualHeight;
+            // Canvas pixels are mapped to image pixels through the area the image occupies under
+            // uniform stretch, so letterbox margins are taken into account.
+            double offX, offY, contentW, contentH;
+            GetContentRect(this.ActualWidth, this.ActualHeight, (double)source.PixelWidth / source.PixelHeight, out offX, out offY, out contentW, out contentH);
+            double scaleX = source.PixelWidth / contentW;
+            double scaleY = source.PixelHeight / contentH;
 
             Int32Rect cropRect = Int32Rect.Empty;
 
@@ -437,14 +438,16 @@ namespace AIDesktopTools.Elements
             {
                 var pathGeometry = (PathGeometry)_currentPath.Data;
                 var bounds = pathGeometry.Bounds;
+                if (bounds.IsEmpty) return;
 
                 // The bounds are truncated to whole pixels. CroppedBitmap throws if the rectangle
                 // extends beyond the source.
                 cropRect = new Int32Rect(
-                    (int)(bounds.X * scaleX),
-                    (int)(bounds.Y * scaleY),
+                    (int)((bounds.X - offX) * scaleX),
+                    (int)((bounds.Y - offY) * scaleY),
                     (int)(bounds.Width * scaleX),
                     (int)(bounds.Height * scaleY));
+                if (cropRect.Width <= 0 || cropRect.Height <= 0) return;
 
                 var croppedBitmap = new CroppedBitmap(source, cropRect);
 
@@ -478,8 +481,8 @@ namespace AIDesktopTools.Elements
                 var height = _currentRect.Height;
 
                 cropRect = new Int32Rect(
-                    (int)(left * scaleX),
-                    (int)(top * scaleY),
+                    (int)((left - offX) * scaleX),
+                    (int)((top - offY) * scaleY),
                     (int)(width * scaleX),
                     (int)(height * scaleY));
 
@@ -523,8 +526,9 @@ namespace AIDesktopTools.Elements
 
         private byte[] GetPixelsFromBitmapSource(BitmapSource source)
         {
-            // The row stride assumes 4 bytes per pixel. The array is only large enough if the
-            // source is a 32-bit format.
+            // The pixels are read as premultiplied 32-bit, whatever the source format is, so the
+            // row stride is 4 bytes per pixel.
+            source = new FormatConvertedBitmap(source, PixelFormats.Pbgra32, null, 0);
             int stride = source.PixelWidth * 4;
             byte[] pixels = new byte[source.PixelHeight * stride];
             source.CopyPixels(pixels, stride, 0);
@@ -678,6 +682,8 @@ namespace AIDesktopTools.Elements
                 // two sizes match.
                 double scaleX = source.PixelWidth / _baseImage.ActualWidth;
                 double scaleY = source.PixelHeight / _baseImage.ActualHeight;
+                // The image sits centred in the canvas, so canvas points are taken relative to its top-left.
+                Point origin = _baseImage.TranslatePoint(new Point(0, 0), _overlayCanvas);
 
                 if (OpMethod == OperationMethod.Random && _currentPath != null)
                 {
@@ -719,7 +725,7 @@ namespace AIDesktopTools.Elements
                     {
                         for (int x = 0; x < width; x++)
                         {
-                            Point point = new Point(x, y);
+                            Point point = new Point(x + origin.X * scaleX, y + origin.Y * scaleY);
                             if (scaledPathGeometry.FillContains(point))
                             {
                                 int pixelIndex = y * stride + x * 4;
@@ -745,8 +751,8 @@ namespace AIDesktopTools.Elements
                     var height = _currentRect.Height;
 
                     cropRect = new Int32Rect(
-                        (int)(left * scaleX),
-                        (int)(top * scaleY),
+                        (int)((left - origin.X) * scaleX),
+                        (int)((top - origin.Y) * scaleY),
                         (int)(width * scaleX),
                         (int)(height * scaleY));
 
@@ -783,6 +789,9 @@ namespace AIDesktopTools.Elements
 
             double scaleX = source.PixelWidth / _baseImage.ActualWidth;
             double scaleY = source.PixelHeight / _baseImage.ActualHeight;
+            // The image sits centred in the canvas, so the marks are shifted by its top-left.
+            Point origin = _baseImage.TranslatePoint(new Point(0, 0), _overlayCanvas);
+            var toImage = new TranslateTransform(-origin.X * scaleX, -origin.Y * scaleY);
 
             Rect cropRect;
             
@@ -791,10 +800,10 @@ namespace AIDesktopTools.Elements
 
 
 
-            // The target size is the pixel size multiplied by DPI over 96. For a 1000-pixel-wide
-            // image at 192 DPI, this gives 2000.
-            int width = (int)(source.PixelWidth * dpi);
-            int height = (int)(source.PixelHeight * dpiY);
+            // The target size is the pixel size of the image. The target uses 96 DPI so that
+            // drawing units equal pixels.
+            int width = source.PixelWidth;
+            int height = source.PixelHeight;
 
 
 
@@ -802,8 +811,8 @@ namespace AIDesktopTools.Elements
             var renderTarget = new RenderTargetBitmap(
                 width,
                 height,
-                source.DpiX,
-                source.DpiY,
+                96,
+                96,
                 PixelFormats.Pbgra32);
 
 
@@ -820,12 +829,14 @@ namespace AIDesktopTools.Elements
                     {
                         // 先渲染一层黑色背景
                         dc.DrawRectangle(Brushes.Black, null, new Rect(0, 0, width, height));
+                        dc.PushTransform(toImage);
 
                         foreach (var child in this._overlayCanvas.Children)
                         {
                             // The overlay only holds Path and Rectangle children. In Random mode
-                            // each child is cast and used as a Path.
+                            // only the Path children are drawn.
                             var path = child as Path;
+                            if (path == null) continue;
 
                             var scaledPathGeometry = ScalePathGeometry((PathGeometry)(path.Data), scaleX, scaleY, false);
 
@@ -846,10 +857,12 @@ namespace AIDesktopTools.Elements
                     {
                         // 先渲染一层黑色背景
                         dc.DrawRectangle(Brushes.Black, null, new Rect(0, 0, width, height));
+                        dc.PushTransform(toImage);
 
                         foreach (var child in this._overlayCanvas.Children)
                         {
                             var r = child as Rectangle;
+                            if (r == null) continue;
 
                             // Integer truncation can move a rectangle edge by up to one pixel
                             // toward the origin.
@@ -890,6 +903,7 @@ namespace AIDesktopTools.Elements
                 {
                     // 先渲染一层黑色背景
                     dc.DrawRectangle(Brushes.Black, null, new Rect(0, 0, width, height));
+                    dc.PushTransform(toImage);
                     // 绘制纯白色选区
                     dc.DrawGeometry(Brushes.White, null, scaledPathGeometry);
                 }
@@ -916,6 +930,7 @@ namespace AIDesktopTools.Elements
                     {
                         // 先渲染一层黑色背景
                         dc.DrawRectangle(Brushes.Black, null, new Rect(0, 0, width, height));
+                        dc.PushTransform(toImage);
 
                         dc.DrawRectangle(
                         Brushes.White,
@@ -953,6 +968,8 @@ namespace AIDesktopTools.Elements
             // 获取缩放比例：标注坐标（Canvas坐标系）=> 图像像素坐标
             double scaleX = source.PixelWidth / _baseImage.ActualWidth;
             double scaleY = source.PixelHeight / _baseImage.ActualHeight;
+            // The image sits centred in the canvas, so the marks are shifted by its top-left.
+            Point origin = _baseImage.TranslatePoint(new Point(0, 0), _overlayCanvas);
 
             // 创建渲染目标，大小等于底图的像素大小
             int targetWidth = source.PixelWidth;
@@ -977,6 +994,7 @@ namespace AIDesktopTools.Elements
                 // 设置轮廓线颜色与粗细，按图像大小动态计算线宽
                 double lineThickness = Math.Max(4, Math.Min(targetWidth, targetHeight) / 200.0);
                 var pen = new Pen(Brushes.Blue, lineThickness);  // 可自定义颜色和线宽
+                dc.PushTransform(new TranslateTransform(-origin.X * scaleX, -origin.Y * scaleY));
 
                 // Only shapes of the current mode's type are outlined. The other type is skipped
                 // by the null checks below.
