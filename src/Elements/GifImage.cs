@@ -46,8 +46,15 @@ namespace AIDesktopTools.Elements
             {
                 using (var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
                 {
-                    _gifDecoder = new GifBitmapDecoder(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
-                    _frameCount = _gifDecoder.Frames.Count;
+                    try
+                    {
+                        _gifDecoder = new GifBitmapDecoder(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+                    }
+                    catch (Exception)
+                    {
+                        _gifDecoder = null;
+                    }
+                    _frameCount = _gifDecoder?.Frames.Count ?? 0;
 
                     if (_frameCount > 1)
                     {
@@ -119,6 +126,15 @@ namespace AIDesktopTools.Elements
         private void OnUnloaded(object sender, RoutedEventArgs e)
         {
             StopAnimation();
+            Loaded -= OnLoadedRestart;
+            Loaded += OnLoadedRestart;
+        }
+
+        private void OnLoadedRestart(object sender, RoutedEventArgs e)
+        {
+            Loaded -= OnLoadedRestart;
+            if (Source != null)
+                StartAnimation();
         }
     }
 }
