@@ -36,7 +36,7 @@ namespace AIDesktopTools.Elements
 
             // An unbounded height, as inside a ScrollViewer, cannot be split evenly, so children
             // are measured with zero height.
-            if (double.IsInfinity(childHeight))
+            if (double.IsInfinity(childHeight) || double.IsNaN(childHeight))
                 childHeight = 0;
 
             foreach (UIElement element in InternalChildren)
@@ -56,6 +56,9 @@ namespace AIDesktopTools.Elements
             int rows = (elementCount + Columns - 1) / Columns;
             double childWidth = finalSize.Width / Columns;
             double childHeight = double.IsNaN(ItemHeight) ? finalSize.Height / rows : ItemHeight;
+
+            if (double.IsInfinity(childHeight) || double.IsNaN(childHeight))
+                childHeight = 0;
 
             for (int i = 0; i < elementCount; i++)
             {
