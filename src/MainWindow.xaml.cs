@@ -1558,7 +1558,7 @@ namespace AIDesktopTools
             // The preference is not saved, because this open was not chosen by the user.
             if (!isFirstWindowLoaded && moduleName.Equals(nameof(WindowRender)) && IsIntegratedSidebarEnabled())
             {
-                openParamPanel(false, true);
+                openParamPanel(true, false);
             }
         }
 
@@ -1827,7 +1827,17 @@ namespace AIDesktopTools
 
             if (isParamPanelOpen)
             {
-                SetIntegratedSidebarVisible(false);
+                if (IsIntegratedSidebarEnabled())
+                {
+                    SetIntegratedSidebarVisible(false);
+                }
+                else
+                {
+                    paramPanelRealignToken++;
+                    SetParamPanelOpacity(1);
+                    P_ParamPanel.IsOpen = false;
+                    B_MainContent.CornerRadius = new CornerRadius(10);
+                }
                 isParamPanelOpen = false;
                 UpdateSidebarToggleIcon();
             }
@@ -1857,10 +1867,17 @@ namespace AIDesktopTools
 
             if (preFullScreenSidebarOpen)
             {
-                isParamPanelOpen = true;
-                SetIntegratedSidebarVisible(true);
-                UpdateWindowMinWidthForSidebar(true, false);
-                UpdateSidebarToggleIcon();
+                if (IsIntegratedSidebarEnabled())
+                {
+                    isParamPanelOpen = true;
+                    SetIntegratedSidebarVisible(true);
+                    UpdateWindowMinWidthForSidebar(true, false);
+                    UpdateSidebarToggleIcon();
+                }
+                else
+                {
+                    openParamPanel(true);
+                }
             }
         }
 
@@ -2010,10 +2027,11 @@ namespace AIDesktopTools
         #region "User Center Operations"
         private void Btn_UserCenter_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            bool wasUserCenterSelected = isUserCenterSelected;
             clearTopBtnStatus();
             // A second click on the selected button returns to the module shown before, by
             // instance name, and restores its tab highlight.
-            if (isUserCenterSelected)
+            if (wasUserCenterSelected)
             {
                 updateUserCenterIcon(false);
                 loadModule(getInstanceName(lastNavModule));
@@ -2249,8 +2267,9 @@ namespace AIDesktopTools
         #region "Set Center Operations"
         private void Btn_SetCenter_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            bool wasSetCenterSelected = isSetCenterSelected;
             clearTopBtnStatus();
-            if (isSetCenterSelected)
+            if (wasSetCenterSelected)
             {
                 updateSetCenterIcon(false);
                 loadModule(getInstanceName(lastNavModule));
