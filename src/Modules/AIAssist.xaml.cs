@@ -303,19 +303,18 @@ namespace AIDesktopTools.Modules
                 runningModelTimer = new DispatcherTimer();
                 runningModelTimer.Tick += (ss, ee) =>
                 {
-                    // Refreshes only after a real model is selected. The "install first"
-                    // placeholder has an empty Name, so while it is selected the timer does
-                    // nothing.
+                    // The "install first" placeholder has an empty Name. While it is selected the
+                    // list is still refreshed, so a newly installed model can replace it.
                     if(curAIAModelItemed==null|| curAIAModelItemed.Name.Length==0) 
                     {
+                        updateModelInfo();
                         return;
                     }
                     updateModelInfo();
                 };
 
-                // With no usable model, the list is refreshed only when updateModelInfo is called
-                // directly. The error in SendMsg tells the user to wait 10 seconds for that
-                // refresh.
+                // The list is refreshed every 10 seconds. The error in SendMsg tells the user to
+                // wait for that refresh.
                 runningModelTimer.Interval = TimeSpan.FromSeconds(10);
             }
               
@@ -452,9 +451,9 @@ namespace AIDesktopTools.Modules
                     AiaModelItemsed.Add(aiaModelItem);
                 }
 
-                // Only the first refresh picks a default. Afterwards curAIAModelItemed keeps
-                // pointing at the item chosen earlier, not at the rebuilt one.
-                if (curAIAModelItemed == null)
+                // A default is picked when nothing or the placeholder is selected. Otherwise
+                // curAIAModelItemed keeps pointing at the item chosen earlier, not at the rebuilt one.
+                if (curAIAModelItemed == null || curAIAModelItemed.Name.Length == 0)
                 {
                     curAIAModelItemed = AiaModelItemsed[0];
                     TBL_CurAIAModeled.Text = curAIAModelItemed.Title;
