@@ -55,7 +55,6 @@ namespace AIDesktopTools.Modules
             this.windowRender = mainWindow.M_WindowRender;
             this.isFirstInit = false;
             isFirstInit = false;
-            MainWindow mainWindow1 = new MainWindow();
         }
         private void Btn_Connect_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
