@@ -1221,7 +1221,15 @@ namespace AIDesktopTools.Modules.Components
                     if (RhinoCodeCli.IsRhinoRunning() && RhinoMcpBackends.IsLegacyBridgeListening())
                     {
                         Btn_StartRhinoMcp.Content = GetText("AgentSidebar_Connecting", "连接中…");
-                        await ConnectRhinoLegacySkillAsync(showFailure: true);
+                        _rhinoLegacyReconnectInFlight = true;
+                        try
+                        {
+                            await ConnectRhinoLegacySkillAsync(showFailure: true);
+                        }
+                        finally
+                        {
+                            _rhinoLegacyReconnectInFlight = false;
+                        }
                         return;
                     }
                     MessageBoxUtils.InfoWithCopy(
