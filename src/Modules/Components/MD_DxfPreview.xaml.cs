@@ -30,6 +30,10 @@ namespace AIDesktopTools.Modules.Components
         /// entity.
         /// </summary>
         private double dxfMinX, dxfMinY, dxfMaxX, dxfMaxY;
+        /// <summary>
+        /// Incremented by every LoadDxf call; only the most recent call adds its drawing.
+        /// </summary>
+        private int loadVersion;
 
         public MD_DxfPreview()
         {
@@ -56,6 +60,7 @@ namespace AIDesktopTools.Modules.Components
         public async void LoadDxf(string dxfPath)
         {
             DxfCanvas.Children.Clear();
+            int version = ++loadVersion;
             if (string.IsNullOrEmpty(dxfPath) || !File.Exists(dxfPath))
                 return;
 
@@ -93,6 +98,9 @@ namespace AIDesktopTools.Modules.Components
                     geo.Freeze();
                     return new { Geometry = geo, Width = width, Height = height, MinX = minX, MinY = minY, MaxX = maxX, MaxY = maxY };
                 });
+
+                // A newer call has started meanwhile; its result is the one shown.
+                if (version != loadVersion) return;
 
                 // A file with no recognised entities leaves the canvas empty and keeps the
                 // previous extents.
@@ -149,6 +157,7 @@ namespace AIDesktopTools.Modules.Components
         private class DxfPolylineEntity : DxfEntity
         {
             public List<Point> Points = new List<Point>();
+            public bool Closed;
         }
 
         private class DxfLwPolyline : DxfEntity
@@ -362,7 +371,8 @@ namespace AIDesktopTools.Modules.Components
         }
 
         /// <summary>
-        /// Skips the POLYLINE header codes, then reads consecutive VERTEX entities. A vertex
+        /// Reads the closed flag (bit 1 of group 70) from the POLYLINE header codes and skips the
+        /// rest, then reads consecutive VERTEX entities. A vertex
         /// missing 10 or 20 gets 0 for it. SEQEND and its codes are consumed so the outer loop
         /// resumes at the following entity. Fewer than two vertices returns null.
         /// </summary>
@@ -374,6 +384,11 @@ namespace AIDesktopTools.Modules.Components
             {
                 string code = lines[i].Trim();
                 if (code == "0") break;
+                if (code == "70")
+                {
+                    int.TryParse(lines[i + 1].Trim(), out int flags);
+                    entity.Closed = (flags & 1) != 0;
+                }
                 i += 2;
             }
             // 读取 VERTEX
@@ -421,8 +436,9 @@ namespace AIDesktopTools.Modules.Components
             }
             else if (entity is DxfArc arc)
             {
-                ExpandPointStatic(arc.CenterX - arc.Radius, arc.CenterY - arc.Radius, ref minX, ref minY, ref maxX, ref maxY);
-                ExpandPointStatic(arc.CenterX + arc.Radius, arc.CenterY + arc.Radius, ref minX, ref minY, ref maxX, ref maxY);
+                double arcCenterX = arc.ExtrusionZ < 0 ? -arc.CenterX : arc.CenterX;
+                ExpandPointStatic(arcCenterX - arc.Radius, arc.CenterY - arc.Radius, ref minX, ref minY, ref maxX, ref maxY);
+                ExpandPointStatic(arcCenterX + arc.Radius, arc.CenterY + arc.Radius, ref minX, ref minY, ref maxX, ref maxY);
             }
             else if (entity is DxfCircle circle)
             {
@@ -488,16 +504,18 @@ namespace AIDesktopTools.Modules.Components
 
         /// <summary>
         /// Angles are in degrees, measured counterclockwise in file coordinates. With a negative
-        /// extrusion Z, both angles are replaced by 180 minus the angle before use.
+        /// extrusion Z, the centre X is negated and start and end become 180 minus end and start.
         /// </summary>
         private static void RenderArcToContext(StreamGeometryContext ctx, DxfArc arc, double minX, double maxY)
         {
             double startAngle = arc.StartAngle;
             double endAngle = arc.EndAngle;
+            double centerX = arc.CenterX;
             if (arc.ExtrusionZ < 0)
             {
-                startAngle = 180 - arc.StartAngle;
-                endAngle = 180 - arc.EndAngle;
+                startAngle = 180 - arc.EndAngle;
+                endAngle = 180 - arc.StartAngle;
+                centerX = -arc.CenterX;
             }
 
             startAngle = NormalizeAngleStatic(startAngle);
@@ -512,9 +530,9 @@ namespace AIDesktopTools.Modules.Components
             // chosen sweep even when it passes 360.
             double endRad = (startAngle + sweepAngle) * Math.PI / 180.0;
 
-            double startX = arc.CenterX + arc.Radius * Math.Cos(startRad);
+            double startX = centerX + arc.Radius * Math.Cos(startRad);
             double startY = arc.CenterY + arc.Radius * Math.Sin(startRad);
-            double endX = arc.CenterX + arc.Radius * Math.Cos(endRad);
+            double endX = centerX + arc.Radius * Math.Cos(endRad);
             double endY = arc.CenterY + arc.Radius * Math.Sin(endRad);
 
             Point start = new Point(startX - minX, maxY - startY);
@@ -522,9 +540,9 @@ namespace AIDesktopTools.Modules.Components
 
             ctx.BeginFigure(start, isFilled: false, isClosed: false);
             // ArcTo picks among candidate arcs through the two endpoints: isLargeArc selects
-            // sweeps over 180. Clockwise is used because the Y flip turns the file's
-            // counterclockwise sweep clockwise on screen.
-            ctx.ArcTo(end, new Size(arc.Radius, arc.Radius), 0, sweepAngle > 180, SweepDirection.Clockwise, true, false);
+            // sweeps over 180. Counterclockwise is used because the Y flip keeps the picture
+            // upright, so the file's counterclockwise sweep stays counterclockwise on screen.
+            ctx.ArcTo(end, new Size(arc.Radius, arc.Radius), 0, sweepAngle > 180, SweepDirection.Counterclockwise, true, false);
         }
 
         /// <summary>
@@ -547,7 +565,7 @@ namespace AIDesktopTools.Modules.Components
         {
             if (polyline.Points.Count < 2) return;
             Point start = new Point(polyline.Points[0].X - minX, maxY - polyline.Points[0].Y);
-            ctx.BeginFigure(start, isFilled: false, isClosed: false);
+            ctx.BeginFigure(start, isFilled: false, isClosed: polyline.Closed);
             for (int j = 1; j < polyline.Points.Count; j++)
             {
                 Point p = new Point(polyline.Points[j].X - minX, maxY - polyline.Points[j].Y);
