@@ -460,6 +460,11 @@ namespace AIDesktopTools.Modules.Components
                 if (index >= 0 && index < selectedImageFiles.Count)
                 {
                     selectedImageFiles.RemoveAt(index);
+                    if (selectedImageFiles.Count == 0)
+                    {
+                        selected_upfile = "";
+                        MoreDetail.from_selected_upfile = "";
+                    }
                     UpdateImageGrid();
                 }
             }
