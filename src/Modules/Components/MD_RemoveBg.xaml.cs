@@ -606,8 +606,9 @@ namespace AIDesktopTools.Modules.Components
                 return;
             }
 
-            // This is set before the request, so HandleGenerationSuccess pairs the result with
-            // this source even if the user uploaded a different file during generation.
+            // This is set before the request and again when the result arrives, so
+            // HandleGenerationSuccess pairs the result with this source even if the user uploaded
+            // a different file during generation.
             this.img_file = img_file;
             string uploadFilePath = preprocessImage(img_file);
             Trace.WriteLine($"背景去除上传图片: {uploadFilePath}");
@@ -660,6 +661,7 @@ namespace AIDesktopTools.Modules.Components
                                 string localResultPath = resp2.RawData?.ToString() ?? "";
                                 string remoteResultUrl = GetRemoteResultUrl(resp2);
                                 Trace.WriteLine($"[RemoveBg] 下载回调成功：local={localResultPath}, remote={remoteResultUrl}, fileExists={File.Exists(localResultPath)}");
+                                this.img_file = img_file;
                                 HandleGenerationSuccess(taskId, localResultPath, remoteResultUrl);
                             }
                             else
