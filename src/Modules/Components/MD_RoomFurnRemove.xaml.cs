@@ -21,6 +21,7 @@ namespace AIDesktopTools.Modules.Components
 
         string gened_img_file = "";
         string selected_upfile = "";
+        string gen_src_file = "";
 
         private bool isFirstInit = true;
         private int redownCount = 3;
@@ -173,6 +174,7 @@ namespace AIDesktopTools.Modules.Components
             }
 
 
+            this.gen_src_file = this.selected_upfile;
             string cacheDir = SysUtils.GetAppRootPath() + "cache";
             FileUtils.CreateDirectory(cacheDir);
             // The file name is fixed, so each run overwrites the previous upload copy. Two runs
@@ -294,6 +296,7 @@ namespace AIDesktopTools.Modules.Components
 
         private void Img_ClearUploadPreview_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            MoreDetail.from_selected_upfile = "";
             this.showUploadPreview(false);
         }
 
@@ -314,7 +317,7 @@ namespace AIDesktopTools.Modules.Components
                     // elements.
                     SysUtils.RunOnMain(() =>
                     {
-                        moreDetail.C_MD_MoreDetail.setCompareImages(this.selected_upfile, file_path, this);
+                        moreDetail.C_MD_MoreDetail.setCompareImages(this.gen_src_file, file_path, this);
 
                         // If any local history step fails, the steps after it in this block are
                         // skipped. The exception is only traced, so the result stays shown and the
@@ -328,7 +331,7 @@ namespace AIDesktopTools.Modules.Components
                             // Copies the original under a fresh random name, so a later selection
                             // or a deleted source does not change what the history entry points
                             // to. The copy keeps its original bytes even though it is named .jpg.
-                            File.Copy(this.selected_upfile, dst);
+                            File.Copy(this.gen_src_file, dst);
 
                             JObject item = new JObject();
                             item["gen_type"] = "RoomFurnRemoveAPI";
@@ -336,7 +339,7 @@ namespace AIDesktopTools.Modules.Components
 
                             SaveImages.AddAndSaveImageItem(file_path, item.ToString());
 
-                            EditHistoryStore.AddHistory(this.selected_upfile, file_path, "", "RoomFurnRemoveAPI", "房间家具移除");
+                            EditHistoryStore.AddHistory(this.gen_src_file, file_path, "", "RoomFurnRemoveAPI", "房间家具移除");
                         }
                         catch (Exception ex)
                         {
