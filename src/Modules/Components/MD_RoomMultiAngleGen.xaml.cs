@@ -194,7 +194,7 @@ namespace AIDesktopTools.Modules.Components
                     // Tasks are tracked by the "msg.id" returned on submit.
                     taskQueueData.taskStartTime = DateTime.Now;
 
-                    this.taskQueue.Enqueue(taskQueueData);
+                    lock (this.taskQueue) this.taskQueue.Enqueue(taskQueueData);
                 }
                 else
                 {
@@ -215,10 +215,19 @@ namespace AIDesktopTools.Modules.Components
                 {
                     while (this.taskQueueWorking)
                     {
-                        if (this.taskQueue.Count > 0)
+                        TaskQueueData taskQueueData = default(TaskQueueData);
+                        bool hasTask = false;
+                        lock (this.taskQueue)
+                        {
+                            if (this.taskQueue.Count > 0)
+                            {
+                                taskQueueData = this.taskQueue.Dequeue();
+                                hasTask = true;
+                            }
+                        }
+                        if (hasTask)
                         {
                             //开始线程
-                            var taskQueueData = this.taskQueue.Dequeue();
 
                             // The query is asynchronous, so the loop can dequeue again before this
                             // callback requeues the task.
@@ -246,7 +255,7 @@ namespace AIDesktopTools.Modules.Components
                                     // polled again on a later pass.
                                     if (status.Equals("IN_PROGRESS") || status.Equals("IN_QUEUE"))//加入队列继续下次查询状态
                                     {
-                                        this.taskQueue.Enqueue(taskQueueData);
+                                        lock (this.taskQueue) this.taskQueue.Enqueue(taskQueueData);
                                     }
                                     else if (status.Equals("FAILED") || status.Equals("TIMED_OUT"))//失败
                                     {
@@ -256,7 +265,7 @@ namespace AIDesktopTools.Modules.Components
                                         // Message fallback order: output.message, then error, then
                                         // a generic network-failure text.
                                         msg = msg == null || msg.Length == 0 ? resp.GetString("error") : msg;
-                                        msg = msg.Length == 0 ? "生成失败，可能网络异常波动，请稍后重试" : msg;
+                                        msg = string.IsNullOrEmpty(msg) ? "生成失败，可能网络异常波动，请稍后重试" : msg;
                                         MessageBoxUtils.HCError(msg, "错误");
                                     }
                                     else if (status.Equals("COMPLETED"))
@@ -299,6 +308,7 @@ namespace AIDesktopTools.Modules.Components
                 });
             }
 
+            taskQueueThread.IsBackground = true;
             taskQueueThread.Start();
         }
 
@@ -314,7 +324,7 @@ namespace AIDesktopTools.Modules.Components
             {
                 taskQueueData.requeue_count++;
                 taskQueueData.taskStartTime = DateTime.Now;
-                this.taskQueue.Enqueue(taskQueueData);
+                lock (this.taskQueue) this.taskQueue.Enqueue(taskQueueData);
                 MessageBoxUtils.Error("出错，已重新加入队列...");
             }
             else
@@ -433,6 +443,7 @@ namespace AIDesktopTools.Modules.Components
 
         private void Img_ClearUploadPreview_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            MoreDetail.from_selected_upfile = "";
             showUploadPreview(false);
         }
     }
