@@ -178,7 +178,13 @@ namespace AIDesktopTools.Modules.Components
                 {
                     // Any status other than succeeded, completed, failed, canceled or cancelled
                     // counts as still running, including an empty status, so this branch queries
-                    // the same task again after a 2 second wait.
+                    // the same task again after a 2 second wait, until the 360 of the progress
+                    // display has passed.
+                    if (retry >= 360 / 2)
+                    {
+                        handleGenError("生成失败，请稍后重试");
+                        return;
+                    }
                     Task.Run(async () =>
                     {
                         await Task.Delay(2000);
@@ -400,6 +406,7 @@ namespace AIDesktopTools.Modules.Components
         }
         private void Img_ClearUploadPreview_Click(object sender, MouseButtonEventArgs e)
         {
+            MoreDetail.from_selected_upfile = "";
             showUploadPreview(false);
         }
 
