@@ -88,7 +88,8 @@ namespace AIDesktopTools.Modules.Components
                     {
                         if (taskQueue.Count > 0)
                         {
-                            var task = taskQueue.Dequeue();
+                            TaskQueueData task;
+                            lock (taskQueue) { task = taskQueue.Dequeue(); }
                             string task_id = task.task_id;
                             // The callback may run after the loop has already dequeued the next
                             // task; a task that is still running is re-enqueued by handleQuery, so
@@ -106,6 +107,7 @@ namespace AIDesktopTools.Modules.Components
                 });
             }
 
+            taskQueueThread.IsBackground = true;
             taskQueueThread.Start();
         }
 
@@ -132,7 +134,7 @@ namespace AIDesktopTools.Modules.Components
                 // many times.
                 if (status_str.Equals("processing") || status_str.Equals("IN_QUEUE") || status_str.Equals("IN_PROGRESS") || status_str.Equals("pending"))
                 {
-                    taskQueue.Enqueue(taskQueueData);
+                    lock (taskQueue) { taskQueue.Enqueue(taskQueueData); }
                     return;
                 }
                 else if (status_str.Equals("failed") || status_str.Equals("FAILED"))
@@ -185,7 +187,7 @@ namespace AIDesktopTools.Modules.Components
                 else
                 {
                     Trace.WriteLine($"ArchFacadeTransfer: 未知状态 '{status_str}'，继续轮询");
-                    taskQueue.Enqueue(taskQueueData);
+                    lock (taskQueue) { taskQueue.Enqueue(taskQueueData); }
                     return;
                 }
             }
@@ -195,7 +197,7 @@ namespace AIDesktopTools.Modules.Components
             if (taskQueueData.requeue_count < redownCount)
             {
                 taskQueueData.requeue_count++;
-                taskQueue.Enqueue(taskQueueData);
+                lock (taskQueue) { taskQueue.Enqueue(taskQueueData); }
                 return;
             }
             moreDetail.isAPIWorking = false;
@@ -376,7 +378,7 @@ namespace AIDesktopTools.Modules.Components
                     TaskQueueData tq = new TaskQueueData();
                     tq.task_id = task_id;
                     tq.taskStartTime = System.DateTime.Now;
-                    taskQueue.Enqueue(tq);
+                    lock (taskQueue) { taskQueue.Enqueue(tq); }
 
                 }
                 catch (Exception ex)
