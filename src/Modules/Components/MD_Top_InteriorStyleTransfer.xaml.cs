@@ -48,8 +48,8 @@ namespace AIDesktopTools.Modules.Components
         }
 
         /// <summary>
-        /// Later calls only reset the comparison view, so the API object and the polling thread are
-        /// each created once per control.
+        /// Later calls only reset the comparison view, so the API object is created once per control;
+        /// the polling thread is started here and started again by Loaded after an unload.
         /// </summary>
         public void doInit(MoreDetail moreDetail)
         {
@@ -76,7 +76,7 @@ namespace AIDesktopTools.Modules.Components
 
         /// <summary>
         /// Starts the single polling thread. Start is outside the null check, so a second call
-        /// would throw on an already started thread; doInit guarantees one call.
+        /// would throw on an already started thread; callers clear taskQueueThread before a restart.
         /// </summary>
         private void initQueue()
         {
@@ -93,8 +93,9 @@ namespace AIDesktopTools.Modules.Components
                         if (taskQueue.Count > 0)
                         {
                             // The queue is touched from this thread, the request callback and the
-                            // query callback without a lock.
-                            TaskQueueData taskQueueData = taskQueue.Dequeue();
+                            // query callback, each under a lock on it.
+                            TaskQueueData taskQueueData;
+                            lock (taskQueue) { taskQueueData = taskQueue.Dequeue(); }
                             archFacadeTransferAPI.Query(taskQueueData.task_id, (resp) =>
                             {
                                 handleQuery(taskQueueData, resp);
@@ -107,6 +108,7 @@ namespace AIDesktopTools.Modules.Components
                     }
                 });
             }
+            taskQueueThread.IsBackground = true;
             taskQueueThread.Start();
         }
 
@@ -120,7 +122,7 @@ namespace AIDesktopTools.Modules.Components
             // the queue.
             if (resp.IsError())
             {
-                taskQueue.Enqueue(taskQueueData);
+                lock (taskQueue) { taskQueue.Enqueue(taskQueueData); }
                 return;
             }
             string status = "";
@@ -134,8 +136,7 @@ namespace AIDesktopTools.Modules.Components
             if (status.Equals("succeeded"))
             {
                 string img_url = resp.GetString("msg.output");
-                // With an empty output URL the task is dropped without resetting isAPIWorking, so
-                // the run button stays busy until another path clears it.
+                // With an empty output URL the task ends and the run button and progress are reset.
                 if (!string.IsNullOrEmpty(img_url))
                 {
                     string save_path = SysUtils.GetAppRootPath() + "cache\\images";
@@ -144,6 +145,16 @@ namespace AIDesktopTools.Modules.Components
                     // cache\images\4821093375520146.png.
                     save_path += "\\" + ComUtils.GenRandNumString(16) + ".png";
                     doDownImage(taskQueueData, img_url, save_path);
+                }
+                else
+                {
+                    SysUtils.RunOnMain(() =>
+                    {
+                        moreDetail.isAPIWorking = false;
+                        moreDetail.Update_Btn_Run_Status(false);
+                        moreDetail.C_MD_MoreDetail.stopProgress();
+                        MessageBoxUtils.Error("服务器开小差了，已退还消耗积分");
+                    });
                 }
                 return;
             }
@@ -159,11 +170,18 @@ namespace AIDesktopTools.Modules.Components
                 return;
             }
             // Any other status (queued, processing, etc.) means still running: poll again later.
-            taskQueue.Enqueue(taskQueueData);
+            lock (taskQueue) { taskQueue.Enqueue(taskQueueData); }
         }
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
+            if (!taskQueueWorking && taskQueueThread != null)
+            {
+                taskQueueThread.Join();
+                taskQueueThread = null;
+                taskQueueWorking = true;
+                initQueue();
+            }
             resetCompareImage();
         }
 
@@ -488,7 +506,7 @@ namespace AIDesktopTools.Modules.Components
                     taskQueueData.taskStartTime = DateTime.Now;
 
                     // Hands the task to the polling thread; from here handleQuery drives the rest.
-                    taskQueue.Enqueue(taskQueueData);
+                    lock (taskQueue) { taskQueue.Enqueue(taskQueueData); }
                 }
                 catch (Exception ex)
                 {
@@ -507,8 +525,8 @@ namespace AIDesktopTools.Modules.Components
 
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)
         {
-            // Stops polling when the control leaves the tree; the thread is not restarted, because
-            // doInit skips initQueue on later calls.
+            // Stops polling when the control leaves the tree; Loaded starts a new thread when the
+            // control comes back.
             taskQueueWorking = false;
         }
     }
