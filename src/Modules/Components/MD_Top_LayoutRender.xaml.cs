@@ -392,6 +392,7 @@ namespace AIDesktopTools.Modules.Components
                 Img_UploadPreview.Source = ImageUtils.getImageSource(selected_upfile);
                 Img_UploadPreview.Visibility = Visibility.Visible;
                 RenderCanvas.Visibility = Visibility.Visible;
+                UpdateCanvasRect();
                 SP_Toolbar.Visibility = Visibility.Visible;
                 SP_EmptyState.Visibility = Visibility.Collapsed;
 
@@ -483,6 +484,7 @@ namespace AIDesktopTools.Modules.Components
 
         private void Img_ClearUploadPreview_Click(object sender, MouseButtonEventArgs e)
         {
+            MoreDetail.from_selected_upfile = "";
             showUploadPreview(false);
         }
 
