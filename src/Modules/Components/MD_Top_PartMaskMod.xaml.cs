@@ -330,7 +330,10 @@ namespace AIDesktopTools.Modules.Components
                     TaskQueueData taskQueueData = new TaskQueueData();
                     taskQueueData.task_id = task_id;
                     taskQueueData.taskStartTime = DateTime.Now;
-                    taskQueue.Enqueue(taskQueueData);
+                    lock (taskQueue)
+                    {
+                        taskQueue.Enqueue(taskQueueData);
+                    }
                 }
                 else
                 {
@@ -370,7 +373,11 @@ namespace AIDesktopTools.Modules.Components
                     {
                         if (taskQueue.Count > 0)
                         {
-                            TaskQueueData taskQueueData = taskQueue.Dequeue();
+                            TaskQueueData taskQueueData;
+                            lock (taskQueue)
+                            {
+                                taskQueueData = taskQueue.Dequeue();
+                            }
                             runpodPartMaskModAPI.comfy_query(taskQueueData, (ResponseData resp) =>
                             {
 
@@ -392,7 +399,10 @@ namespace AIDesktopTools.Modules.Components
                                     // end of the queue and are polled again on a later pass.
                                     if (status.Equals("IN_PROGRESS") || status.Equals("IN_QUEUE"))
                                     {
-                                        taskQueue.Enqueue(taskQueueData);
+                                        lock (taskQueue)
+                                        {
+                                            taskQueue.Enqueue(taskQueueData);
+                                        }
 
                                     }
                                     else if (status.Equals("FAILED") || status.Equals("TIMED_OUT"))
@@ -413,6 +423,8 @@ namespace AIDesktopTools.Modules.Components
                                         JArray? output = resp.GetArray("output.images");
                                         if (output == null || output.Count == 0)
                                         {
+                                            moreDetail.Update_Btn_Run_Status(false);
+                                            moreDetail.C_MD_MoreDetail.stopProgress();
                                             MessageBoxUtils.Error("服务器开小差了，已退还消耗积分");
                                             return;
                                         }
@@ -439,7 +451,10 @@ namespace AIDesktopTools.Modules.Components
                                     {
                                         taskQueueData.requeue_count++;
                                         taskQueueData.taskStartTime = DateTime.Now;
-                                        taskQueue.Enqueue(taskQueueData);
+                                        lock (taskQueue)
+                                        {
+                                            taskQueue.Enqueue(taskQueueData);
+                                        }
                                         MessageBoxUtils.Error("出错，已重新加入队列...");
                                        
                                     }
@@ -460,6 +475,7 @@ namespace AIDesktopTools.Modules.Components
                     }
                 });
             }
+            taskQueueThread.IsBackground = true;
             taskQueueThread.Start();
 
         }
@@ -506,6 +522,7 @@ namespace AIDesktopTools.Modules.Components
                     {
 
                     }
+                    gened_img_file = file_path;
                     //对比图片
                     moreDetail.C_MD_MoreDetail.setCompareImages(this.selected_upfile, file_path, this);
 
@@ -562,6 +579,7 @@ namespace AIDesktopTools.Modules.Components
 
         private void Img_ClearUploadPreview_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            MoreDetail.from_selected_upfile = "";
             showUploadPreview(false);
         }
     }
