@@ -165,6 +165,7 @@ namespace AIDesktopTools.Modules.Components
         {
             selectedImageFiles.Clear();
             selected_upfile = "";
+            MoreDetail.from_selected_upfile = "";
             UpdateImageGrid();
             // Marks the click handled so it does not also reach the preview image and open the
             // file picker beneath it.
@@ -662,8 +663,9 @@ namespace AIDesktopTools.Modules.Components
                                         var images = resp.GetArray("output.images");
                                         if (images == null || images.Count == 0)
                                         {
-                                            // A COMPLETED job with no images ends here without
-                                            // resetting the run button or progress.
+                                            // A COMPLETED job with no images ends here after
+                                            // resetting the run button and progress.
+                                            stopGen();
                                             MessageBoxUtils.Error("服务器开小差了，已退还消耗积分");
                                             return;
                                         }
@@ -708,6 +710,7 @@ namespace AIDesktopTools.Modules.Components
             }
             // Start is called on every initQueue call, so a second call would throw on an already
             // started thread; doInit only reaches this once, because isFirstInit is cleared first.
+            taskQueueThread.IsBackground = true;
             taskQueueThread.Start();
         }
 
@@ -774,15 +777,16 @@ namespace AIDesktopTools.Modules.Components
                     MessageBoxUtils.Error("请先生成");
                     return;
                 }
-                // selected_upfile is changed but selectedImageFiles is not, and
-                // showUploadPreview("") returns at once, so the preview grid keeps its old image.
+                // selectedImageFiles is reset to the new file on the UI thread, so the preview
+                // grid and the next run use it.
                 selected_upfile = e.Data.StringData;
 
                 MoreDetail.from_selected_upfile = selected_upfile;
 
                 SysUtils.RunOnMain(() =>
                 {
-                    showUploadPreview("");
+                    selectedImageFiles.Clear();
+                    showUploadPreview(selected_upfile);
                 });
             }
         }
