@@ -262,6 +262,7 @@ namespace AIDesktopTools.Modules.Components
                                             // A failed task is not re-enqueued, so polling stops
                                             // for it; the queue is then empty and the loop idles.
                                             isTaskWorking = false;
+                                            isGening = false;
                                             string error = resp.GetString("error");
                                             SysUtils.RunOnMain(() =>
                                             {
@@ -938,8 +939,7 @@ namespace AIDesktopTools.Modules.Components
             string[]? files = (string[]?)e.Data.GetData(DataFormats.FileDrop);
             if (files == null || files.Length == 0) { return; }
 
-            // The dropped path is joined to the model name by plain concatenation, so it must end
-            // with a separator for the copy to land inside it.
+            // The dropped path is combined with the model name so the copy lands inside it.
             string floder_path = files[0];
             try
             {
@@ -948,7 +948,7 @@ namespace AIDesktopTools.Modules.Components
                     MessageBoxUtils.UCError("模型文件不存在", this);
                     return;
                 }
-                string save_file = floder_path + Path.GetFileName(cur_model_file);
+                string save_file = Path.Combine(floder_path, Path.GetFileName(cur_model_file));
                 File.Copy(cur_model_file, save_file, true);
                 MessageBoxUtils.UCSuccess("已保存至：" + save_file, this);
             }
@@ -1147,6 +1147,10 @@ namespace AIDesktopTools.Modules.Components
                     if ((DateTime.Now - genStartTime).TotalSeconds > GEN_TIMEOUT_SECONDS)
                     {
                         Trace.WriteLine("⚠️ TDM_FalSamBody: 检测到超时");
+                        pollEpoch++;
+                        isTaskWorking = false;
+                        string _d;
+                        while (task_query_queue.TryDequeue(out _d)) { }
                         ResetGenState("任务超时，已自动取消");
                         return;
                     }
