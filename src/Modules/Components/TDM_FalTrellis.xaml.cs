@@ -292,6 +292,7 @@ namespace AIDesktopTools.Modules.Components
                                             else if (status.Equals("failed"))
                                             {
                                                 isTaskWorking = false;
+                                                isGening = false;
                                                 string error = resp.GetString("error");
                                                 SysUtils.RunOnMain(() =>
                                                 {
@@ -958,7 +959,7 @@ namespace AIDesktopTools.Modules.Components
                 {
                     if (File.Exists(cur_model_file))
                     {
-                        string targetFile = dragFile + Path.GetFileName(cur_model_file);
+                        string targetFile = Path.Combine(dragFile, Path.GetFileName(cur_model_file));
                         File.Copy(cur_model_file, targetFile, true);
                         MessageBoxUtils.UCSuccess(LanguageManager.GetString("ThreeD_Trellis_SavedTo") + targetFile, this);
                     }
@@ -1158,11 +1159,14 @@ namespace AIDesktopTools.Modules.Components
                     // 检查超时
                     var elapsed = (DateTime.Now - genStartTime).TotalSeconds;
                     // This 300-second limit counts from startProgressTimer and is separate from
-                    // the 600-second poll limit in the query thread. It resets only the progress
-                    // state; it does not clear the poll queue.
+                    // the 600-second poll limit in the query thread. It also stops polling, so a
+                    // late result cannot reopen the view after the reset.
                     if (elapsed > GEN_TIMEOUT_SECONDS)
                     {
                         Trace.WriteLine($"⚠️ TDM_FalTrellis: 检测到超时");
+                        pollEpoch++;
+                        isTaskWorking = false;
+                        while (task_query_queue.TryDequeue(out _)) { }
                         ResetGenState(LanguageManager.GetString("ThreeD_Trellis_Timeout"));
                         return;
                     }
