@@ -127,6 +127,7 @@ namespace AIDesktopTools.Modules.Components
                                 // its result. Draining the queue stops the timed-out id from being
                                 // polled again.
                                 isTaskWorking = false;
+                                isGening = false;
                                 pollEpoch++;
                                 while (task_query_queue.TryDequeue(out _)) { }
                                 last_id = "";
@@ -263,6 +264,7 @@ namespace AIDesktopTools.Modules.Components
                                     {
                                         // 任务失败 - 重置状态
                                         isTaskWorking = false;
+                                        isGening = false;
                                         // Runs on the query callback's thread. toggleGeningView
                                         // and updateParentBtn marshal to the dispatcher
                                         // themselves.
