@@ -300,6 +300,7 @@ namespace AIDesktopTools.Modules.Components
                                         else if (status.Equals("failed"))
                                         {
                                             isTaskWorking = false;
+                                            isGening = false;
                                             string error = resp.GetString("error");
                                             SysUtils.RunOnMain(() =>
                                             {
@@ -1144,6 +1145,9 @@ namespace AIDesktopTools.Modules.Components
                     if ((DateTime.Now - genStartTime).TotalSeconds > GEN_TIMEOUT_SECONDS)
                     {
                         System.Diagnostics.Trace.WriteLine($"⚠️ TDM_HunyuanTurbo: 检测到超时");
+                        pollEpoch++;
+                        isTaskWorking = false;
+                        while (task_query_queue.TryDequeue(out _)) { }
                         ResetGenState(LanguageManager.GetString("ThreeD_Trellis_Timeout"));
                         return;
                     }
