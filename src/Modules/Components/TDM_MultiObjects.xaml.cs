@@ -277,6 +277,7 @@ namespace AIDesktopTools.Modules.Components
                                         else if ("failed".Equals(status))
                                         {
                                             isTaskWorking = false;
+                                            isGening = false;
                                             string error = resp.GetString("error");
                                             SysUtils.RunOnMain(() =>
                                             {
@@ -630,6 +631,7 @@ namespace AIDesktopTools.Modules.Components
                 {
                     cur_model_file = threeDModel.historyModelItem.FilePath;
                     cur_model_url = "";
+                    multiObjectsJson = "";
                     if (!string.IsNullOrEmpty(threeDModel.historyModelItem.PreviewImagePath)
                         && File.Exists(threeDModel.historyModelItem.PreviewImagePath))
                     {
@@ -1459,6 +1461,8 @@ namespace AIDesktopTools.Modules.Components
                     if (totalElapsed > GEN_TIMEOUT_SECONDS)
                     {
                         System.Diagnostics.Trace.WriteLine("TDM_MultiObjects: 检测到超时");
+                        pollEpoch++;
+                        isTaskWorking = false;
                         ResetGenState(L("ThreeD_Multi_Timeout", "任务超时，已自动取消"));
                         return;
                     }
