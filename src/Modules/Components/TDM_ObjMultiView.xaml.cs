@@ -100,7 +100,7 @@ namespace AIDesktopTools.Modules.Components
             // not been started yet and stopGen is not called.
             if (!File.Exists(selected_upfile))
             {
-                threeDModel.updateBtn_GenModel(false);
+                threeDModel.updateBtn_GenModel(true);
                 MessageBoxUtils.Error("请先选择图片", null);
                 return;
             }
