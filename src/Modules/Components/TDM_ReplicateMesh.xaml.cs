@@ -73,9 +73,9 @@ namespace AIDesktopTools.Modules.Components
                         MessageBoxUtils.UCError("模型文件不存在", this);
                         return;
                     }
-                    // The drop target path is joined to the file name by plain concatenation, so
-                    // it is expected to end with a separator.
-                    string target_file = path + Path.GetFileName(cur_model_file);
+                    // The drop target path is joined to the file name with Path.Combine, so
+                    // a separator is added when the path does not end with one.
+                    string target_file = Path.Combine(path, Path.GetFileName(cur_model_file));
                     File.Copy(cur_model_file, target_file, true);
                     MessageBoxUtils.UCError("已保存至：" + target_file, this);
                 }
@@ -153,6 +153,7 @@ namespace AIDesktopTools.Modules.Components
                                     // overwrite the cancel logs.
                                     if (isCancelingTask)
                                     {
+                                        isTaskWorking = false;
                                         return;
                                     }
                                     if (!resp.IsError())
@@ -224,6 +225,7 @@ namespace AIDesktopTools.Modules.Components
                                         else if (status.Equals("failed") || status.Equals("canceled"))
                                         {
                                             isTaskWorking = false;
+                                            isGening = false;
                                             toggleGeningView(false);
                                             updateParentBtn();
                                             MessageBoxUtils.UCError("失败：" + resp.GetString("error"), this);
@@ -231,6 +233,7 @@ namespace AIDesktopTools.Modules.Components
                                         else if (status.Equals("404"))
                                         {
                                             isTaskWorking = false;
+                                            isGening = false;
                                             toggleGeningView(false);
                                             updateParentBtn();
 
@@ -243,6 +246,7 @@ namespace AIDesktopTools.Modules.Components
                                         // re-queuing it; the parent's generate button is
                                         // re-enabled.
                                         isTaskWorking = false;
+                                        isGening = false;
                                         updateParentBtn();
                                         toggleGeningView(false);
                                     }
@@ -598,6 +602,10 @@ namespace AIDesktopTools.Modules.Components
                         }))
                         {
                             abortGening();
+                        }
+                        else
+                        {
+                            isCancelingTask = false;
                         }
                     });
                 }
