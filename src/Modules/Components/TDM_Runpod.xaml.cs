@@ -90,6 +90,7 @@ namespace AIDesktopTools.Modules.Components
             {
                 return;
             }
+            isFirstInit = false;
 
             this.threeDModel = threeDModel;
             runpodAPI = new RunpodAPI(); 
@@ -220,14 +221,23 @@ namespace AIDesktopTools.Modules.Components
                                         else if (status.Equals("FAILED")) // 任务失败，消除进度条与等待文字
                                         {
                                             isTaskWorking = false;
+                                            isGening = false;
                                             toggleGeningView(false);
                                             updateParentBtn();
                                             MessageBoxUtils.UCError("失败：" + resp.GetString("error"), this);
+                                        }
+                                        else
+                                        {
+                                            isTaskWorking = false;
+                                            isGening = false;
+                                            toggleGeningView(false);
+                                            updateParentBtn();
                                         }
                                     }
                                     else
                                     {
                                         isTaskWorking = false;
+                                        isGening = false;
                                         updateParentBtn();
                                         toggleGeningView(false);
                                     }
