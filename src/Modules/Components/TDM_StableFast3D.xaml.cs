@@ -377,6 +377,7 @@ namespace AIDesktopTools.Modules.Components
             if(download_cur_count >= download_retry_count)
             {
                 download_cur_count = 0;
+                toggleGeningView(false);
                 MessageBoxUtils.UCError("已尝试多次下载均失败，请稍后重试", this);
                 return;
             }
@@ -478,10 +479,9 @@ namespace AIDesktopTools.Modules.Components
                     MessageBoxUtils.UCError("模型文件不存在", this);
                     return;
                 }
-                // The file name is appended directly to the dropped path with no separator added,
-                // so a drop target ending in a backslash yields "folder\\name.glb"; an existing
-                // file there is overwritten.
-                string save_path = selected_path + Path.GetFileName(cur_model_file);
+                // The model is copied into the dropped folder; an existing file there is
+                // overwritten.
+                string save_path = Path.Combine(selected_path, Path.GetFileName(cur_model_file));
                 File.Copy(cur_model_file, save_path, true);
                 MessageBoxUtils.UCSuccess("已保存至：" + save_path, this);
             }
