@@ -66,11 +66,12 @@ namespace AIDesktopTools.Modules.Components
 
         /// <summary>
         /// Filled from the UI thread and drained by the query thread with no lock. A task id is put
-        /// back after every unfinished or failed poll, so one id keeps cycling until its model
-        /// downloads.
+        /// back after every unfinished poll, so one id keeps cycling until its model downloads or
+        /// the task ends without success.
         /// </summary>
         Queue<string> task_query_queue = new Queue<string>();
         Thread taskQueryThread;
+        ThreadStart taskQueryLoop;
         bool taskQueryThreadWoring = false;
         bool isGening = false;
         bool isFirstInit = true;
@@ -124,9 +125,9 @@ namespace AIDesktopTools.Modules.Components
             // 任务处理线程
             if (taskQueryThread == null)
             {
-                // The thread is created here but started only when the first task is created in
+                // The thread is created here but started only when a task is created in
                 // doGenModel.
-                taskQueryThread = new Thread(() =>
+                taskQueryThread = new Thread(taskQueryLoop = () =>
                 {
                     try
                     {
@@ -216,6 +217,12 @@ namespace AIDesktopTools.Modules.Components
                                                 }
                                             });
                                         }
+                                        else if (resp.GetString("data.status").Equals("failed") || resp.GetString("data.status").Equals("cancelled"))
+                                        {
+                                            isGening = false;
+                                            updateParentBtn();
+                                            MessageBoxUtils.UCError(resp.GetString("data.status"), this);
+                                        }
                                         else
                                         {
                                             // The task is still running, so it goes back in the
@@ -236,7 +243,7 @@ namespace AIDesktopTools.Modules.Components
                                     else
                                     {
                                         MessageBoxUtils.UCError(resp.GetString("msg"), this);
-                                        task_query_queue.Enqueue(task_id);
+                                        isGening = false;
                                         isTaskWorking = false;
                                         updateParentBtn();
                                     }
@@ -485,9 +492,8 @@ namespace AIDesktopTools.Modules.Components
                         MessageBoxUtils.UCError("模型文件不存在", this);
                         return;
                     }
-                    // The drop target path is joined to the file name by plain concatenation, with
-                    // no separator added.
-                    string newPath = file_path + Path.GetFileName(cur_model_file);
+                    // The drop target folder is joined to the file name with Path.Combine.
+                    string newPath = Path.Combine(file_path, Path.GetFileName(cur_model_file));
 
                     File.Copy(cur_model_file, newPath, true);
                     MessageBoxUtils.UCError("已保存至：" + newPath, this);
@@ -508,8 +514,7 @@ namespace AIDesktopTools.Modules.Components
         // 反激活窗口
         public void deactive()
         {
-            // Stops the polling loop. A thread that has ended cannot be started again, so
-            // generating after deactive will not resume polling.
+            // Stops the polling loop. Generating after deactive starts a new polling thread.
             taskQueryThreadWoring = false;
             dragTimer?.Stop();
 
@@ -585,10 +590,15 @@ namespace AIDesktopTools.Modules.Components
                             string task_id = resp2.GetString("data.task_id");
                             task_query_queue.Enqueue(task_id);
 
+                            taskQueryThreadWoring = true;
                             if (!taskQueryThread.IsAlive)
                             {
-                                // Starts the thread only on the first task. Later tasks are picked
-                                // up by the loop that is already running.
+                                // Starts the thread when it is not running, creating a new one if the
+                                // previous loop has ended. Later tasks are picked up by the running loop.
+                                if (taskQueryThread.ThreadState != System.Threading.ThreadState.Unstarted)
+                                {
+                                    taskQueryThread = new Thread(taskQueryLoop);
+                                }
                                 taskQueryThread.Start();
                             }
                         }
