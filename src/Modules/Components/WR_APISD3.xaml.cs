@@ -428,7 +428,11 @@ namespace AIDesktopTools.Modules.Components
             // tagged with gen_type. This happens even if buildRequestForm returns false.
             var config_path = image_path + ".ini";
             var json = new JObject();
+            var used_seed = TB_Seed.Text;
             buildRequestForm(ref json);
+            json.Remove("key");
+            json["seed"] = used_seed;
+            TB_Seed.Text = used_seed;
             json["gen_type"] = "API-SD3";
             File.WriteAllText(config_path, json.ToString());
         }
