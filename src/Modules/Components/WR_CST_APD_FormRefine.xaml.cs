@@ -301,9 +301,13 @@ namespace AIDesktopTools.Modules.Components
                 {
                     while (taskQueueWorking)
                     {
-                        if (taskQueue.Count > 0)
+                        TaskQueueData taskQueueData = null;
+                        lock (taskQueue)
                         {
-                            TaskQueueData taskQueueData = taskQueue.Dequeue();
+                            if (taskQueue.Count > 0) taskQueueData = taskQueue.Dequeue();
+                        }
+                        if (taskQueueData != null)
+                        {
                             // Routing by renderType: "style" goes to the facade-transfer API.
                             // "interior_pro" and "banana_pro" both go to the Nano Banana Pro API.
                             // "interior2.0" goes to the 3D-details API. Anything else falls
@@ -356,7 +360,7 @@ namespace AIDesktopTools.Modules.Components
                 if (status.Equals("IN_PROGRESS") || status.Equals("IN_QUEUE"))
                 {
                     // 加入队列
-                    taskQueue.Enqueue(taskQueueData);
+                    lock (taskQueue) taskQueue.Enqueue(taskQueueData);
                 }
                 // 请求失败
                 else if (status.Equals("FAILED") || status.Equals("TIMED_OUT"))
@@ -369,7 +373,7 @@ namespace AIDesktopTools.Modules.Components
                     msg = msg.Length == 0 ? resp.GetString("error") : msg;
 
                     MessageBoxUtils.Error(msg);
-                    curGenNums--;
+                    Interlocked.Decrement(ref curGenNums);
                     if (curGenNums <= 0)
                     {
                         wr_CloudService_Arch.isGening = false;
@@ -384,6 +388,11 @@ namespace AIDesktopTools.Modules.Components
                     if (output_images == null || output_images.Count == 0)
                     {
                         MessageBoxUtils.Error("服务器开小差了，已退还消耗积分");
+                        Interlocked.Decrement(ref curGenNums);
+                        if (curGenNums <= 0)
+                        {
+                            wr_CloudService_Arch.isGening = false;
+                        }
                         return;
                     }
 
@@ -416,12 +425,12 @@ namespace AIDesktopTools.Modules.Components
                     // retry.
                     taskQueueData.taskStartTime = DateTime.Now;
                     // 加入队列
-                    taskQueue.Enqueue(taskQueueData);
+                    lock (taskQueue) taskQueue.Enqueue(taskQueueData);
                     MessageBoxUtils.Error("出错，已重新加入队列...");
                 }
                 else
                 {
-                    curGenNums--;
+                    Interlocked.Decrement(ref curGenNums);
                     wr_CloudService_Arch.incParentSimProgressVal();
                     if (curGenNums <= 0)
                     {
@@ -443,7 +452,7 @@ namespace AIDesktopTools.Modules.Components
                 if (status.Equals("processing") || status.Equals("starting"))
                 {
                     // 加入队列
-                    taskQueue.Enqueue(taskQueueData);
+                    lock (taskQueue) taskQueue.Enqueue(taskQueueData);
                 }
                 // 请求失败
                 else if (status.Equals("failed") || status.Equals("canceled"))
@@ -454,7 +463,7 @@ namespace AIDesktopTools.Modules.Components
                     msg = string.IsNullOrEmpty(msg) ? resp.GetString("msg.message") : msg;
 
                     MessageBoxUtils.Error(msg);
-                    curGenNums--;
+                    Interlocked.Decrement(ref curGenNums);
                     if (curGenNums <= 0)
                     {
                         wr_CloudService_Arch.isGening = false;
@@ -469,6 +478,11 @@ namespace AIDesktopTools.Modules.Components
                     if (string.IsNullOrEmpty(img_url))
                     {
                         MessageBoxUtils.Error("服务器开小差了，已退还消耗积分");
+                        Interlocked.Decrement(ref curGenNums);
+                        if (curGenNums <= 0)
+                        {
+                            wr_CloudService_Arch.isGening = false;
+                        }
                         return;
                     }
 
@@ -488,12 +502,12 @@ namespace AIDesktopTools.Modules.Components
                     taskQueueData.requeue_count++;
 
                     // 加入队列
-                    taskQueue.Enqueue(taskQueueData);
+                    lock (taskQueue) taskQueue.Enqueue(taskQueueData);
                     MessageBoxUtils.Error("出错，已重新加入队列...");
                 }
                 else
                 {
-                    curGenNums--;
+                    Interlocked.Decrement(ref curGenNums);
                     wr_CloudService_Arch.incParentSimProgressVal();
                     if (curGenNums <= 0)
                     {
@@ -532,22 +546,25 @@ namespace AIDesktopTools.Modules.Components
             {
                 if (!resp2.IsError(null))
                 {
-                    wr_CloudService_Arch.windowRender.SetPreviewImageFromPath(file_path);
-                    wr_CloudService_Arch.windowRender.doSaveImage(false);
-                    // Interlocked is used because download callbacks for a batch can finish on
-                    // different threads. curGenNums reaching 0 is what ends the batch.
-                    Interlocked.Decrement(ref curGenNums);
-                    // While the only entry is the boot_bg2 placeholder, it is removed before the
-                    // first real render is added, so the placeholder never sits beside results.
-                    if (wr_CloudService_Arch.windowRender.CloudGenImages.Count == 1 && wr_CloudService_Arch.windowRender.CloudGenImages.Contains(ThemeUtils.getBitmapPath("boot_bg2")))
+                    SysUtils.RunOnMain(() =>
                     {
-                        wr_CloudService_Arch.windowRender.CloudGenImages.Clear();
-                    }
-                    wr_CloudService_Arch.windowRender.CloudGenImages.Add(file_path);
-                    if (curGenNums <= 0)
-                    {
-                        wr_CloudService_Arch.isGening = false;
-                    }
+                        wr_CloudService_Arch.windowRender.SetPreviewImageFromPath(file_path);
+                        wr_CloudService_Arch.windowRender.doSaveImage(false);
+                        // Interlocked is used because download callbacks for a batch can finish on
+                        // different threads. curGenNums reaching 0 is what ends the batch.
+                        Interlocked.Decrement(ref curGenNums);
+                        // While the only entry is the boot_bg2 placeholder, it is removed before the
+                        // first real render is added, so the placeholder never sits beside results.
+                        if (wr_CloudService_Arch.windowRender.CloudGenImages.Count == 1 && wr_CloudService_Arch.windowRender.CloudGenImages.Contains(ThemeUtils.getBitmapPath("boot_bg2")))
+                        {
+                            wr_CloudService_Arch.windowRender.CloudGenImages.Clear();
+                        }
+                        wr_CloudService_Arch.windowRender.CloudGenImages.Add(file_path);
+                        if (curGenNums <= 0)
+                        {
+                            wr_CloudService_Arch.isGening = false;
+                        }
+                    });
                 }
                 else
                 {
@@ -718,6 +735,7 @@ namespace AIDesktopTools.Modules.Components
 
             // Results are cleared only when nothing is running, so starting again mid-run appends
             // to the current set.
+            bool wasGening = wr_CloudService_Arch.isGening;
             if (!wr_CloudService_Arch.isGening)
             {
                 curGenNums = genNums;
@@ -737,6 +755,7 @@ namespace AIDesktopTools.Modules.Components
             if (wr_CloudService_Arch.curCloudExampleItem.Name.Equals(CloudExampleMaps.Pub))
             {
                 MessageBoxUtils.Info(LanguageManager.GetString("Cloud_StyleComingSoon"));
+                wr_CloudService_Arch.isGening = wasGening;
                 return false;
             }
 
@@ -744,6 +763,7 @@ namespace AIDesktopTools.Modules.Components
             if (!File.Exists(constraint_image))
             {
                 MessageBoxUtils.Error(LanguageManager.GetString("Cloud_SelectConstraintImage"));
+                wr_CloudService_Arch.isGening = wasGening;
                 return false;
             }
             //压缩图片
@@ -767,6 +787,7 @@ namespace AIDesktopTools.Modules.Components
                 if (!File.Exists(ref_image))
                 {
                     MessageBoxUtils.Error(LanguageManager.GetString("Cloud_SelectRefImage"));
+                    wr_CloudService_Arch.isGening = wasGening;
                     return false;
                 }
                 //压缩图片
@@ -840,7 +861,7 @@ namespace AIDesktopTools.Modules.Components
                         data.AddExtraData("example_type", wr_CloudService_Arch.curCloudExampleItem.Name);
                         data.AddExtraData("cloud_service_type", wr_CloudService_Arch.cloud_service_type);
                         // 添加任务到队列
-                        taskQueue.Enqueue(data);
+                        lock (taskQueue) taskQueue.Enqueue(data);
 
                     }
                     else
@@ -1039,7 +1060,7 @@ namespace AIDesktopTools.Modules.Components
                 data.taskStartTime = DateTime.Now;
                 data.AddExtraData("example_type", wr_CloudService_Arch.curCloudExampleItem.Name);
                 data.AddExtraData("cloud_service_type", wr_CloudService_Arch.cloud_service_type);
-                taskQueue.Enqueue(data);
+                lock (taskQueue) taskQueue.Enqueue(data);
             }
             else
             {
@@ -1170,6 +1191,7 @@ namespace AIDesktopTools.Modules.Components
 
             // The API is chosen with the same conditions as the mode above, so the request and the
             // endpoint stay paired.
+            string submittedEngine = baimoRenderEngine;
             if (enableRefImage)
             {
                 archFacadeTransferAPI.facadeTransfer(dataToPost, (resp) =>
@@ -1182,7 +1204,7 @@ namespace AIDesktopTools.Modules.Components
                 nanoBananaProAPI.resetQueryCount();
                 nanoBananaProAPI.predictions(dataToPost, (resp) =>
                 {
-                    handleBaimoPredictionsResp(resp, false);
+                    handleBaimoPredictionsResp(resp, false, submittedEngine);
                 });
             }
             else
@@ -1190,27 +1212,27 @@ namespace AIDesktopTools.Modules.Components
                 arch3DDetailsAPI.ResetQueryCount();
                 arch3DDetailsAPI.Predictions(dataToPost, (resp) =>
                 {
-                    handleBaimoPredictionsResp(resp, false);
+                    handleBaimoPredictionsResp(resp, false, submittedEngine);
                 });
             }
 
             return true;
         }
 
-        private void handleBaimoPredictionsResp(ResponseData resp, bool isStyle)
+        private void handleBaimoPredictionsResp(ResponseData resp, bool isStyle, string engine = null)
         {
             if (!resp.IsError(resp2 => resp2.GetInt("code") == 0))
             {
                 string task_id = resp.GetString("msg.id");
                 TaskQueueData data = new TaskQueueData();
                 data.task_id = task_id;
-                // renderType is read when the response arrives. If the engine combo changed in
-                // between, polling follows the new value.
-                data.renderType = isStyle ? "style" : baimoRenderEngine;
+                // renderType is the engine the request was sent with, even if the engine combo
+                // changed in between.
+                data.renderType = isStyle ? "style" : engine;
                 data.taskStartTime = DateTime.Now;
                 data.AddExtraData("example_type", wr_CloudService_Arch.curCloudExampleItem.Name);
                 data.AddExtraData("cloud_service_type", wr_CloudService_Arch.cloud_service_type);
-                taskQueue.Enqueue(data);
+                lock (taskQueue) taskQueue.Enqueue(data);
             }
             else
             {
