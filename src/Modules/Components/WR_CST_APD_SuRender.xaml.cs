@@ -116,7 +116,8 @@ namespace AIDesktopTools.Modules.Components
                     {
                         if (this.taskQueue.Count > 0)
                         {
-                            TaskQueueData taskQueueData = this.taskQueue.Dequeue();
+                            TaskQueueData taskQueueData;
+                            lock (this.taskQueue) { taskQueueData = this.taskQueue.Dequeue(); }
                             // The render type picks which API polls the job. It must match the
                             // mode that submitted the job, and any other value drops the job
                             // silently.
@@ -168,7 +169,7 @@ namespace AIDesktopTools.Modules.Components
                 // both stages are polled until they settle.
                 if (status.Equals("processing")|| upscale_status.Equals("processing"))
                 {
-                    this.taskQueue.Enqueue(taskQueueData);
+                    lock (this.taskQueue) { this.taskQueue.Enqueue(taskQueueData); }
                 }
                 else if (status.Equals("failed"))
                 {
@@ -176,7 +177,7 @@ namespace AIDesktopTools.Modules.Components
                     String error = resp.GetString("msg.error");
                     error = error.Length == 0 ? resp.GetString("msg.error") : error;
                     MessageBoxUtils.Error(error);
-                    curGenNums -= 1;
+                    Interlocked.Decrement(ref curGenNums);
                     if (curGenNums <= 0)
                     {
                         this.wr_CloudService_Arch.isGening = false;
@@ -189,6 +190,10 @@ namespace AIDesktopTools.Modules.Components
                     if (img_url == null || img_url.Length == 0)
                     {
                         MessageBoxUtils.Error("服务器开小差了，已退还消耗积分");
+                        if (Interlocked.Decrement(ref curGenNums) <= 0)
+                        {
+                            this.wr_CloudService_Arch.isGening = false;
+                        }
                         return;
                     }
                     String cur_img_url = img_url;
@@ -217,12 +222,15 @@ namespace AIDesktopTools.Modules.Components
                     var exp_step_cost = wr_CloudService_Arch.windowRender.sim_progress_step_cur * cost;
                     wr_CloudService_Arch.windowRender.sim_progress_sim_cur -= exp_step_cost * 0.002;
                     taskQueueData.taskStartTime = DateTime.Now;
-                    this.taskQueue.Enqueue(taskQueueData);
+                    lock (this.taskQueue) { this.taskQueue.Enqueue(taskQueueData); }
                     MessageBoxUtils.Error("出错，已重新加入队列...");
                 }
                 else
                 {
-                    curGenNums += 1;
+                    if (Interlocked.Decrement(ref curGenNums) <= 0)
+                    {
+                        this.wr_CloudService_Arch.isGening = false;
+                    }
                     wr_CloudService_Arch.incParentSimProgressVal();
                 }
             }
@@ -238,22 +246,25 @@ namespace AIDesktopTools.Modules.Components
             {
                 if (!resp2.IsError(null))
                 {
-                    wr_CloudService_Arch.windowRender.SetPreviewImageFromPath(file_path);
-                    wr_CloudService_Arch.windowRender.doSaveImage(false);
-                    // Decrements atomically, because download callbacks for several jobs in a
-                    // batch can finish close together.
-                    Interlocked.Decrement(ref curGenNums);
-                    // The gallery starts with the boot_bg2 placeholder. The placeholder is removed
-                    // only when it is the sole entry, so it never lingers beside real results.
-                    if (wr_CloudService_Arch.windowRender.CloudGenImages.Count == 1 && wr_CloudService_Arch.windowRender.CloudGenImages.Contains(ThemeUtils.getBitmapPath("boot_bg2")))
+                    SysUtils.RunOnMain(() =>
                     {
-                        wr_CloudService_Arch.windowRender.CloudGenImages.Clear();
-                    }
-                    wr_CloudService_Arch.windowRender.CloudGenImages.Add(file_path);
-                    if (curGenNums <= 0)
-                    {
-                        this.wr_CloudService_Arch.isGening = false;
-                    }
+                        wr_CloudService_Arch.windowRender.SetPreviewImageFromPath(file_path);
+                        wr_CloudService_Arch.windowRender.doSaveImage(false);
+                        // Decrements atomically, because download callbacks for several jobs in a
+                        // batch can finish close together.
+                        Interlocked.Decrement(ref curGenNums);
+                        // The gallery starts with the boot_bg2 placeholder. The placeholder is removed
+                        // only when it is the sole entry, so it never lingers beside real results.
+                        if (wr_CloudService_Arch.windowRender.CloudGenImages.Count == 1 && wr_CloudService_Arch.windowRender.CloudGenImages.Contains(ThemeUtils.getBitmapPath("boot_bg2")))
+                        {
+                            wr_CloudService_Arch.windowRender.CloudGenImages.Clear();
+                        }
+                        wr_CloudService_Arch.windowRender.CloudGenImages.Add(file_path);
+                        if (curGenNums <= 0)
+                        {
+                            this.wr_CloudService_Arch.isGening = false;
+                        }
+                    });
                 }
                 else
                 {
@@ -371,6 +382,7 @@ namespace AIDesktopTools.Modules.Components
         {
             // The batch counter and gallery are reset only when no batch is running. Starting
             // while jobs are still in flight keeps their outstanding count.
+            bool wasGening = this.wr_CloudService_Arch.isGening;
             if (!this.wr_CloudService_Arch.isGening)
             {
                 this.curGenNums = this.genNums;
@@ -386,6 +398,7 @@ namespace AIDesktopTools.Modules.Components
             if (this.wr_CloudService_Arch.curCloudExampleItem.Name.Equals(CloudExampleMaps.Pub))
             {
                 MessageBoxUtils.Info(LanguageManager.GetString("Cloud_StyleComingSoon"));
+                this.wr_CloudService_Arch.isGening = wasGening;
                 return false;
             }
             config["example_type"] = this.wr_CloudService_Arch.curCloudExampleItem.Name;
@@ -393,6 +406,7 @@ namespace AIDesktopTools.Modules.Components
             if (!File.Exists(constraint_image))
             {
                 MessageBoxUtils.Error(LanguageManager.GetString("Cloud_SelectConstraintImage"));
+                this.wr_CloudService_Arch.isGening = wasGening;
                 return false;
             }
             //保存为临时文件
@@ -489,7 +503,7 @@ namespace AIDesktopTools.Modules.Components
                 taskQueueData.taskStartTime = DateTime.Now;
                 taskQueueData.AddExtraData("example_type", this.wr_CloudService_Arch.curCloudExampleItem.Name);
                 taskQueueData.AddExtraData("cloud_service_type", this.wr_CloudService_Arch.cloud_service_type);
-                this.taskQueue.Enqueue(taskQueueData);
+                lock (this.taskQueue) { this.taskQueue.Enqueue(taskQueueData); }
             }
             else
             {
