@@ -158,7 +158,9 @@ namespace AIDesktopTools.Modules.Components
                     {
                         if (taskQueue.Count > 0)
                         {
-                            TaskQueueData task_id = taskQueue.Dequeue();
+                            TaskQueueData task_id;
+                            lock (taskQueue)
+                                task_id = taskQueue.Dequeue();
                             runpodAPI.comfy_query(task_id, new ResponseEvent((resp) =>
                             {
                                 if (!resp.IsError((resp2) => resp2.GetInt("code") == 0))
@@ -172,7 +174,8 @@ namespace AIDesktopTools.Modules.Components
                                     // tasks are polled in turn.
                                     if (status.Equals("IN_PROGRESS") || status.Equals("IN_QUEUE"))
                                     {
-                                        taskQueue.Enqueue(task_id);
+                                        lock (taskQueue)
+                                            taskQueue.Enqueue(task_id);
                                         return;
                                     }
                                     else if (status.Equals("FAILED") || status.Equals("TIMED_OUT"))
@@ -186,8 +189,7 @@ namespace AIDesktopTools.Modules.Components
                                         // The batch counts as finished once every requested image
                                         // has either succeeded or failed. isGening is cleared only
                                         // then.
-                                        curGenNums -= 1;
-                                        if (curGenNums <= 0)
+                                        if (Interlocked.Decrement(ref curGenNums) <= 0)
                                         {
                                             wr_CloudService.isGening = false;
                                         }
@@ -200,7 +202,8 @@ namespace AIDesktopTools.Modules.Components
                                         if (images == null || images.Count == 0)
                                         {
                                             MessageBoxUtils.Error(LanguageManager.GetString("Cloud_ServerBusy"));
-
+                                            if (Interlocked.Decrement(ref curGenNums) <= 0)
+                                                wr_CloudService.isGening = false;
                                             return;
                                         }
 
@@ -235,12 +238,14 @@ namespace AIDesktopTools.Modules.Components
 
                                         wr_CloudService.windowRender.sim_progress_sim_cur -= uvalue * 0.002;
                                         task_id.taskStartTime = DateTime.Now;
-                                        taskQueue.Enqueue(task_id);
+                                        lock (taskQueue)
+                                            taskQueue.Enqueue(task_id);
 
                                         MessageBoxUtils.Error(LanguageManager.GetString("Cloud_ErrorRequeue"));
                                         return;
                                     }
-                                    curGenNums--;
+                                    if (Interlocked.Decrement(ref curGenNums) <= 0)
+                                        wr_CloudService.isGening = false;
                                     wr_CloudService.incParentSimProgressVal();
                                 }
 
@@ -265,25 +270,28 @@ namespace AIDesktopTools.Modules.Components
             {
                 if (!resp2.IsError())
                 {
-                    wr_CloudService.windowRender.SetPreviewImageFromPath(file_path);
-                    wr_CloudService.windowRender.doSaveImage(false);
-
-                    // Interlocked is used because this callback runs off the UI thread, and other
-                    // callbacks also decrement curGenNums.
-                    Interlocked.Decrement(ref curGenNums);
-
-                    // The gallery may hold only the boot_bg2 placeholder. It is removed before the
-                    // first real result is added, so the placeholder never sits beside generated
-                    // images.
-                    if (wr_CloudService.windowRender.CloudGenImages.Count == 1 && wr_CloudService.windowRender.CloudGenImages.Contains(ThemeUtils.getBitmapPath("boot_bg2")))
+                    SysUtils.RunOnMain(() =>
                     {
-                        wr_CloudService.windowRender.CloudGenImages.Clear();
-                    }
-                    wr_CloudService.windowRender.CloudGenImages.Add(file_path);
-                    if (curGenNums <= 0)
-                    {
-                        wr_CloudService.isGening = false;
-                    }
+                        wr_CloudService.windowRender.SetPreviewImageFromPath(file_path);
+                        wr_CloudService.windowRender.doSaveImage(false);
+
+                        // Interlocked is used because other callbacks on other threads also
+                        // decrement curGenNums.
+                        Interlocked.Decrement(ref curGenNums);
+
+                        // The gallery may hold only the boot_bg2 placeholder. It is removed before the
+                        // first real result is added, so the placeholder never sits beside generated
+                        // images.
+                        if (wr_CloudService.windowRender.CloudGenImages.Count == 1 && wr_CloudService.windowRender.CloudGenImages.Contains(ThemeUtils.getBitmapPath("boot_bg2")))
+                        {
+                            wr_CloudService.windowRender.CloudGenImages.Clear();
+                        }
+                        wr_CloudService.windowRender.CloudGenImages.Add(file_path);
+                        if (curGenNums <= 0)
+                        {
+                            wr_CloudService.isGening = false;
+                        }
+                    });
                 }
                 else
                 {
@@ -653,6 +661,7 @@ namespace AIDesktopTools.Modules.Components
         {
             // Counters and the gallery are reset only when no generation is running. A call made
             // during a run keeps the current batch state.
+            bool wasGening = wr_CloudService.isGening;
             if (!wr_CloudService.isGening)
             {
                 curGenNums = genNums;
@@ -667,6 +676,7 @@ namespace AIDesktopTools.Modules.Components
             if (wr_CloudService.curCloudExampleItem.Name.Equals(CloudExampleMaps.Pub))
             {
                 MessageBoxUtils.Info(LanguageManager.GetString("Cloud_StyleComingSoon"));
+                wr_CloudService.isGening = wasGening;
                 return false;
             }
 
@@ -675,11 +685,17 @@ namespace AIDesktopTools.Modules.Components
             // 毛坯空房设计模式：走 HouseRenew 服务
             if (curExampleName.Equals(CloudExampleMaps.MaoPi) || curExampleName.Equals(CloudExampleMaps.EmptyRoomNSoftDesign))
             {
-                return doGenMaoPi(action);
+                bool maoPiStarted = doGenMaoPi(action);
+                if (!maoPiStarted)
+                    wr_CloudService.isGening = wasGening;
+                return maoPiStarted;
             }
 
             // 其他模式：走正常的 Runpod 方式
-            return doGenRunpod(action);
+            bool runpodStarted = doGenRunpod(action);
+            if (!runpodStarted)
+                wr_CloudService.isGening = wasGening;
+            return runpodStarted;
         }
 
         private bool doGenMaoPi(Action action = null)
@@ -1094,7 +1110,8 @@ namespace AIDesktopTools.Modules.Components
                         task.AddExtraData("cloud_service_type", wr_CloudService.cloud_service_type);
                         // The example and service type are captured at submit time, so switching
                         // mode during polling does not change them for this task.
-                        taskQueue.Enqueue(task);
+                        lock (taskQueue)
+                            taskQueue.Enqueue(task);
                     }
                     else
                     {
