@@ -139,9 +139,13 @@ namespace AIDesktopTools.Modules.Components
                 {
                     while (taskQueueWorking)
                     {
-                        if (taskQueue.Count > 0)
+                        TaskQueueData? taskQueueData = null;
+                        lock (taskQueue)
                         {
-                            TaskQueueData taskQueueData = taskQueue.Dequeue();
+                            if (taskQueue.Count > 0) taskQueueData = taskQueue.Dequeue();
+                        }
+                        if (taskQueueData != null)
+                        {
                             string renderType = taskQueueData.renderType;
                             // Tasks whose renderType is neither known mode are dequeued and
                             // dropped without a query.
@@ -182,7 +186,7 @@ namespace AIDesktopTools.Modules.Components
                 // still processing.
                 if (status.Equals("processing") || upscaleStatus.Equals("processing"))
                 {
-                    taskQueue.Enqueue(taskQueueData);
+                    lock (taskQueue) taskQueue.Enqueue(taskQueueData);
                     return;
                 }
                 // A failed job still advances the shared progress and lowers the count of
@@ -193,7 +197,7 @@ namespace AIDesktopTools.Modules.Components
                     string info = resp.GetString("msg.error");
                     info = info.Length == 0 ? resp.GetString("msg.error") : info;
                     MessageBoxUtils.Error(info, null);
-                    curGenNums--;
+                    Interlocked.Decrement(ref curGenNums);
                     if (curGenNums <= 0)
                     {
                         wr_CloudService.isGening = false;
@@ -210,6 +214,10 @@ namespace AIDesktopTools.Modules.Components
                     if (img_url2 == null || img_url2.Length == 0)
                     {
                         MessageBoxUtils.Error("服务器开小差了，已退还消耗积分", null);
+                        if (Interlocked.Decrement(ref curGenNums) <= 0)
+                        {
+                            wr_CloudService.isGening = false;
+                        }
                         return;
                     }
                     string img_url_real = img_url2;
@@ -235,7 +243,7 @@ namespace AIDesktopTools.Modules.Components
                 double wt = wr_CloudService.windowRender.sim_progress_step_cur * t;
                 wr_CloudService.windowRender.sim_progress_sim_cur -= (wt) * (0.002);
                 taskQueueData.taskStartTime = DateTime.Now;
-                taskQueue.Enqueue(taskQueueData);
+                lock (taskQueue) taskQueue.Enqueue(taskQueueData);
                 MessageBoxUtils.Error("出错，已重新加入队列...", null);
                 return;
             }
@@ -243,7 +251,7 @@ namespace AIDesktopTools.Modules.Components
             {
                 // After the retries are used up, the job is counted as finished so generation can
                 // end.
-                curGenNums--;
+                Interlocked.Decrement(ref curGenNums);
                 wr_CloudService.incParentSimProgressVal();
                 if (curGenNums <= 0)
                 {
@@ -262,22 +270,25 @@ namespace AIDesktopTools.Modules.Components
             {
                 if (!resp2.IsError(null))
                 {
-                    wr_CloudService.windowRender.SetPreviewImageFromPath(file_path);
-                    wr_CloudService.windowRender.doSaveImage(false);
-                    Interlocked.Decrement(ref curGenNums);
+                    SysUtils.RunOnMain(() =>
+                    {
+                        wr_CloudService.windowRender.SetPreviewImageFromPath(file_path);
+                        wr_CloudService.windowRender.doSaveImage(false);
+                        Interlocked.Decrement(ref curGenNums);
 
-                    // When the only gallery entry is the boot_bg2 placeholder, it is removed
-                    // before the first real result is added.
-                    if (wr_CloudService.windowRender.CloudGenImages.Count == 1 && wr_CloudService.windowRender.CloudGenImages.Contains(ThemeUtils.getBitmapPath("boot_bg2")))
-                    {
-                        wr_CloudService.windowRender.CloudGenImages.Clear();
-                    }
-                    wr_CloudService.windowRender.CloudGenImages.Add(file_path);
-                    if (curGenNums <= 0)
-                    {
-                        wr_CloudService.isGening = false;
-                        return;
-                    }
+                        // When the only gallery entry is the boot_bg2 placeholder, it is removed
+                        // before the first real result is added.
+                        if (wr_CloudService.windowRender.CloudGenImages.Count == 1 && wr_CloudService.windowRender.CloudGenImages.Contains(ThemeUtils.getBitmapPath("boot_bg2")))
+                        {
+                            wr_CloudService.windowRender.CloudGenImages.Clear();
+                        }
+                        wr_CloudService.windowRender.CloudGenImages.Add(file_path);
+                        if (curGenNums <= 0)
+                        {
+                            wr_CloudService.isGening = false;
+                            return;
+                        }
+                    });
                     return;
                 }
                 // Download retries are counted per task, up to redownCount (3), and each retry is
@@ -393,6 +404,16 @@ namespace AIDesktopTools.Modules.Components
         //开始执行生成
         public bool doGen(Action? action = null)
         {
+            if (wr_CloudService.curCloudExampleItem.Name.Equals(CloudExampleMaps.Pub))
+            {
+                MessageBoxUtils.Info(LanguageManager.GetString("Cloud_StyleComingSoon"), null);
+                return false;
+            }
+            if (!File.Exists(constraint_image))
+            {
+                MessageBoxUtils.Error(LanguageManager.GetString("Cloud_SelectConstraintImage"), null);
+                return false;
+            }
             // Counters and the gallery are reset only when no generation is running. Otherwise the
             // new jobs add to the current run.
             if (!wr_CloudService.isGening)
@@ -401,23 +422,13 @@ namespace AIDesktopTools.Modules.Components
                 wr_CloudService.windowRender.CloudGenImages.Clear();
                 wr_CloudService.windowRender.switchImgPreviewLayout("default");
             }
-            // From here on isGening is set. The early returns below happen after this point.
+            // From here on isGening is set. The early returns above happen before this point.
             wr_CloudService.windowRender.sim_progress_step = genNums;
             wr_CloudService.isGening = true;
             wr_CloudService.genCallback = action;
             Dictionary<string, object> info = new Dictionary<string, object>();
             Dictionary<string, object> file = new Dictionary<string, object>();
-            if (wr_CloudService.curCloudExampleItem.Name.Equals(CloudExampleMaps.Pub))
-            {
-                MessageBoxUtils.Info(LanguageManager.GetString("Cloud_StyleComingSoon"), null);
-                return false;
-            }
             info["example_type"] = wr_CloudService.curCloudExampleItem.Name;
-            if (!File.Exists(constraint_image))
-            {
-                MessageBoxUtils.Error(LanguageManager.GetString("Cloud_SelectConstraintImage"), null);
-                return false;
-            }
 
             //对原图进行压缩
             string ext = ".jpg";
@@ -467,22 +478,23 @@ namespace AIDesktopTools.Modules.Components
             wr_CloudService.startSimProgress();
             // Sends genNums separate prediction requests with the same info. Each response is
             // handled on its own.
+            string submittedRenderType = renderType;
             for (int i = 0; i < genNums; ++i)
             {
-                if (renderType.Equals("StructFirst"))
+                if (submittedRenderType.Equals("StructFirst"))
                 {
                     replitscreenrenderAPI.predictions(info, delegate (ResponseData resp)
                     {
                         // renderType is passed along so polling uses the same API that accepted
                         // the job, even if the user switches mode meanwhile.
-                        handlePredictionsResp(resp, renderType);
+                        handlePredictionsResp(resp, submittedRenderType);
                     });
                 }
-                else if (renderType.Equals("EffectFirst"))
+                else if (submittedRenderType.Equals("EffectFirst"))
                 {
                     replitcolleagerenderAPI.predictions(info, delegate (ResponseData resp)
                     {
-                        handlePredictionsResp(resp, renderType);
+                        handlePredictionsResp(resp, submittedRenderType);
                     });
                 }
             }
@@ -503,7 +515,7 @@ namespace AIDesktopTools.Modules.Components
                 data.taskStartTime = DateTime.Now;
                 data.AddExtraData("example_type", wr_CloudService.curCloudExampleItem.Name);
                 data.AddExtraData("cloud_service_type", wr_CloudService.cloud_service_type);
-                taskQueue.Enqueue(data);
+                lock (taskQueue) taskQueue.Enqueue(data);
                 return;
             }
             wr_CloudService.incParentSimProgressVal();
