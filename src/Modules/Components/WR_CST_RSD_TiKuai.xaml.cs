@@ -137,9 +137,13 @@ namespace AIDesktopTools.Modules.Components
                 {
                     while (taskQueueWorking)
                     {
-                        if (taskQueue.Count > 0)
+                        TaskQueueData tmp = null;
+                        lock (taskQueue)
                         {
-                            TaskQueueData tmp = taskQueue.Dequeue();
+                            if (taskQueue.Count > 0) tmp = taskQueue.Dequeue();
+                        }
+                        if (tmp != null)
+                        {
                             handleQuery(tmp);
                         }
                         else
@@ -197,7 +201,7 @@ namespace AIDesktopTools.Modules.Components
                 if (status.Equals("processing"))
                 {
                     //重新加入队列
-                    taskQueue.Enqueue(taskQueueData);
+                    lock (taskQueue) taskQueue.Enqueue(taskQueueData);
                 }
                 else if (status.Equals("failed"))
                 {
@@ -208,7 +212,7 @@ namespace AIDesktopTools.Modules.Components
                     // Falls back to msg.message when msg.error is empty.
                     err_msg = String.IsNullOrEmpty(err_msg) ? resp.GetString("msg.message") : err_msg;
                     MessageBoxUtils.Error(err_msg);
-                    curGenNums--;
+                    Interlocked.Decrement(ref curGenNums);
                     if (curGenNums <= 0) wr_CloudService.isGening = false;
                 }
                 else if (status.Equals("succeeded"))
@@ -218,6 +222,8 @@ namespace AIDesktopTools.Modules.Components
                     if (String.IsNullOrEmpty(imgUrl))
                     {
                         MessageBoxUtils.Error("服务器开小差了，已退还消耗积分");
+                        Interlocked.Decrement(ref curGenNums);
+                        if (curGenNums <= 0) wr_CloudService.isGening = false;
                         return;
                     }
 
@@ -239,12 +245,12 @@ namespace AIDesktopTools.Modules.Components
                 if (taskQueueData.requeue_count < redownCount)
                 {
                     taskQueueData.requeue_count++;
-                    taskQueue.Enqueue(taskQueueData);
+                    lock (taskQueue) taskQueue.Enqueue(taskQueueData);
                     MessageBoxUtils.Error("出错，已重新加入队列...");
                 }
                 else
                 {
-                    curGenNums--;
+                    Interlocked.Decrement(ref curGenNums);
                     if (curGenNums <= 0) wr_CloudService.isGening = false;
                     wr_CloudService.incParentSimProgressVal();
                 }
@@ -269,20 +275,23 @@ namespace AIDesktopTools.Modules.Components
             {
                 if (!resp2.IsError(null))
                 {
-                    wr_CloudService.windowRender.SetPreviewImageFromPath(file_path);
-                    wr_CloudService.windowRender.doSaveImage(false, null,false);
-                    Interlocked.Decrement(ref curGenNums);
-
-                    // A single placeholder boot image in the list is removed before the first real
-                    // result is added, so the placeholder never sits beside results.
-                    if (wr_CloudService.windowRender.CloudGenImages.Count == 1 && wr_CloudService.windowRender.CloudGenImages.Contains(ThemeUtils.getBitmapPath("boot_bg2")))
+                    SysUtils.RunOnMain(() =>
                     {
-                        wr_CloudService.windowRender.CloudGenImages.Clear();
-                    }
-                    wr_CloudService.windowRender.CloudGenImages.Add(file_path);
-                    // isGening is cleared only when every requested image has either arrived or
-                    // been given up on.
-                    if (curGenNums <= 0) wr_CloudService.isGening = false;
+                        wr_CloudService.windowRender.SetPreviewImageFromPath(file_path);
+                        wr_CloudService.windowRender.doSaveImage(false, null,false);
+                        Interlocked.Decrement(ref curGenNums);
+
+                        // A single placeholder boot image in the list is removed before the first real
+                        // result is added, so the placeholder never sits beside results.
+                        if (wr_CloudService.windowRender.CloudGenImages.Count == 1 && wr_CloudService.windowRender.CloudGenImages.Contains(ThemeUtils.getBitmapPath("boot_bg2")))
+                        {
+                            wr_CloudService.windowRender.CloudGenImages.Clear();
+                        }
+                        wr_CloudService.windowRender.CloudGenImages.Add(file_path);
+                        // isGening is cleared only when every requested image has either arrived or
+                        // been given up on.
+                        if (curGenNums <= 0) wr_CloudService.isGening = false;
+                    });
                 }
                 else
                 {
@@ -371,10 +380,9 @@ namespace AIDesktopTools.Modules.Components
                 wr_CloudService.windowRender.switchImgPreviewLayout("default");
             }
 
-            // These are set before the input checks, so an early return still leaves isGening
-            // true.
+            // These are set before the input checks, while isGening is set only once the checks
+            // pass.
             wr_CloudService.windowRender.sim_progress_step = genNums;
-            wr_CloudService.isGening = true;
             wr_CloudService.genCallback = action;
             Dictionary<String, Object> paramMap = new Dictionary<String, Object>();
             Dictionary<String, Object> filesInfo = new Dictionary<String, Object>();
@@ -447,6 +455,7 @@ namespace AIDesktopTools.Modules.Components
                 }
             }
 
+            wr_CloudService.isGening = true;
             wr_CloudService.windowRender.update_Btn_Run_Status(true);
             Dictionary<Int32, Object> placeHolderMap = new Dictionary<Int32, Object>();
             placeHolderMap[0] = this.genNums;
@@ -455,6 +464,7 @@ namespace AIDesktopTools.Modules.Components
 
             // One request is sent per image, and all share the same paramMap. Each reply queues
             // its own task through handlePredictionsResp.
+            String submittedEngine = renderEngine;
             for (Int32 i = 0; i < this.genNums; i++)
             {
                 if (isStyle)
@@ -469,7 +479,7 @@ namespace AIDesktopTools.Modules.Components
                     nanoBananaProAPI.resetQueryCount();
                     nanoBananaProAPI.predictions(paramMap, (resp) =>
                     {
-                        handlePredictionsResp(resp, false);
+                        handlePredictionsResp(resp, false, submittedEngine);
                     });
                 }
                 else
@@ -477,7 +487,7 @@ namespace AIDesktopTools.Modules.Components
                     interior3DDetailsAPI.ResetQueryCount();
                     interior3DDetailsAPI.Predictions(paramMap, (resp) =>
                     {
-                        handlePredictionsResp(resp, false);
+                        handlePredictionsResp(resp, false, submittedEngine);
                     });
                 }
             }
@@ -489,19 +499,19 @@ namespace AIDesktopTools.Modules.Components
         /// current engine, and handleQuery and doDownImage route on that value. A rejected submit
         /// ends the whole run at once.
         /// </summary>
-        private void handlePredictionsResp(ResponseData resp, Boolean isStyle = false)
+        private void handlePredictionsResp(ResponseData resp, Boolean isStyle = false, String engine = null)
         {
             if (!resp.IsError((resp2) => { return resp2.GetInt("code") == 0; }))
             {
                 String task_id = resp.GetString("msg.id");
                 TaskQueueData taskQueueData = new TaskQueueData();
                 taskQueueData.task_id = task_id;
-                // renderEngine is read when the reply arrives, not when the request was sent.
-                taskQueueData.renderType = isStyle ? "style" : renderEngine;
+                // The engine is the one the request was sent with, not the current selection.
+                taskQueueData.renderType = isStyle ? "style" : engine;
                 taskQueueData.taskStartTime = DateTime.Now;
                 taskQueueData.AddExtraData("example_type", wr_CloudService.curCloudExampleItem.Name);
                 taskQueueData.AddExtraData("cloud_service_type", wr_CloudService.cloud_service_type);
-                taskQueue.Enqueue(taskQueueData);
+                lock (taskQueue) taskQueue.Enqueue(taskQueueData);
             }
             else
             {
