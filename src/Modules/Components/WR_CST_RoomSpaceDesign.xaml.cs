@@ -160,9 +160,16 @@ namespace AIDesktopTools.Modules.Components
                 {
                     while (taskQueueWorking)
                     {
-                        if (taskQueue.Count > 0)
+                        TaskQueueData taskQueueData = null;
+                        lock (taskQueue)
                         {
-                            TaskQueueData taskQueueData = taskQueue.Dequeue();
+                            if (taskQueue.Count > 0)
+                            {
+                                taskQueueData = taskQueue.Dequeue();
+                            }
+                        }
+                        if (taskQueueData != null)
+                        {
                             runpodAPI.comfy_query(taskQueueData, (ResponseData resp) =>
                             {
                                 // The response counts as good only when its "code" field is 0.
@@ -175,7 +182,10 @@ namespace AIDesktopTools.Modules.Components
                                     status = resp.IsPathExists("error") ? "FAILED" : status;
                                     if (status.Equals("IN_PROGRESS") || status.Equals("IN_QUEUE"))
                                     {
-                                        taskQueue.Enqueue(taskQueueData);
+                                        lock (taskQueue)
+                                        {
+                                            taskQueue.Enqueue(taskQueueData);
+                                        }
                                     }
                                     else if (status.Equals("FAILED") || status.Equals("TIMED_OUT"))
                                     {
@@ -185,7 +195,7 @@ namespace AIDesktopTools.Modules.Components
                                         // is shown instead.
                                         msg = msg.Length == 0 ? resp.GetString("error") : msg;
                                         MessageBoxUtils.Error(msg, null);
-                                        curGenNums--;
+                                        Interlocked.Decrement(ref curGenNums);
                                         if (curGenNums <= 0)
                                         {
                                             wr_CloudService.isGening = false;
@@ -198,6 +208,11 @@ namespace AIDesktopTools.Modules.Components
                                         if (images == null || images.Count == 0)
                                         {
                                             MessageBoxUtils.Error("服务器开小差了，已退还消耗积分", null);
+                                            Interlocked.Decrement(ref curGenNums);
+                                            if (curGenNums <= 0)
+                                            {
+                                                wr_CloudService.isGening = false;
+                                            }
                                         }
                                         else
                                         {
@@ -229,13 +244,20 @@ namespace AIDesktopTools.Modules.Components
                                         double elapsedSeconds = (DateTime.Now - taskQueueData.taskStartTime).TotalSeconds;
                                         wr_CloudService.windowRender.sim_progress_sim_cur -= elapsedSeconds * 0.005;
                                         taskQueueData.taskStartTime = DateTime.Now;
-                                        taskQueue.Enqueue(taskQueueData);
+                                        lock (taskQueue)
+                                        {
+                                            taskQueue.Enqueue(taskQueueData);
+                                        }
                                         MessageBoxUtils.Error("出错，已重新加入队列...", null);
                                     }
                                     else
                                     {
-                                        curGenNums++;
+                                        Interlocked.Decrement(ref curGenNums);
                                         wr_CloudService.incParentSimProgressVal();
+                                        if (curGenNums <= 0)
+                                        {
+                                            wr_CloudService.isGening = false;
+                                        }
                                     }
                                 }
                             });
@@ -270,9 +292,16 @@ namespace AIDesktopTools.Modules.Components
                 {
                     while (taskQueueWorking)
                     {
-                        if (interior3DTaskQueue.Count > 0)
+                        TaskQueueData taskQueueData = null;
+                        lock (interior3DTaskQueue)
                         {
-                            TaskQueueData taskQueueData = interior3DTaskQueue.Dequeue();
+                            if (interior3DTaskQueue.Count > 0)
+                            {
+                                taskQueueData = interior3DTaskQueue.Dequeue();
+                            }
+                        }
+                        if (taskQueueData != null)
+                        {
                             
                             // 检查是否是 Flux 2.0 模式，如果是第一次查询，需要等待固定时间
                             string apiType = taskQueueData.GetExtraDataString("api_type");
@@ -299,7 +328,10 @@ namespace AIDesktopTools.Modules.Components
                                     interior3DDetailsAPI.SendStatus($"3D渲染 2.0 处理中，预计等待 {remainingSeconds} 秒...");
                                     
                                     // 重新入队，等待一段时间后再次检查
-                                    interior3DTaskQueue.Enqueue(taskQueueData);
+                                    lock (interior3DTaskQueue)
+                                    {
+                                        interior3DTaskQueue.Enqueue(taskQueueData);
+                                    }
                                     // The task goes back on the queue before this sleep, so any
                                     // other queued tasks get their turn on the next pass. With
                                     // nothing else queued, the same task comes round about every 3
@@ -368,7 +400,10 @@ namespace AIDesktopTools.Modules.Components
                 // until a final status arrives or taskQueueWorking turns false.
                 if (status.Equals("starting") || status.Equals("processing"))
                 {
-                    interior3DTaskQueue.Enqueue(taskQueueData);
+                    lock (interior3DTaskQueue)
+                    {
+                        interior3DTaskQueue.Enqueue(taskQueueData);
+                    }
                 }
                 else if (status.Equals("succeeded"))
                 {
@@ -423,7 +458,10 @@ namespace AIDesktopTools.Modules.Components
                 if (taskQueueData.requeue_count < redownCount)
                 {
                     taskQueueData.requeue_count++;
-                    interior3DTaskQueue.Enqueue(taskQueueData);
+                    lock (interior3DTaskQueue)
+                    {
+                        interior3DTaskQueue.Enqueue(taskQueueData);
+                    }
                 }
                 else
                 {
@@ -443,23 +481,26 @@ namespace AIDesktopTools.Modules.Components
             {
                 if (!resp.IsError())
                 {
-                    wr_CloudService.windowRender.SetPreviewImageFromPath(file_path);
-                    wr_CloudService.windowRender.doSaveImage(false, null, false);
-                    
-                    Interlocked.Decrement(ref curGenNums);
-                    // The gallery may hold just the boot_bg2 placeholder. It is cleared before the
-                    // first real render is added, so the placeholder never sits beside results.
-                    if (wr_CloudService.windowRender.CloudGenImages.Count == 1 && 
-                        wr_CloudService.windowRender.CloudGenImages.Contains(ThemeUtils.getBitmapPath("boot_bg2")))
+                    SysUtils.RunOnMain(() =>
                     {
-                        wr_CloudService.windowRender.CloudGenImages.Clear();
-                    }
-                    wr_CloudService.windowRender.CloudGenImages.Add(file_path);
+                        wr_CloudService.windowRender.SetPreviewImageFromPath(file_path);
+                        wr_CloudService.windowRender.doSaveImage(false, null, false);
                     
-                    if (curGenNums <= 0)
-                    {
-                        wr_CloudService.isGening = false;
-                    }
+                        Interlocked.Decrement(ref curGenNums);
+                        // The gallery may hold just the boot_bg2 placeholder. It is cleared before the
+                        // first real render is added, so the placeholder never sits beside results.
+                        if (wr_CloudService.windowRender.CloudGenImages.Count == 1 && 
+                            wr_CloudService.windowRender.CloudGenImages.Contains(ThemeUtils.getBitmapPath("boot_bg2")))
+                        {
+                            wr_CloudService.windowRender.CloudGenImages.Clear();
+                        }
+                        wr_CloudService.windowRender.CloudGenImages.Add(file_path);
+                    
+                        if (curGenNums <= 0)
+                        {
+                            wr_CloudService.isGening = false;
+                        }
+                    });
                 }
                 else
                 {
@@ -502,21 +543,24 @@ namespace AIDesktopTools.Modules.Components
             {
                 if (!resp.IsError())
                 {
-                    wr_CloudService.windowRender.SetPreviewImageFromPath(file_path);
-                    wr_CloudService.windowRender.doSaveImage(false, null, false);
-                    Interlocked.Decrement(ref curGenNums);
-                    // The placeholder rule is the same as in doDownInterior3DImage: a gallery
-                    // whose only item is boot_bg2 is emptied before the first real result is
-                    // added.
-                    if(wr_CloudService.windowRender.CloudGenImages.Count==1 && wr_CloudService.windowRender.CloudGenImages.Contains(ThemeUtils.getBitmapPath("boot_bg2")))
+                    SysUtils.RunOnMain(() =>
                     {
-                        wr_CloudService.windowRender.CloudGenImages.Clear();
-                    }
-                    wr_CloudService.windowRender.CloudGenImages.Add(file_path);
-                    if (curGenNums <= 0)
-                    {
-                        wr_CloudService.isGening = false;
-                    }
+                        wr_CloudService.windowRender.SetPreviewImageFromPath(file_path);
+                        wr_CloudService.windowRender.doSaveImage(false, null, false);
+                        Interlocked.Decrement(ref curGenNums);
+                        // The placeholder rule is the same as in doDownInterior3DImage: a gallery
+                        // whose only item is boot_bg2 is emptied before the first real result is
+                        // added.
+                        if(wr_CloudService.windowRender.CloudGenImages.Count==1 && wr_CloudService.windowRender.CloudGenImages.Contains(ThemeUtils.getBitmapPath("boot_bg2")))
+                        {
+                            wr_CloudService.windowRender.CloudGenImages.Clear();
+                        }
+                        wr_CloudService.windowRender.CloudGenImages.Add(file_path);
+                        if (curGenNums <= 0)
+                        {
+                            wr_CloudService.isGening = false;
+                        }
+                    });
                 }
                 else
                 {
@@ -1182,21 +1226,19 @@ namespace AIDesktopTools.Modules.Components
             // during a run adds jobs to the batch already in progress.
             if (!wr_CloudService.isGening)
             {
-                curGenNums = genNums;
+                curGenNums = IsFengGeExample() ? 1 : genNums;
                 wr_CloudService.windowRender.CloudGenImages.Clear();
                 wr_CloudService.windowRender.switchImgPreviewLayout("default");
             }
             wr_CloudService.windowRender.sim_progress_step = genNums;
 
-            wr_CloudService.isGening = true;
             wr_CloudService.genCallback = action;
 
             Dictionary<string, object> arg = new Dictionary<string, object>();
             Dictionary<string, object> files = new Dictionary<string, object>();
 
 
-            // The Pub example is rejected here. This happens after isGening has been set true
-            // above.
+            // The Pub example is rejected here, before isGening is set true.
             if (wr_CloudService.curCloudExampleItem.Name.Equals(CloudExampleMaps.Pub))
             {
                 MessageBoxUtils.Info(LanguageManager.GetString("Cloud_StyleComingSoon"), null);
@@ -1327,6 +1369,7 @@ namespace AIDesktopTools.Modules.Components
             renderConfig = "";
             renderConfig = body.ToString();
 
+            wr_CloudService.isGening = true;
             wr_CloudService.windowRender.update_Btn_Run_Status(true);
             var genParam = new Dictionary<int, object>();
             // Slot 0 of the parameter map carries the number of images requested.
@@ -1357,7 +1400,10 @@ namespace AIDesktopTools.Modules.Components
                             _taskQueueData.AddExtraData("cloud_service_type", wr_CloudService.cloud_service_type);
                             _taskQueueData.AddExtraData("render_mode", renderModeValue);
                             _taskQueueData.AddExtraData("api_type", "banana_pro");
-                            interior3DTaskQueue.Enqueue(_taskQueueData);
+                            lock (interior3DTaskQueue)
+                            {
+                                interior3DTaskQueue.Enqueue(_taskQueueData);
+                            }
                         }
                         else
                         {
@@ -1387,7 +1433,10 @@ namespace AIDesktopTools.Modules.Components
                             _taskQueueData.AddExtraData("cloud_service_type", wr_CloudService.cloud_service_type);
                             _taskQueueData.AddExtraData("render_mode", renderModeValue);
                             _taskQueueData.AddExtraData("api_type", "flux");
-                            interior3DTaskQueue.Enqueue(_taskQueueData);
+                            lock (interior3DTaskQueue)
+                            {
+                                interior3DTaskQueue.Enqueue(_taskQueueData);
+                            }
                         }
                         else
                         {
@@ -1416,13 +1465,22 @@ namespace AIDesktopTools.Modules.Components
                             _taskQueueData.taskStartTime = DateTime.Now;
                             _taskQueueData.AddExtraData("example_type", wr_CloudService.curCloudExampleItem.Name);
                             _taskQueueData.AddExtraData("cloud_service_type", wr_CloudService.cloud_service_type);
-                            taskQueue.Enqueue(_taskQueueData);
+                            lock (taskQueue)
+                            {
+                                taskQueue.Enqueue(_taskQueueData);
+                            }
 
 
                         }
                         else
                         {
                             MessageBoxUtils.Error(resp.GetString("msg"), null);
+                            Interlocked.Decrement(ref curGenNums);
+                            if (curGenNums <= 0)
+                            {
+                                wr_CloudService.isGening = false;
+                            }
+                            wr_CloudService.windowRender.update_Btn_Run_Status(curGenNums > 0);
                         }
                     });
                 }
