@@ -104,7 +104,8 @@ namespace AIDesktopTools.Modules.Components
                     {
                         if (taskQueue.Count > 0)
                         {
-                            TaskQueueData cloudTaskQueueData = taskQueue.Dequeue();
+                            TaskQueueData cloudTaskQueueData;
+                            lock (taskQueue) { cloudTaskQueueData = taskQueue.Dequeue(); }
 
                             runpodAPI.softdesign_query(cloudTaskQueueData.task_id, wr_CloudService.cloud_service_type, (ResponseData resp) =>
                             {
@@ -124,7 +125,7 @@ namespace AIDesktopTools.Modules.Components
                                     // rest.
                                     if (status.Equals("IN_PROGRESS") || status.Equals("IN_QUEUE"))
                                     {//再入队列
-                                        taskQueue.Enqueue(cloudTaskQueueData);
+                                        lock (taskQueue) { taskQueue.Enqueue(cloudTaskQueueData); }
                                         
                                         return;
                                     }
@@ -141,7 +142,7 @@ namespace AIDesktopTools.Modules.Components
                                         // The isGening flag is cleared only when the last
                                         // outstanding job has ended, so the panel stays in the
                                         // generating state while any job remains.
-                                        curGenNums--;
+                                        Interlocked.Decrement(ref curGenNums);
 
                                         if (curGenNums <= 0)
                                         {
@@ -154,11 +155,16 @@ namespace AIDesktopTools.Modules.Components
                                         wr_CloudService.incParentSimProgressVal();
                                         JArray output_images = resp.GetArray("output.images");
                                         
-                                        // An empty result list ends the job here without
-                                        // decrementing curGenNums or clearing isGening.
+                                        // An empty result list ends the job here, counting it as
+                                        // finished.
                                         if (output_images == null || output_images.Count == 0)
                                         {
                                             MessageBoxUtils.Error("服务器开小差了，已退还消耗积分");
+                                            Interlocked.Decrement(ref curGenNums);
+                                            if (curGenNums <= 0)
+                                            {
+                                                wr_CloudService.isGening = false;
+                                            }
                                             return;
                                         }
 
@@ -199,16 +205,20 @@ namespace AIDesktopTools.Modules.Components
                                         // only the time since this requeue, not the whole job
                                         // again.
                                         cloudTaskQueueData.taskStartTime = DateTime.Now;
-                                        taskQueue.Enqueue(cloudTaskQueueData);
+                                        lock (taskQueue) { taskQueue.Enqueue(cloudTaskQueueData); }
 
                                         MessageBoxUtils.Error("出错，已重新加入队列...");
                                         
                                     }
                                     else
                                     {
-                                        // After the retries run out the job counts as ended, but
-                                        // isGening is not cleared on this path.
-                                        curGenNums--;
+                                        // After the retries run out the job counts as ended, and
+                                        // the last one ends the generating state.
+                                        Interlocked.Decrement(ref curGenNums);
+                                        if (curGenNums <= 0)
+                                        {
+                                            wr_CloudService.isGening = false;
+                                        }
                                         wr_CloudService.incParentSimProgressVal();
                                     }
 
@@ -242,23 +252,26 @@ namespace AIDesktopTools.Modules.Components
 
                 if (!resp2.IsError())
                 {
-                    wr_CloudService.windowRender.SetPreviewImageFromPath(file_path);
-                    wr_CloudService.windowRender.doSaveImage(false, null, false);
-                    // The decrement is atomic because doGen and the poll thread both write
-                    // curGenNums.
-                    Interlocked.Decrement(ref curGenNums);
-                    // doGen seeds the gallery with the boot_bg2 placeholder. The first real result
-                    // replaces it, and later results are appended after it.
-                    if (wr_CloudService.windowRender.CloudGenImages.Count == 1 && wr_CloudService.windowRender.CloudGenImages.Contains(ThemeUtils.getBitmapPath("boot_bg2")))
+                    SysUtils.RunOnMain(() =>
                     {
-                        wr_CloudService.windowRender.CloudGenImages.Clear();
-                    }
-                    wr_CloudService.windowRender.CloudGenImages.Add(file_path);
-                    // The last result to arrive ends the generating state.
-                    if (curGenNums <= 0)
-                    {
-                        wr_CloudService.isGening = false;
-                    }
+                        wr_CloudService.windowRender.SetPreviewImageFromPath(file_path);
+                        wr_CloudService.windowRender.doSaveImage(false, null, false);
+                        // The decrement is atomic because doGen and the poll thread both write
+                        // curGenNums.
+                        Interlocked.Decrement(ref curGenNums);
+                        // doGen seeds the gallery with the boot_bg2 placeholder. The first real result
+                        // replaces it, and later results are appended after it.
+                        if (wr_CloudService.windowRender.CloudGenImages.Count == 1 && wr_CloudService.windowRender.CloudGenImages.Contains(ThemeUtils.getBitmapPath("boot_bg2")))
+                        {
+                            wr_CloudService.windowRender.CloudGenImages.Clear();
+                        }
+                        wr_CloudService.windowRender.CloudGenImages.Add(file_path);
+                        // The last result to arrive ends the generating state.
+                        if (curGenNums <= 0)
+                        {
+                            wr_CloudService.isGening = false;
+                        }
+                    });
 
 
                 }
@@ -725,6 +738,7 @@ namespace AIDesktopTools.Modules.Components
             }
 
             wr_CloudService.windowRender.sim_progress_step = genNums ;
+            bool wasGening = wr_CloudService.isGening;
             wr_CloudService.isGening = true;
             wr_CloudService.genCallback = action;
 
@@ -733,10 +747,11 @@ namespace AIDesktopTools.Modules.Components
             Dictionary<string, object> files_objs = new Dictionary<string, object>();
             post_data["example_type"] = wr_CloudService.curCloudExampleItem.Name;
 
-            // The validations below return after isGening is already set.
+            // The validations below put isGening back to its earlier value before returning.
             if (!File.Exists(original_image))
             {
                 MessageBoxUtils.Error(LanguageManager.GetString("Cloud_SelectOriginalImage"));
+                wr_CloudService.isGening = wasGening;
                 return false;
             }
 
@@ -761,6 +776,7 @@ namespace AIDesktopTools.Modules.Components
                 if (!File.Exists(ref_image))
                 {
                     MessageBoxUtils.Error(LanguageManager.GetString("Cloud_SelectRefImage"));
+                    wr_CloudService.isGening = wasGening;
                     return false;
                 }
                 // The temp file names are fixed, so each run overwrites the previous run's upload
@@ -782,6 +798,7 @@ namespace AIDesktopTools.Modules.Components
             BitmapImage maskImageOri = CCC_Canvas.GetMaskImageRTB();
             if (maskImageOri == null) {
                 MessageBoxUtils.Error(LanguageManager.GetString("Cloud_DrawMaskFirst"));
+                wr_CloudService.isGening = wasGening;
                 return false;
             }
 
@@ -850,7 +867,7 @@ namespace AIDesktopTools.Modules.Components
                         cloudTaskQueueData.task_id = task_id;
                         cloudTaskQueueData.taskStartTime = DateTime.Now;
 
-                        taskQueue.Enqueue(cloudTaskQueueData);
+                        lock (taskQueue) { taskQueue.Enqueue(cloudTaskQueueData); }
                     }
                     else
                     {
