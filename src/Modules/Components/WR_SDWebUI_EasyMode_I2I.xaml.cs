@@ -21,7 +21,7 @@ namespace AIDesktopTools.Modules.Components
 	public partial class WR_SDWebUI_EasyMode_I2I : System.Windows.Controls.UserControl
     {
         WindowRender windowRender;
-        private string api_type = "Text2Image";
+        private string api_type = "Image2Image";
         private string image2image_upfile = "";
 
         private SDEasyModeStyle curModeStyle;
@@ -297,7 +297,7 @@ namespace AIDesktopTools.Modules.Components
                 {
                     if (item.Type.Equals(mode_style))
                     {
-                        item.setChecked(ModeStyles, true); break;
+                        item.setChecked(ModeStyles, true); this.curModeStyle = item; break;
                     }
                 }
 
@@ -306,7 +306,7 @@ namespace AIDesktopTools.Modules.Components
                 {
                     if (item.StrongTitle.Equals(mode_strong))
                     {
-                        item.setChecked(ModeStrongs, true); break;
+                        item.setChecked(ModeStrongs, true); this.curModeStrong = item; break;
                     }
                 }
                 string mode_imgsize = extra["mode_imgsize"];
@@ -314,7 +314,7 @@ namespace AIDesktopTools.Modules.Components
                 {
                     if (item.Title.Equals(mode_imgsize))
                     {
-                        item.setChecked(ModeImgSizes, true); break;
+                        item.setChecked(ModeImgSizes, true); this.curModeImgSize = item; break;
                     }
                 }
                 return true;
