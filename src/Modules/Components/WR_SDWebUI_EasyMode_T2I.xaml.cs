@@ -298,14 +298,15 @@ namespace AIDesktopTools.Modules.Components
                 windowRender.TB_PosText.Text = extra["posText"];
 
                 string mode_style = extra["mode_style"];
-                // Only the checked state is restored; curModeStyle is not reassigned here, so
-                // getConfig keeps returning the previous selection until the user clicks an item.
+                // The checked state and curModeStyle are both restored, so getConfig returns the
+                // restored selection.
                 // The same holds for strength and size below.
                 foreach (var item in ModeStyles)
                 {
                     if (item.Type.Equals(mode_style))
                     {
                         item.setChecked(this.ModeStyles, true);
+                        curModeStyle = item;
                         break;
                     }
                 }
@@ -316,6 +317,7 @@ namespace AIDesktopTools.Modules.Components
                     if (item.StrongTitle.Equals(mode_strong))
                     {
                         item.setChecked(this.ModeStrongs, true);
+                        curModeStrong = item;
                         break;
                     }
                 }
@@ -326,6 +328,7 @@ namespace AIDesktopTools.Modules.Components
                     if (item.Title.Equals(mode_imgsize))
                     {
                         item.setChecked(this.ModeImgSizes, true);
+                        curModeImgSize = item;
                         break;
                     }
                 }
