@@ -736,6 +736,8 @@ namespace AIDesktopTools.Modules.Components
                 var modeRootDir = AIDesktopTools.Utils.Config.get().SDWebUICustomConfigPath;
                 if (isShowControlNetImgUpload)
                 {
+                    string savedWidth = TB_Size_Width.Text;
+                    string savedHeight = TB_Size_Height.Text;
                     // Stored image paths are relative and are joined to the custom config root by
                     // plain string concatenation, so the stored part must carry any needed
                     // separator. updateControlNetPreview(int, string) skips a file that does not
@@ -746,6 +748,8 @@ namespace AIDesktopTools.Modules.Components
                     updateControlNetPreview(2, controlNet2Image);
                     controlNet3Image = modeRootDir + data["ctrlnet3_img"];
                     updateControlNetPreview(3, controlNet3Image);
+                    TB_Size_Width.Text = savedWidth;
+                    TB_Size_Height.Text = savedHeight;
                 }
                 if (data["image"].Length > 0)
                 {
@@ -761,13 +765,14 @@ namespace AIDesktopTools.Modules.Components
                 }
 
                 // The size ratio is matched by its title ("1:1", "4:3", "16:9"). An unknown title
-                // leaves the current check unchanged. curImgSizeRateItem is not updated here.
+                // leaves the current check unchanged.
                 var _img_size_rate = modeExtraConfigItems["img_size_rate"];
                 foreach (var item in ImgSizeRateItems)
                 {
                     if (_img_size_rate.Equals(item.Title))
                     {
                         item.setChecked(ImgSizeRateItems, true);
+                        curImgSizeRateItem = item;
                         break;
                     }
                 }
@@ -1000,6 +1005,9 @@ namespace AIDesktopTools.Modules.Components
             controlNet1Image = "";
             controlNet2Image = "";
             controlNet3Image = "";
+            isControlNet1HasData = false;
+            isControlNet2HasData = false;
+            isControlNet3HasData = false;
         }
         /// <summary>
         /// 更新非目标图像尺寸宽高等比值，如果更新尺寸时，保证目标图像大小为最小值时宽高等比缩放
@@ -1271,8 +1279,15 @@ namespace AIDesktopTools.Modules.Components
             // e.g. 16:9 with height 512 gives a width of about 910. An empty height counts as 512.
             if (isLockedScale)
             {
-                RateItem rateItem = item.GetRateItem();
-                TB_Size_Width.Text = rateItem.calcWidth(getSizeHeightInt()).ToString("0");
+                try
+                {
+                    RateItem rateItem = item.GetRateItem();
+                    TB_Size_Width.Text = rateItem.calcWidth(getSizeHeightInt()).ToString("0");
+                }
+                catch
+                {
+
+                }
             }
         }
 
@@ -1654,6 +1669,7 @@ namespace AIDesktopTools.Modules.Components
         private void Img_ClearUploadPreview_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             showUploadPreview(null, false);
+            capWinImage = null;
 
         }
     }
