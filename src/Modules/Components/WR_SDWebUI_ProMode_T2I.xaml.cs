@@ -840,6 +840,8 @@ namespace AIDesktopTools.Modules.Components
                 var sdwebuiConfigPath = Config.get().SDWebUICustomConfigPath;
                 if (is_show_ctrlimg)
                 {
+                    string savedWidth = TB_Size_Width.Text;
+                    string savedHeight = TB_Size_Height.Text;
                     // Saved image paths are joined to the custom config folder by plain
                     // concatenation; a missing file is skipped by the string overload of
                     // updateControlNetPreview.
@@ -849,6 +851,8 @@ namespace AIDesktopTools.Modules.Components
                     updateControlNetPreview(2, controlNet2Image);
                     controlNet3Image = sdwebuiConfigPath + data["ctrlnet3_img"];
                     updateControlNetPreview(3, controlNet3Image);
+                    TB_Size_Width.Text = savedWidth;
+                    TB_Size_Height.Text = savedHeight;
                 }
 
                 // The lock is set by simulating a click on the lock image, which toggles it. It
@@ -864,6 +868,7 @@ namespace AIDesktopTools.Modules.Components
                     if (img_size_rate.Equals(rateItem.Title)) 
                     {
                         rateItem.setChecked(ImgSizeRateItems, true);
+                        curImgSizeRateItem = rateItem;
                         break;
                     }                        
                 }
@@ -1146,6 +1151,9 @@ namespace AIDesktopTools.Modules.Components
             controlNet1Image = "";
             controlNet2Image = "";
             controlNet3Image = "";
+            isControlNet1HasData = false;
+            isControlNet2HasData = false;
+            isControlNet3HasData = false;
         }
 
         /// <summary>
@@ -1405,8 +1413,15 @@ namespace AIDesktopTools.Modules.Components
                 // height; an empty height counts as 512.
                 if (isLockedScale) 
                 {
-                    RateItem curRateItem = rateItem.GetRateItem();
-                    TB_Size_Width.Text = curRateItem.calcWidth(getSizeHeightInt()).ToString("0");
+                    try
+                    {
+                        RateItem curRateItem = rateItem.GetRateItem();
+                        TB_Size_Width.Text = curRateItem.calcWidth(getSizeHeightInt()).ToString("0");
+                    }
+                    catch
+                    {
+
+                    }
                 }
                 
             }
