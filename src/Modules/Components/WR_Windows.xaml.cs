@@ -629,6 +629,7 @@ namespace AIDesktopTools.Modules.Components
                                 // before the callback runs, so the GPU resource is not held mapped
                                 // while the UI thread works.
                                 surface2D.Unmap();
+                                bitmap.UnlockBits(mapDest);
                                 bitmapSource = ImageUtils.Bitmap2BitmapSource(bitmap);
 
                                 stream.Dispose();
