@@ -889,9 +889,10 @@ namespace AIDesktopTools.Modules
             var filtered = allExeNavItems.Where(item => item.Action == null || !hiddenExeNavActions.Contains(item.Action));
 
             if (!string.IsNullOrWhiteSpace(tagKey) && !tagKey.Equals("all")) {
-                // getExeNavCategory never returns "other", so the "other" tag matches no card;
-                // edit and other share the same display group.
-                filtered = filtered.Where(item => getExeNavCategory(item).Equals(tagKey));
+                // getExeNavCategory never returns "other", so the "other" tag matches the
+                // catch-all "edit" cards; edit and other share the same display group.
+                string catKey = tagKey.Equals("other") ? "edit" : tagKey;
+                filtered = filtered.Where(item => getExeNavCategory(item).Equals(catKey));
             }
 
             if (!string.IsNullOrWhiteSpace(exeNavSearchKeyword)) {
