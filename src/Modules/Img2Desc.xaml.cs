@@ -584,14 +584,14 @@ namespace AIDesktopTools.Modules
                     }
 
                     //发生错误Error
-                    else if (streamData.Status == 2) 
+                    else if (streamData.Status == 2 && IsOwnStream(streamData))
                     {
                         MessageBoxUtils.Error(streamData.StringData);
                         stopGening();
                         
                     }
                     //传输结束Finished
-                    else if (streamData.Status == 3)
+                    else if (streamData.Status == 3 && IsOwnStream(streamData))
                     {
                         // On stream end the busy state stops first. A Qwen stream that produced no
                         // text triggers a second, direct request instead of saving an empty
@@ -673,6 +673,12 @@ namespace AIDesktopTools.Modules
             {
                 SysUtils.RunOnMain(() => { TB_DescResult.Text += append; });
             }
+        }
+
+        private bool IsOwnStream(HttpStreamData streamData)
+        {
+            string name = streamData.Tag?.Name;
+            return name != null && (name.Equals("ReplicateLlava13BAPI") || name.Equals("QwenVLImg2PromptAPI"));
         }
 
         private void triggerQwenVlFallback()
