@@ -264,8 +264,8 @@ namespace AIDesktopTools.Modules
         private string searchKeyword = "";
         /// <summary>
         /// A page &gt; 0 starts a fresh query from that page. -1 loads the next page with the
-        /// current loadMorePage and filters. The callback runs only on success or when hasMore is
-        /// already false.
+        /// current loadMorePage and filters. The callback runs once the request finishes, or at
+        /// once when hasMore is already false.
         /// </summary>
         private void get_matlibs(int page = -1, Action action = null)
         {
@@ -327,14 +327,17 @@ namespace AIDesktopTools.Modules
                             matLibItem.Tag = item["tag"].ToString();
                             matLibItem.Sort = int.Parse(item["sort"].ToString());
                             matLibItem.Gh_Action = int.Parse(item["gh_action"].ToString());
-                            // SelectedIdx is the position within this response page and starts
-                            // again at 0 on every page. triggerKeyDown matches items by this
-                            // value.
-                            matLibItem.SelectedIdx = i;
+                            // SelectedIdx is the position within MatLibItems across all loaded
+                            // pages. triggerKeyDown matches items by this value.
+                            matLibItem.SelectedIdx = MatLibItems.Count;
                             matLibItem.update(); // 更新下载和缓存路径
                             MatLibItems.Add(matLibItem);
                         }
                     }
+                    action?.Invoke();
+                }
+                else
+                {
                     action?.Invoke();
                 }
                 // This runs on error too, so the empty-text and list visibility always follow the
@@ -491,6 +494,8 @@ namespace AIDesktopTools.Modules
                     if (mli.SelectedIdx == cur_selected_idx)
                     {
                         Img_LargePreview.Source = ImageUtils.getImageSource(mli.getThumbFile());
+                        matLibItem = mli;
+                        show_download_icon(!mli.isDownloaded());
                         loadImageConfig(mli);
                         mli.SetSelected(true, MatLibItems);
                         // Later drags start from the large preview image rather than from a
@@ -590,16 +595,17 @@ namespace AIDesktopTools.Modules
             if (matLibItem != null && !matLibItem.isDownloaded())
             {
                 update_download_progress(true, 0);
-                matLibItem.startDownload((isFinished, progress) =>
+                MatLibItem downloadItem = matLibItem;
+                downloadItem.startDownload((isFinished, progress) =>
                 {
                     if (isFinished)
                     {
-                        show_download_icon(false);
+                        if (downloadItem == matLibItem) show_download_icon(false);
                         update_download_progress(false, 100);
                         MessageBoxUtils.Success("下载完成");
                         // Refreshes the item's local paths so that isDownloaded and getResFile
                         // reflect the finished download.
-                        matLibItem.update(); // 保存到本地目录
+                        downloadItem.update(); // 保存到本地目录
                     }
                     else
                     {
@@ -679,7 +685,7 @@ namespace AIDesktopTools.Modules
         private bool hasMore = true;
         private void Img_LargePreview_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-
+            dragTimer.Stop();
         }
     }
 }
