@@ -155,7 +155,7 @@ namespace AIDesktopTools.Modules
                 if (bitmap != null)
                 {
                     // 定义目标路径（文件名带时间戳）
-                    string destinationPath = Path.Combine(filePath, "dragged_image_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".png");
+                    string destinationPath = Path.Combine(Path.GetDirectoryName(filePath), "dragged_image_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".png");
 
                     // 创建文件流并保存图像
                     using (var fileStream = new FileStream(destinationPath, FileMode.Create))
@@ -524,15 +524,16 @@ namespace AIDesktopTools.Modules
                     string originalFileName = $"cloud_original_{imageItem.TaskId}.jpg";
                     string originalPath = Path.Combine(cloudCachePath, originalFileName);
 
-                    // When the cached original exists, the preview is replaced even if the user
-                    // has since left the preview. This differs from the download path below.
+                    // When the cached original exists, the preview is replaced only while it
+                    // still shows this item, as in the download path below.
                     if (File.Exists(originalPath))
                     {
                         // 本地已有原图，直接使用
                         SysUtils.RunOnMain(() =>
                         {
                             imageItem.OriginalPath = originalPath;
-                            Img_LargePreview.Source = ImageUtils.getImageSource(originalPath);
+                            if (isLargePreview && this.imageItem == imageItem)
+                                Img_LargePreview.Source = ImageUtils.getImageSource(originalPath);
                         });
                         return;
                     }
@@ -551,7 +552,7 @@ namespace AIDesktopTools.Modules
                         {
                             imageItem.OriginalPath = originalPath;
                             // 如果当前仍在显示大图预览，则更新
-                            if (isLargePreview)
+                            if (isLargePreview && this.imageItem == imageItem)
                             {
                                 Img_LargePreview.Source = ImageUtils.getImageSource(originalPath);
                             }
@@ -676,6 +677,7 @@ namespace AIDesktopTools.Modules
                         Img_LargePreview.Source = ImageUtils.getImageSource(item.Path);
                         loadImageConfig(item);
                         item.SetSelected(true, ImageItems);
+                        imageItem = item;
                         // The drag source becomes the large preview, so a drag after key
                         // navigation exports the image currently shown.
                         curSelectedImage = Img_LargePreview;
@@ -919,9 +921,8 @@ namespace AIDesktopTools.Modules
                         if (imagesArray.Count < 30)
                             hasMoreCloudData = false;
                         var rawItems = imagesArray.ToList();
-                        // The start index is read from ImageItems.Count on the response thread.
-                        // The Clear queued to the main thread for a fresh load may or may not have
-                        // run yet, so this value depends on that ordering.
+                        // Each item's index is taken on the main thread when it is added, after
+                        // any queued Clear and earlier adds have run.
                         ProcessCloudItemsAsync(rawItems, ImageItems.Count);
                         cloudDataLoaded = true;
                         return;
@@ -998,10 +999,10 @@ namespace AIDesktopTools.Modules
 
         /// <summary>
         /// Pages are processed one at a time under cloudProcessSemaphore, so items from page N are
-        /// all added before page N+1 starts. Each item's index is startIndex plus the number of
-        /// successful downloads so far. Items whose thumbnail fails are skipped without leaving
-        /// gaps. For example, with startIndex 30 and the second of three items failing, the indexes
-        /// are 30 and 31.
+        /// all added before page N+1 starts. Each item's index is the count of the list it joins
+        /// when it is added on the main thread. Items whose thumbnail fails are skipped without
+        /// leaving gaps. For example, with 30 items shown and the second of three items failing,
+        /// the indexes are 30 and 31.
         /// </summary>
         private void ProcessCloudItemsAsync(List<JToken> rawItems, int startIndex)
         {
@@ -1046,25 +1047,31 @@ namespace AIDesktopTools.Modules
                             // path or query marks the item as video. ".webm" is not matched here,
                             // unlike in RestoreHistoryItem.
                             bool isVideo = convertedUrl.Contains(".mp4") || convertedUrl.Contains(".mov") || convertedUrl.Contains(".avi");
-                            // The item index is taken before the download, but successCount only
-                            // advances on success. The next item that succeeds therefore reuses
-                            // the same index.
-                            ImageItem cloudItem = new ImageItem(convertedUrl, taskId, addTime, isVideo, startIndex + successCount);
 
                             string thumbnailUrl = GetThumbnailUrl(convertedUrl);
                             string localPath = await DownloadThumbnailAsync(thumbnailUrl, taskId);
                             if (!string.IsNullOrEmpty(localPath))
                             {
-                                cloudItem.Path = localPath;
                                 successCount++;
 
                                 SysUtils.RunOnMain(() =>
                                 {
+                                    // The item index is taken here, only for items that succeed,
+                                    // from the list the item joins.
+                                    bool inCloudView = currentMode == ViewMode.Cloud;
+                                    ImageItem cloudItem = new ImageItem(convertedUrl, taskId, addTime, isVideo, inCloudView ? ImageItems.Count : cachedCloudItems.Count);
+                                    cloudItem.Path = localPath;
+                                    // After a switch to the local tab the item joins the cloud
+                                    // cache only.
+                                    if (!inCloudView)
+                                    {
+                                        cachedCloudItems.Add(cloudItem);
+                                        return;
+                                    }
                                     ImageItems.Add(cloudItem);
                                     // The cache snapshot is refreshed after every added item.
                                     // Switching to the local tab mid-load then still keeps
-                                    // everything shown so far. Note that this runs even if the
-                                    // user has already switched tabs.
+                                    // everything shown so far.
                                     cachedCloudItems = ImageItems.ToList();
                                     ToggleImgList();
                                 });
