@@ -294,7 +294,7 @@ namespace AIDesktopTools.Modules
                 TDM_StableFast3D item = new TDM_StableFast3D();
                 components[componentName] = item;
                 C_TDM_StableFast3D = item;
-                mainWindow.SetColWindowContent(item);
+                SetCurrentComponent(item);
             }
             else if (componentName.Equals(typeof(TDM_Runpod).Name))
             {
@@ -1146,52 +1146,56 @@ namespace AIDesktopTools.Modules
             if (historyModelItem.ModelType.Equals("RelicateMesh"))
             {
                 loadComponent(nameof(TDM_ReplicateMesh));
-                // If the combo already sits at this index, setting it raises no SelectionChanged,
-                // so the component reloads directly. Otherwise the index change triggers the
+                // If the combo already sits at this index, or the service is not in the list,
+                // the component reloads directly. Otherwise the index change triggers the
                 // switch.
-                if (CB_ThreeDModelServer.SelectedIndex == 2)
+                int replicateIdx = FindServerIndex(nameof(TDM_ReplicateMesh));
+                if (replicateIdx < 0 || CB_ThreeDModelServer.SelectedIndex == replicateIdx)
                 {
                     C_TDM_ReplicateMesh.reloadModel(true);
                 }
                 else
                 {
-                    CB_ThreeDModelServer.SelectedIndex = 2;
+                    CB_ThreeDModelServer.SelectedIndex = replicateIdx;
                 }
             }
             else if (historyModelItem.ModelType.Equals("Tripo3D"))
             {
                 loadComponent(nameof(TDM_Tripo3D));
-                if (CB_ThreeDModelServer.SelectedIndex == 1)
+                int tripoIdx = FindServerIndex(nameof(TDM_Tripo3D));
+                if (tripoIdx < 0 || CB_ThreeDModelServer.SelectedIndex == tripoIdx)
                 {
                     C_TDM_Tripo3D.reloadModel(true);
                 }
                 else
                 {
-                    CB_ThreeDModelServer.SelectedIndex = 1;
+                    CB_ThreeDModelServer.SelectedIndex = tripoIdx;
                 }
             }
             else if (historyModelItem.ModelType.Equals("StableFast3D"))
             {
                 loadComponent(nameof(TDM_StableFast3D));
-                if (CB_ThreeDModelServer.SelectedIndex == 0)
+                int stableFast3DIdx = FindServerIndex(nameof(TDM_StableFast3D));
+                if (stableFast3DIdx < 0 || CB_ThreeDModelServer.SelectedIndex == stableFast3DIdx)
                 {
                     C_TDM_StableFast3D.reloadModel(true);
                 }
                 else
                 {
-                    CB_ThreeDModelServer.SelectedIndex = 0;
+                    CB_ThreeDModelServer.SelectedIndex = stableFast3DIdx;
                 }
             }
             else if (historyModelItem.ModelType.Equals("Runpod"))
             {
                 loadComponent(nameof(TDM_Runpod));
-                if (CB_ThreeDModelServer.SelectedIndex == 0)
+                int runpodIdx = FindServerIndex(nameof(TDM_Runpod));
+                if (runpodIdx < 0 || CB_ThreeDModelServer.SelectedIndex == runpodIdx)
                 {
                     C_TDM_Runpod.reloadModel(true);
                 }
                 else
                 {
-                    CB_ThreeDModelServer.SelectedIndex = 0;
+                    CB_ThreeDModelServer.SelectedIndex = runpodIdx;
                 }
             }
             else if (historyModelItem.ModelType.Equals("SamBody"))
@@ -1227,6 +1231,19 @@ namespace AIDesktopTools.Modules
             }
 
             OnComponentChanged();
+        }
+
+        // 查找组件在服务列表中的位置，不存在时返回 -1
+        private int FindServerIndex(string componentName)
+        {
+            for (var i = 0; i < ThreeDModelServerDataItems.Count; i++)
+            {
+                if (ThreeDModelServerDataItems[i].component_name == componentName)
+                {
+                    return i;
+                }
+            }
+            return -1;
         }
 
         private void toggleColWindowStatus()
