@@ -122,8 +122,10 @@ public partial class UserCenter : UserControl, INotifyPropertyChanged
 
         if (!isFirstInit)
         {
+            updateUserInfo();
             return;
         }
+        isFirstInit = false;
 
         updateUserInfo();
         initUserPlanList();
@@ -285,6 +287,7 @@ public partial class UserCenter : UserControl, INotifyPropertyChanged
 
         // Marks the item locally first and asks the server only when setSigned returns true, so
         // clicking an item it refuses to mark sends no request.
+        var wasSigned = ds.isSigned;
         var setOk = ds.setSigned(true,true);
         if (setOk)
         {
@@ -310,6 +313,7 @@ public partial class UserCenter : UserControl, INotifyPropertyChanged
                 }
                 else
                 {
+                    ds.setSigned(wasSigned);
                     MessageBoxUtils.Error(resp.GetErrorInfo(), null);
                 }
             });
