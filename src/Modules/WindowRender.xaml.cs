@@ -644,6 +644,7 @@ namespace AIDesktopTools.Modules
             submitTimer?.Stop();
             isSubmitWorkerExit = true;
             isSDWebUIQueryWorkerExit = true;
+            submitQueueWorking = false;
             sdWebUIAPI?.interrupt((sddata)=>{
                 Trace.WriteLine(sddata.data);
                 HideAllPreviewWindow(G_DefCapLayout);
@@ -3388,7 +3389,10 @@ namespace AIDesktopTools.Modules
                 }
                 else
                 {
-                    C_WR_MainPanel.curConfigdata = new Dictionary<string, Dictionary<string, Dictionary<string, string>>>();
+                    if (C_WR_MainPanel != null)
+                    {
+                        C_WR_MainPanel.curConfigdata = new Dictionary<string, Dictionary<string, Dictionary<string, string>>>();
+                    }
                     //不切换组件
                 }
             }
