@@ -32,6 +32,10 @@ namespace AIDesktopTools.Server
         /// </summary>
         private volatile bool isCancelled;
         /// <summary>
+        /// Bumped by resetQueryCount so that retries scheduled by an earlier chain do not resume.
+        /// </summary>
+        private volatile int queryGeneration;
+        /// <summary>
         /// At most 120 polls. At the normal 3 s interval that is about six minutes of waiting, not
         /// counting request time.
         /// </summary>
@@ -65,6 +69,7 @@ namespace AIDesktopTools.Server
         {
             queryCount = 0;
             networkFailCount = 0;
+            queryGeneration++;
             isCancelled = false;
         }
 
@@ -102,6 +107,7 @@ namespace AIDesktopTools.Server
                 return;
             }
 
+            int generation = queryGeneration;
             queryCount++;
             // The timeout only covers the client. The message tells the user the task may still
             // finish on the server.
@@ -149,7 +155,7 @@ namespace AIDesktopTools.Server
                         ThreadUtils.StartGuarded(() =>
                         {
                             Thread.Sleep(5000);
-                            if (!isCancelled)
+                            if (!isCancelled && generation == queryGeneration)
                             {
                                 query(id, responseEvent);
                             }
@@ -227,7 +233,7 @@ namespace AIDesktopTools.Server
                 ThreadUtils.StartGuarded(() =>
                 {
                     Thread.Sleep(3000);
-                    if (!isCancelled)
+                    if (!isCancelled && generation == queryGeneration)
                     {
                         query(id, responseEvent);
                     }
