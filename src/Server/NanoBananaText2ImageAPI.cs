@@ -17,8 +17,8 @@ namespace AIDesktopTools.Server
         private int queryCount = 0;
         private int networkFailCount = 0;
         /// <summary>
-        /// At 2 second polls, 120 polls give about 4 minutes; reaching it ends quietly without
-        /// calling back.
+        /// At 2 second polls, 120 polls give about 4 minutes; reaching it ends the chain and
+        /// calls back with the last reply.
         /// </summary>
         private const int MAX_QUERY_TIMES = 120;
         private const int MAX_NETWORK_FAIL_TIMES = 8;
@@ -115,7 +115,7 @@ namespace AIDesktopTools.Server
                     Trace.WriteLine($"⚠ 网络请求失败 ({networkFailCount}/{MAX_NETWORK_FAIL_TIMES}): {resp.GetErrorInfo()}");
                     
                     // 网络失败达到最大次数，退出查询
-                    if (networkFailCount >= MAX_NETWORK_FAIL_TIMES)
+                    if (networkFailCount >= MAX_NETWORK_FAIL_TIMES || queryCount >= MAX_QUERY_TIMES)
                     {
                         Trace.WriteLine($"❌ 网络连续失败 {networkFailCount} 次，停止查询");
                         responseEvent?.Invoke(resp);
@@ -132,7 +132,7 @@ namespace AIDesktopTools.Server
                 var status = resp.GetString("msg.status");
                 Trace.WriteLine($"📊 查询状态 (第{queryCount}次): {status}");
                 // Only succeeded and failed end the chain; every other status, including empty,
-                // keeps polling.
+                // keeps polling until the poll limit is reached.
                 if (status == "succeeded")
                 {
                     Trace.WriteLine("✅ 任务完成");
@@ -142,6 +142,15 @@ namespace AIDesktopTools.Server
                 else if (status == "failed")
                 {
                     Trace.WriteLine("❌ 任务失败");
+                    responseEvent?.Invoke(resp);
+                    return;
+                }
+
+                if (queryCount >= MAX_QUERY_TIMES)
+                {
+                    Trace.WriteLine($"❌ 查询超时：已查询 {queryCount} 次，达到最大限制 {MAX_QUERY_TIMES}");
+                    resp.isError = true;
+                    resp.ErrorInfo = "查询超时";
                     responseEvent?.Invoke(resp);
                     return;
                 }
