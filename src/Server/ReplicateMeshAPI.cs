@@ -52,7 +52,7 @@ namespace AIDesktopTools.Server
                 // is called, so a caller waiting on this callback is never told.
                 if (!responseData.IsError((resp2) => resp2.GetInt("status") == 0))
                 {
-                    responseEvent(this.GetMsgData(responseData));
+                    responseEvent?.Invoke(this.GetMsgData(responseData));
                 }
                 else {
                     responseData.isError = true;
@@ -66,7 +66,7 @@ namespace AIDesktopTools.Server
             pars["url"] = url;
 
             this.httpUtils.Post("/cancel_task", pars, (responseData) => {
-                responseEvent(responseData);
+                responseEvent?.Invoke(responseData);
             });
         }
 
@@ -102,12 +102,13 @@ namespace AIDesktopTools.Server
                     {
                         isDownloading = true;
                         var output = outputs[index].ToString();
-                        // An empty entry is counted as done but index is not advanced and
-                        // isDownloading stays true, so no further download starts; the loop then
-                        // waits until count reaches zero or the timeout.
+                        // An empty entry is counted as done and skipped; the next entry starts on
+                        // the following pass of the loop.
                         if (output == null || output.Length == 0)
                         {
+                            index++;
                             count--;
+                            isDownloading = false;
                             continue;
                         }
                         // The file name is taken from the URL, so two outputs with the same file
