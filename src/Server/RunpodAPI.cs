@@ -24,7 +24,7 @@ namespace AIDesktopTools.Server
                 // On failure a new ResponseData holding only the error text is sent, not the
                 // original response.
                 if (!resp.IsError((resp2) => resp2.GetInt("code") != 1)){
-                    responseEvent(this.GetMsgData(resp));
+                    responseEvent?.Invoke(this.GetMsgData(resp));
                 } else {
                     ResponseData errorData = new ResponseData();
                     errorData.isError = true;
@@ -44,11 +44,11 @@ namespace AIDesktopTools.Server
                 if (!responseData.IsError((resp2) => resp2.GetInt("code") != 1)){
                     // Both branches pass the response through GetMsgData, so the callback receives
                     // the same shape on success and failure.
-                    responseEvent(this.GetMsgData(responseData));
+                    responseEvent?.Invoke(this.GetMsgData(responseData));
                 } else {
                     responseData.isError = true;
                     responseData.ErrorInfo = responseData.GetString("msg");
-                    responseEvent(this.GetMsgData(responseData));
+                    responseEvent?.Invoke(this.GetMsgData(responseData));
                 }
             });
 
@@ -79,7 +79,7 @@ namespace AIDesktopTools.Server
             {
                 if (!responseData.IsError((resp2) => resp2.GetInt("code") != 1))
                 {
-                    responseEvent(this.GetMsgData(responseData));
+                    responseEvent?.Invoke(this.GetMsgData(responseData));
                 }
                 else
                 {
@@ -94,7 +94,7 @@ namespace AIDesktopTools.Server
                     responseData.isError = false;
                     responseData.RawData = failed.ToString();
                     responseData.ParseJSON(failed.ToString());
-                    responseEvent(this.GetMsgData(responseData));
+                    responseEvent?.Invoke(this.GetMsgData(responseData));
                 }
             });
         }
@@ -133,12 +133,13 @@ namespace AIDesktopTools.Server
                     {
                         isDownloading = true;
                         var output = outputs[index].ToString();
-                        // An empty entry reduces count but neither advances index nor clears
-                        // isDownloading, so no later file is started; the loop then waits for zero
-                        // count or the timeout.
+                        // An empty entry is skipped: count drops, index advances and isDownloading
+                        // is cleared, so the next file is started.
                         if (output == null || output.Length == 0)
                         {
+                            index++;
                             count--;
+                            isDownloading = false;
                             continue;
                         }
                         string ext = "";
