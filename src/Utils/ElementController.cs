@@ -382,7 +382,7 @@ namespace AIDesktopTools.Utils
             }
 
             if (index > 0)
-                return (T)VisualTreeHelper.GetChild(parent, index - 1);
+                return VisualTreeHelper.GetChild(parent, index - 1) as T;
 
             return null;
         }
@@ -410,7 +410,7 @@ namespace AIDesktopTools.Utils
             }
 
             if (index >= 0 && index < VisualTreeHelper.GetChildrenCount(parent) - 1)
-                return (T)VisualTreeHelper.GetChild(parent, index + 1);
+                return VisualTreeHelper.GetChild(parent, index + 1) as T;
 
             return null;
         }
