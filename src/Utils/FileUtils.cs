@@ -450,10 +450,9 @@ namespace AIDesktopTools.Utils
 
                 if (method.Equals("LineStart"))
                 {
-                    // Splits only on '\n', so a '\r' stays at the end of each line. The whole of
-                    // each matching line is replaced, and the rejoin uses the platform newline, so
-                    // line endings can change on every line.
-                    string[] lines = src_data.Split('\n');
+                    // Splits on "\r\n" or '\n'. The whole of each matching line is replaced, and
+                    // the rejoin uses the platform newline, so line endings can change on every line.
+                    string[] lines = src_data.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
 
                     for (int i = 0; i < lines.Length; i++)
                     {
@@ -657,6 +656,12 @@ namespace AIDesktopTools.Utils
         /// <param name="autoCreateFolder">不存在时是否创建文件夹(可写文件路径)</param>
         public static void OpenFolder(string filePath, bool autoCreateFolder = false)
         {
+            if (File.Exists(filePath))
+            {
+                OpenFolderAndSelectFile(filePath);
+                return;
+            }
+
             if (autoCreateFolder)
             {
                 // Creates filePath itself as a folder; isFile is not passed, so a file path would
