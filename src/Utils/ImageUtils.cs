@@ -515,7 +515,12 @@ namespace AIDesktopTools.Utils
                 encoder.Save(outStream);
                 // The Bitmap is built while the stream is still open; GDI+ normally expects its
                 // source stream to stay alive for the bitmap's lifetime.
-                return new System.Drawing.Bitmap(outStream);
+                using (var streamBitmap = new System.Drawing.Bitmap(outStream))
+                {
+                    var copy = new System.Drawing.Bitmap(streamBitmap);
+                    copy.SetResolution(streamBitmap.HorizontalResolution, streamBitmap.VerticalResolution);
+                    return copy;
+                }
             }
         }
 
@@ -550,7 +555,12 @@ namespace AIDesktopTools.Utils
                 PngBitmapEncoder encoder = new PngBitmapEncoder();
                 encoder.Frames.Add(BitmapFrame.Create(bitmapSource));
                 encoder.Save(outStream);
-                return new System.Drawing.Bitmap(outStream);
+                using (var streamBitmap = new System.Drawing.Bitmap(outStream))
+                {
+                    var copy = new System.Drawing.Bitmap(streamBitmap);
+                    copy.SetResolution(streamBitmap.HorizontalResolution, streamBitmap.VerticalResolution);
+                    return copy;
+                }
             }
         }
         
