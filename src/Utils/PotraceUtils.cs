@@ -680,7 +680,7 @@ namespace AIDesktopTools.Utils
                 double mF = (sum - sumB) / wF;
                 // This is the between-class variance without the constant 1/total² factor. The
                 // factor does not change which t is the maximum.
-                double variance = wB * wF * (mB - mF) * (mB - mF);
+                double variance = (double)wB * wF * (mB - mF) * (mB - mF);
 
                 if (variance > maxVariance)
                 {
@@ -982,16 +982,18 @@ namespace AIDesktopTools.Utils
 
                         // Map back to original vertices (keep ones that survived simplification)
                         var simplifiedSet = new HashSet<int>();
-                        // Kept points are matched back to the first vertex with the same
+                        int searchFrom = 0;
+                        // Kept points are matched back, in order, to the next vertex with the same
                         // coordinates, within 1e-9. The original raw lines, including any bulge or
                         // flags, are then written instead of regenerated ones.
                         foreach (var sp in simplified)
                         {
-                            for (int j = 0; j < vertices.Count; j++)
+                            for (int j = searchFrom; j < vertices.Count; j++)
                             {
                                 if (Math.Abs(vertices[j].x - sp.x) < 1e-9 && Math.Abs(vertices[j].y - sp.y) < 1e-9)
                                 {
                                     simplifiedSet.Add(j);
+                                    searchFrom = j + 1;
                                     break;
                                 }
                             }
