@@ -85,7 +85,7 @@ namespace AIDesktopTools.Utils
                     // The message is read before closing because sqlite3_errmsg needs the handle.
                     // sqlite can return a handle even when the open fails, so it is closed and
                     // reset to keep db zero.
-                    errorMsg = Marshal.PtrToStringAnsi(sqlite3_errmsg(db));
+                    errorMsg = PtrToStringUtf8(sqlite3_errmsg(db));
                     if (db != IntPtr.Zero)
                     {
                         sqlite3_close(db);
@@ -139,7 +139,7 @@ namespace AIDesktopTools.Utils
                 int rc = sqlite3_exec(db, sql, null, IntPtr.Zero, out IntPtr errMsg);
                 if (rc != 0)
                 {
-                    string err = Marshal.PtrToStringAnsi(errMsg);
+                    string err = PtrToStringUtf8(errMsg);
                     MessageBoxUtils.HCError("数据库初始化失败：" + err, "警告");
                     return;
                 }
@@ -174,14 +174,14 @@ namespace AIDesktopTools.Utils
                 string[] columns = new string[columnCount];
                 for (int i = 0; i < columnCount; i++)
                 {
-                    columns[i] = Marshal.PtrToStringAnsi(Marshal.ReadIntPtr(columnNames, i * IntPtr.Size));
+                    columns[i] = PtrToStringUtf8(Marshal.ReadIntPtr(columnNames, i * IntPtr.Size));
                 }
 
                 string[] row = new string[columnCount];
                 for (int i = 0; i < columnCount; i++)
                 {
                     IntPtr valuePtr = Marshal.ReadIntPtr(values, i * IntPtr.Size);
-                    row[i] = Marshal.PtrToStringAnsi(valuePtr);
+                    row[i] = PtrToStringUtf8(valuePtr);
                 }
 
                 if (dt.Columns.Count == 0)
@@ -200,7 +200,7 @@ namespace AIDesktopTools.Utils
             int rc = sqlite3_exec(db, query, callback, IntPtr.Zero, out IntPtr errMsg);
             if (rc != 0)
             {
-                MessageBoxUtils.HCError(Marshal.PtrToStringAnsi(errMsg), "错误");
+                MessageBoxUtils.HCError(PtrToStringUtf8(errMsg), "错误");
                 return null;
             }
 
@@ -216,7 +216,7 @@ namespace AIDesktopTools.Utils
 
             if (rc != 0)
             {
-                MessageBoxUtils.HCError(Marshal.PtrToStringAnsi(errMsg), "错误");
+                MessageBoxUtils.HCError(PtrToStringUtf8(errMsg), "错误");
                 return -1;
             }
             // On success rc is always 0; -1 means there is no connection or an error has already
@@ -246,7 +246,7 @@ namespace AIDesktopTools.Utils
 
             if (rc != 0)
             {
-                MessageBoxUtils.HCError(Marshal.PtrToStringAnsi(errMsg), "错误");
+                MessageBoxUtils.HCError(PtrToStringUtf8(errMsg), "错误");
                 return -1;
             }
 
@@ -257,22 +257,32 @@ namespace AIDesktopTools.Utils
         }
 
         [DllImport("sqlite3.dll", EntryPoint = "sqlite3_open_v2", CallingConvention = CallingConvention.Cdecl)]
-        public static extern int sqlite3_open_v2(string filename, out IntPtr db, int flags, IntPtr zVfs);
+        public static extern int sqlite3_open_v2([MarshalAs(UnmanagedType.LPUTF8Str)] string filename, out IntPtr db, int flags, IntPtr zVfs);
 
         [DllImport("sqlite3.dll", EntryPoint = "sqlite3_open", CallingConvention = CallingConvention.Cdecl)]
-        public static extern int sqlite3_open(string dbName, out IntPtr db);
+        public static extern int sqlite3_open([MarshalAs(UnmanagedType.LPUTF8Str)] string dbName, out IntPtr db);
 
         [DllImport("sqlite3.dll", EntryPoint = "sqlite3_close", CallingConvention = CallingConvention.Cdecl)]
         public static extern int sqlite3_close(IntPtr db);
 
         [DllImport("sqlite3.dll", EntryPoint = "sqlite3_exec", CallingConvention = CallingConvention.Cdecl)]
-        public static extern int sqlite3_exec(IntPtr db, string sql, SQLiteCallback callback, IntPtr param, out IntPtr errMsg);
+        public static extern int sqlite3_exec(IntPtr db, [MarshalAs(UnmanagedType.LPUTF8Str)] string sql, SQLiteCallback callback, IntPtr param, out IntPtr errMsg);
 
         [DllImport("sqlite3.dll", EntryPoint = "sqlite3_errmsg", CallingConvention = CallingConvention.Cdecl)]
         public static extern IntPtr sqlite3_errmsg(IntPtr db);
 
         [DllImport("sqlite3.dll", EntryPoint = "sqlite3_last_insert_rowid", CallingConvention = CallingConvention.Cdecl)]
         public static extern long sqlite3_last_insert_rowid(IntPtr db);
+
+        private static string PtrToStringUtf8(IntPtr ptr)
+        {
+            if (ptr == IntPtr.Zero) return null;
+            int len = 0;
+            while (Marshal.ReadByte(ptr, len) != 0) len++;
+            byte[] bytes = new byte[len];
+            Marshal.Copy(ptr, bytes, 0, len);
+            return System.Text.Encoding.UTF8.GetString(bytes);
+        }
 
         // 定义回调委托类型
         public delegate int SQLiteCallback(IntPtr data, int columnCount, IntPtr values, IntPtr columnNames);
