@@ -106,9 +106,8 @@ namespace AIDesktopTools.Utils
         public static long GetTimestamp()
         {
             DateTime startTime = new DateTime(1970, 1, 1);
-            // DateTime.Now is local time, so the count runs from 1970-01-01 on the local clock and
-            // includes the local offset from UTC.
-            return (long)(DateTime.Now - startTime).TotalSeconds;
+            // DateTime.UtcNow is UTC, so the count runs from 1970-01-01 UTC with no local offset.
+            return (long)(DateTime.UtcNow - startTime).TotalSeconds;
 
         }
 
@@ -119,7 +118,7 @@ namespace AIDesktopTools.Utils
         public static long GetTimestampMS()
         {
             DateTime startTime = new DateTime(1970, 1, 1);
-            return (long)(DateTime.Now - startTime).TotalMilliseconds;
+            return (long)(DateTime.UtcNow - startTime).TotalMilliseconds;
 
         }
 
