@@ -59,12 +59,12 @@ namespace AIDesktopTools.Utils
                 // 2. 获取线程上下文
                 CONTEXT context = new CONTEXT();
                 context.ContextFlags = CONTEXT_FULL;
-                if (!GetThreadContext(threadHandle, ref context))
+                if (IntPtr.Size != 4 || !GetThreadContext(threadHandle, ref context))
                     return false;
 
                 // 3. 解析标志位
                 return (context.EFlags & STATUS_SINGLE_STEP) != 0 ||
-                       (context.EFlags & STATUS_TIMEOUT) != 0;
+                       (context.EFlags & STATUS_TIMEOUT) == STATUS_TIMEOUT;
             }
             finally
             {
