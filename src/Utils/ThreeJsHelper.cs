@@ -336,7 +336,7 @@ namespace AIDesktopTools.Utils
             // once and filled in later through needsUpdate. A non-null __dtTexDataUri replaces
             // every material's map_Kd.
             sb.Append(@"function matFrom(def){
-                var opts={color:def&&def.color?def.color:0xcccccc,side:THREE.DoubleSide};
+                var opts={color:def&&typeof def.color==='number'?def.color:0xcccccc,side:THREE.DoubleSide};
                 function tl(u){
                     __dtTexPending++;
                     function done(){if(__dtTexPending>0)__dtTexPending--;}
