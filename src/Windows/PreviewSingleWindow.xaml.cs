@@ -201,16 +201,13 @@ namespace AIDesktopTools.Windows
                 }
                 else if (thumb == BottomLeftThumb)
                 {
-                    // These handles shift the window by the raw mouse delta rather than by the
-                    // derived size change, so the opposite corner can drift when the ratio clamps
-                    // one axis.
-                    Left += horizontalChange;
-                    Top += verticalChange;
+                    // The bottom-left handle anchors the top-right corner, so the window grows
+                    // down and to the left.
+                    Left = windowRight - Width;
                 }
                 else if (thumb == TopRightThumb)
                 {
-                    Left += horizontalChange;
-                    Top += verticalChange;
+                    Top = windowBottom - Height;
                 }
 
             }
