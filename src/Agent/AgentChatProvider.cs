@@ -233,15 +233,13 @@ namespace AIDesktopTools.Agent
 
                         // ===== SSE 流式读取 =====
                         using (var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
+                        using (cancellationToken.Register(() => stream.Dispose()))
                         using (var reader = new StreamReader(stream, Encoding.UTF8))
                         {
                             string line;
                             bool streamDone = false;
-                            while ((line = await reader.ReadLineAsync().ConfigureAwait(false)) != null)
+                            while ((line = await OpenAICompatibleProvider.ReadLineOrCancelAsync(reader, cancellationToken).ConfigureAwait(false)) != null)
                             {
-                                // Cancellation is checked only after a line arrives; a server that
-                                // stays silent keeps ReadLineAsync waiting until the stream ends
-                                // or the client timeout hits.
                                 cancellationToken.ThrowIfCancellationRequested();
 
                                 // SSE 行格式:
