@@ -95,6 +95,7 @@ namespace AIDesktopTools.Modules.Components {
         }
 
         private void Img_ClearUploadPreview_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) {
+            MoreDetail.from_selected_upfile = "";
             showUploadPreview(false);
         }
 
