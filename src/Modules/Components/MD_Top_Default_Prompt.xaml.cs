@@ -194,6 +194,7 @@ namespace AIDesktopTools.Modules.Components
 
         private void Img_ClearUploadPreview_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            MoreDetail.from_selected_upfile = "";
             showUploadPreview(false);
         }
     }
