@@ -303,6 +303,7 @@ namespace AIDesktopTools.Modules.Components
 
         private void Img_ClearUploadPreview_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
+            MoreDetail.from_selected_upfile = "";
             showUploadPreview(false);
         }
 
