@@ -139,6 +139,7 @@ namespace AIDesktopTools.Modules.Components
                             if ((DateTime.Now - dateTimeStart).TotalSeconds > MAX_POLL_SECONDS)
                             {
                                 isTaskWorking = false;
+                                isGening = false;
                                 // Bumping the epoch invalidates any queryMulti callback still in
                                 // flight, so a late "succeeded" cannot load a model after the user
                                 // was told to retry.
@@ -279,6 +280,7 @@ namespace AIDesktopTools.Modules.Components
                                             // A failed task is not requeued, so polling for this
                                             // id ends here.
                                             isTaskWorking = false;
+                                            isGening = false;
                                             string error = resp.GetString("error");
                                             SysUtils.RunOnMain(() =>
                                             {
