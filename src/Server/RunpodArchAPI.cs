@@ -26,11 +26,11 @@ namespace AIDesktopTools.Server
                 // Both branches pass the response through GetMsgData; a failure carries the text
                 // from msg.
                 if (!responseData.IsError((resp2) => resp2.GetInt("code") != 1)){
-                    responseEvent(this.GetMsgData(responseData));
+                    responseEvent?.Invoke(this.GetMsgData(responseData));
                 } else {
                     responseData.isError = true;
                     responseData.ErrorInfo = responseData.GetString("msg");
-                    responseEvent(this.GetMsgData(responseData));
+                    responseEvent?.Invoke(this.GetMsgData(responseData));
                 }
             });
         }
@@ -49,7 +49,7 @@ namespace AIDesktopTools.Server
             {
                 if (!responseData.IsError((resp2) => resp2.GetInt("code") != 1))
                 {
-                    responseEvent(this.GetMsgData(responseData));
+                    responseEvent?.Invoke(this.GetMsgData(responseData));
                 }
                 else
                 {
@@ -63,7 +63,7 @@ namespace AIDesktopTools.Server
                     responseData.isError = false;
                     responseData.RawData = failed.ToString();
                     responseData.ParseJSON(failed.ToString());
-                    responseEvent(responseData);
+                    responseEvent?.Invoke(responseData);
                 }
             });
         }
