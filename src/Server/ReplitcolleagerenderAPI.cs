@@ -35,12 +35,12 @@ namespace AIDesktopTools.Server
                 // callback.
                 if (!responseData.IsError((resp2) => resp2.GetInt("code") != 1))
                 {
-                    responseEvent(responseData);
+                    responseEvent?.Invoke(responseData);
                 }
                 else {
                     responseData.isError = true;
                     responseData.ErrorInfo = responseData.GetString("msg");
-                    responseEvent(responseData);
+                    responseEvent?.Invoke(responseData);
                 }
             });
         }
@@ -68,7 +68,7 @@ namespace AIDesktopTools.Server
             {
                 if (!responseData.IsError((resp2) => resp2.GetInt("code") != 1))
                 {
-                    responseEvent(responseData);
+                    responseEvent?.Invoke(responseData);
                 }
                 else
                 {
@@ -83,7 +83,7 @@ namespace AIDesktopTools.Server
                     responseData.isError = false;
                     responseData.RawData = failed.ToString();
                     responseData.ParseJSON(failed.ToString());
-                    responseEvent(responseData);
+                    responseEvent?.Invoke(responseData);
                 }
             });
         }
