@@ -19,7 +19,7 @@ using ResponseEvent = AIDesktopTools.Utils.HttpUtils.ResponseEvent;
 namespace AIDesktopTools.Tests
 {
     /// <summary>
-    /// Each job of issue 6 run against the service stand-in: the Server API class called with the arguments its screen
+    /// Each cloud and back-end job run against the service stand-in: the Server API class called with the arguments its screen
     /// passes, and the fields the screen reads checked. Polls run faster than the screens' timers. Where a class hands
     /// its result to SysUtils.RunOnMain (WPF's Dispatcher, which Mono lacks) the test sends that class's own query
     /// request through HttpUtils and applies the class's rule instead (PollLike).
@@ -295,7 +295,7 @@ namespace AIDesktopTools.Tests
 
         public static TheoryData<string> EditJobs => new TheoryData<string> { "RemoveBackground", "ObjectReplace", "FurnitureRemoval", "WatermarkRemoval", "Redraw", "MultiAngle", "NanoBananaPro", "NanoBananaV1", "GptImage2", "StyleTransfer", "ImageToVideo", "SoftDecoration", "LayoutGeneration", "LayoutRender", "DetailEnhance" };
 
-        /// <summary>Each image-edit service of JOBS.md §4: submit, poll, download; the stand-in's result is the sent image.</summary>
+        /// <summary>Each image-edit service: submit, poll, download; the stand-in's result is the sent image.</summary>
         [Theory, MemberData(nameof(EditJobs))]
         public void ImageEditService(string job)
         {
@@ -474,7 +474,7 @@ namespace AIDesktopTools.Tests
         }
 
         // ---- 3D ----
-        /// <summary>Each 3D service of JOBS.md §5; the GLB the stand-in builds carries the sent image as its texture.</summary>
+        /// <summary>Each 3D service; the GLB the stand-in builds carries the sent image as its texture.</summary>
         [Theory, InlineData("Trellis"), InlineData("HunyuanTurbo"), InlineData("MultiImage"), InlineData("Body"), InlineData("ObjectSixViews"), InlineData("MultiObject")]
         public void ThreeDService(string job)
         {
