@@ -286,7 +286,6 @@ namespace AIDesktopTools.Modules.Components
                         if (curGenNums <= 0)
                         {
                             wr_CloudService.isGening = false;
-                            return;
                         }
                     });
                     return;
