@@ -178,7 +178,8 @@ namespace AIDesktopTools.Elements
             // Unloaded removes this handler, so a Loaded/Unloaded cycle never leaves it attached
             // twice.
             MsgBroadcaster.MsgReceived += MsgBroadcaster_MsgReceived;
-
+            // Unloaded stopped a playing GIF; it resumes here.
+            StartGif();
         }
 
         private void MsgBroadcaster_MsgReceived(object sender, MsgBroadcaster.MsgEventArgs e)
@@ -195,6 +196,8 @@ namespace AIDesktopTools.Elements
             {
                 if (e.NewValue is BitmapImage)
                 {
+                    img.StopGif();
+                    img._frameCount = 0;
                     img.Source = ((BitmapImage)e.NewValue);
                 }
                 else
@@ -392,6 +395,8 @@ namespace AIDesktopTools.Elements
         private void LoadImage(string filePath)
         {
             StopGif();
+            _frameCount = 0;
+            string requestedPath = filePath;
             string urlFile = null;
             // A path starting with "/" skips the existence check because it names a server
             // resource, not a local file.
@@ -435,20 +440,30 @@ namespace AIDesktopTools.Elements
                             // be set on the dispatcher thread.
                             Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                             {
-                                // Both failure cases clear the image. A download that has not
-                                // finished leaves the previous Source visible until then.
+                                // A download for a path that has since been replaced is ignored.
+                                if (!Equals(ImageSourcePath, requestedPath)) return;
+                                // Both failure cases clear the image, and so does a file that
+                                // cannot be decoded. A download that has not finished leaves the
+                                // previous Source visible until then.
                                 if (resp.IsError() || !File.Exists(urlFile))
                                 {
                                     Source = null;
                                     return;
                                 }
-                                if (ImageUtils.IsGif(urlFile))
+                                try
                                 {
-                                    LoadGif(urlFile);
+                                    if (ImageUtils.IsGif(urlFile))
+                                    {
+                                        LoadGif(urlFile);
+                                    }
+                                    else
+                                    {
+                                        LoadStaticImage(urlFile);
+                                    }
                                 }
-                                else
+                                catch
                                 {
-                                    LoadStaticImage(urlFile);
+                                    Source = null;
                                 }
                             }));
 
