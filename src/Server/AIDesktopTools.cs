@@ -214,10 +214,10 @@ namespace AIDesktopTools.Server
         DispatcherTimer send_que_timer;
         /// <summary>
         /// send_cb_map and send_que are touched from the worker thread, the receive task and the UI
-        /// thread without locks.
+        /// thread, so both are concurrent collections.
         /// </summary>
-        private Dictionary<int, Action<SDWebUIAPIData>> send_cb_map = new Dictionary<int, Action<SDWebUIAPIData>>();
-        private Queue<SDWebUIAPIData> send_que = new Queue<SDWebUIAPIData>();
+        private ConcurrentDictionary<int, Action<SDWebUIAPIData>> send_cb_map = new ConcurrentDictionary<int, Action<SDWebUIAPIData>>();
+        private ConcurrentQueue<SDWebUIAPIData> send_que = new ConcurrentQueue<SDWebUIAPIData>();
         private SDWebUIAPIData curQueData;
         private bool isQueueFinished = true;
         private Action<bool> sdWebUIConnectCallBack;
@@ -250,7 +250,7 @@ namespace AIDesktopTools.Server
                 {
                     try
                     {
-                        SendMessage();
+                        SendMessage().GetAwaiter().GetResult();
                         Thread.Sleep(send_que.Count == 0 ? 500 : 100);
                     }
                     catch (Exception ex)
@@ -294,7 +294,7 @@ namespace AIDesktopTools.Server
         /// isQueueFinished stays false until a complete frame arrives in ReceiveMessages. A request
         /// that times out is resent as the same object, with its timer reset.
         /// </summary>
-        public async void SendMessage()
+        public async Task SendMessage()
         {
             bool isTimeout = false;
             if (curQueData != null && curQueData.isTimeout())
@@ -307,8 +307,8 @@ namespace AIDesktopTools.Server
                 if (!isQueueFinished) { return; }
                 // On timeout curQueData is reused rather than dequeuing, so the queue does not
                 // advance past a stalled request.
-                var item = isTimeout ? curQueData : send_que.Dequeue();
-                item.resetTime();
+                var item = isTimeout ? curQueData : (send_que.TryDequeue(out var queued) ? queued : null);
+                item?.resetTime();
                 // Items whose callback entry was already removed are skipped. They are dropped
                 // from the queue without being sent.
                 if (item != null &&
@@ -513,7 +513,7 @@ namespace AIDesktopTools.Server
                     // The callback entry is removed only after a text reply. Later frames with the
                     // same id are then ignored. Binary preview frames never remove it, so several
                     // previews can reach one callback before the final text reply.
-                    send_cb_map.Remove(data.data_inner_id);
+                    send_cb_map.TryRemove(data.data_inner_id, out _);
                 }
             }
             catch (Exception ex)
@@ -846,8 +846,9 @@ namespace AIDesktopTools.Server
         public string getErrors(ResponseData resp)
         {
             string errorTxt = "";
-            // Assumes msg.errors exists. A missing array makes jarray null and throws on Count.
+            // A reply without msg.errors, such as a network error, keeps its own error text.
             JArray jarray = resp.GetArray("msg.errors");
+            if (jarray == null) return resp.GetErrorInfo();
             for(int i=0;i< jarray.Count; i++)
             {
                 errorTxt += jarray[i]?.ToString();
