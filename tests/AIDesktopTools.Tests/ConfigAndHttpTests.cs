@@ -132,6 +132,19 @@ namespace AIDesktopTools.Tests
                 var resp = Wait(cb => new ServerAPI().register(new Dictionary<string, string> { { "account", "a@b.cn" } }, cb));
                 Assert.True(resp.isError);
                 Assert.False(string.IsNullOrEmpty(resp.ErrorInfo));
+
+                // an upload that fails without a reply body still answers, with the network error
+                string img = Path.GetTempFileName();
+                try
+                {
+                    var up = Wait(cb => new StableFast3DAPI().stable_fast_3d(img, cb));
+                    Assert.True(up.isError);
+                    Assert.False(string.IsNullOrEmpty(up.ErrorInfo));
+                }
+                finally
+                {
+                    File.Delete(img);
+                }
             }
         }
 
