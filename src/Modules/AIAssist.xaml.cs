@@ -327,7 +327,7 @@ namespace AIDesktopTools.Modules
 
         /// <summary>
         /// The chat API polls this to decide whether to stop generating. It reports isCancelGening,
-        /// which doCancelChat resets to false.
+        /// which doCancelChat sets and each new request clears.
         /// </summary>
         private bool AssitAPI_ChatCancelEvent(object sender)
         {
@@ -587,6 +587,7 @@ namespace AIDesktopTools.Modules
                 item_ai.UpdateData();
                 AiaChatMsgItems.Add(item_ai);
                 // curAIAModelItemed is non-null here only because SendMsg checks it first.
+                this.isCancelGening = false;
                 assitAPI.Chat(item,curAIAModelItemed.Name);
             }
             
@@ -634,9 +635,8 @@ namespace AIDesktopTools.Modules
 
         private void doCancelChat()
         {
-            // The flag is reset before CancelChat, so the cancel poll reads false again once this
-            // call returns.
-            this.isCancelGening = false;
+            // The flag stays set until the next request, so the cancel poll stops this reply.
+            this.isCancelGening = true;
             assitAPI.CancelChat();
 
             isSending = false;
