@@ -104,9 +104,10 @@ namespace AIDesktopTools.Modules
             if (filePaths != null && filePaths.Length > 0)
             {
                 string receivePath = filePaths[0];
+                if (File.Exists(receivePath)) receivePath = System.IO.Path.GetDirectoryName(receivePath);
 
-                // The first path in the file drop is used as the target folder for the bitmap. The
-                // file name has a timestamp with one-second resolution.
+                // The first path in the file drop, or the folder of a dropped file, is the target
+                // folder for the bitmap. The file name has a timestamp with one-second resolution.
                 if (e.Data.GetData(DataFormats.Bitmap) is BitmapSource bitmapSource)
                 {
                     string savePath = System.IO.Path.Combine(receivePath, "dragged_image_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".png");
